@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using Microsoft.Xna.Framework.Graphics; 
 using Microsoft.Xna.Framework.GamerServices;
-using Squared.Xna;
 
 namespace SelroBex {
 	public class MapGeometry {

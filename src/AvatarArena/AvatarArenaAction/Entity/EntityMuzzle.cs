@@ -3,9 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using Xclna.Xna.Animation;
-using Xclna.Xna.Animation.Mesh;
-using Xclna.Xna.Animation.Controllers;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 
 namespace SelroBex

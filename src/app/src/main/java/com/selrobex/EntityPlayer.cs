@@ -1,10 +1,4 @@
 using System;
-using SpaceLib.Collections;
-using SpaceLib.Geom;
-using SpaceLib.Rand;
-using SpaceLib.Rndr;
-using SpaceLib.State;
-using SpaceLib.Util;
 using XnaVector2 = Microsoft.Xna.Framework.Vector2;
 using XnaVector3 = Microsoft.Xna.Framework.Vector3;
 using XnaMatrix = Microsoft.Xna.Framework.Matrix;
