@@ -872,7 +872,7 @@ namespace SelroBex
                 direction = absoluteBoneTransform[chain[i + 1]].Translation - absoluteBoneTransform[chain[i]].Translation;
                 Vector3 animBoneDirection = Vector3.Transform(direction, GetRotationComponent(Matrix.Invert(absoluteBoneTransform[chain[i]])));
 
-                if (avatarBoneDirection.Length() > 0.0001f || animBoneDirection.Length() > 0.0001f)
+                if (avatarBoneDirection.Length() > 0.0001f && animBoneDirection.Length() > 0.0001f)
                 {
                     avatarBoneDirection.Normalize();
                     animBoneDirection.Normalize();

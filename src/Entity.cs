@@ -8,6 +8,24 @@ namespace SelroBex
 {
 	public class Entity
 	{
+		public static class Flag
+		{
+			public const int EF_STAIR_STEPPING = 0x2, EF_NO_CLIENT_DRAW = 0x4, IGNORE_PROJECTILE = 0x400, REST_MODE = 0x4000;
+			public const int MASK_SHOT = 0x10002, CONTENTS_SOLID = 0x20000, EF_PROJECTILE = 0x40000;
+			public const int NEED_CALC_ASYNC = 0x2000000, EF_CLIENT_COLLISION = 0x2000000, EF_DRAW_TRANSPARENT = 0x2000000;
+			public const int EF_SIMULATED = 0x4000000, EF_FAST_CLIENT_DRAW = 0x8000000, requiresUpdateImmediatly = 0x10000000;
+		}
+		public enum size_type { NORMAL = 0 }
+
+		public const int XC_OK = 1, XC_COL_NONE = 0, XC_COL_NORMAL = 2, XC_PROJ_FIXED_POINT = 3, PRIMITIVE_TYPE_POINT_LIST = 2;
+		public const float XC_WORLD_DIMENSIONS = 2048;
+		public const int numNetworkFrameBits = 4, numEntityClassBits = 5;
+		public const int XC_NET_FRAME_OPCODE_NUM_BITS = 4, XC_NET_FRAME_INIT_ENTITY = 4, XC_NET_FRAME_INIT_PARTICLE = 7;
+		public const int XC_ENTITY_TYPE_NUM_BITS = 5, XC_NUM_PARTICLE_TYPE_BITS = 5, XC_ENTITY_TYPE_PLAYER_SPAWN = 1, XC_ENTITY_TYPE_TELEPORTER = 14;
+		public const int XC_PARTICLE_TYPE_BLUE_SPARK = 22, XC_PARTICLE_TYPE_BLOOD_2 = 29, XC_PARTICLE_TYPE_EXPLOSION_CENTER = 30;
+		public const int XC_FLAG_NO_INTERACTION = 0x1000, XC_FLAG_PLAYER_EXIT_WHEN_POSSIBLE = 0x4000, XC_FLAG_PLAYER_NEEDS_COLLISION_CHECK = 0x8000;
+		public const int XC_FLAG_PLAYER_IS_SPECTATING = 0x1000000, XC_FLAG_NO_NET_FRAMES = 0x2000000, XC_FLAG_MODEL_DATA_VALID = 0x4000000;
+
 		public MapLocation		location = null;
 		
 		public Vector3			angle = new Vector3();

@@ -7,6 +7,9 @@ namespace SelroBex
 {
 	public abstract class EntityParticle : Entity
 	{
+		public static class ParticleTextureImageDefines { public const int DOT = 2; }
+		public static class ShaderTechniques { public const int PARTICLE_ALPHA_AMBIEN = 0; }
+
 		protected EntityParticleGroup particles = null;
 		protected RandomHelper clRandom = new RandomHelper();
 		

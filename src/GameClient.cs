@@ -649,7 +649,7 @@ namespace SelroBex
             if (viewEntity == null)
             {
                 observedPlayer = iMapRes.iMapEntityClient.findPlayerEntityForGamer(observedGamerId);
-                if (observedPlayer != null && (observedPlayer.flags & SVFLAG_OBSERVER) == 0)
+                if (observedPlayer != null && (observedPlayer.clCurrentSvFlags & SVFLAG_OBSERVER) == 0)
                 {
                     userViewData.observingPlayernameString = observedPlayer.name;
                     userViewData.isObserver = true;

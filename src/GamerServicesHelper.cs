@@ -105,8 +105,8 @@ namespace SelroBex
             bool connected = false;
             if (TConfiguration.controllingPlayerGamePadIndex != -1)
             {
-                GamePad.GetState((PlayerIndex)TConfiguration.controllingPlayerGamePadIndex);
-                if (TConfiguration.getControllingGamerIndex() != -1)
+                if (GamePad.GetState((PlayerIndex)TConfiguration.controllingPlayerGamePadIndex).IsConnected &&
+                    TConfiguration.getControllingGamerIndex() != -1)
                 {
                     connected = true;
                 }

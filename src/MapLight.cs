@@ -14,6 +14,8 @@ namespace SelroBex {
 		
 		const int MAX_LIGHTED_ENTTIIES		= 1024;
 		const int MAX_TOUCHED_POLYHEDRA		= 1024;
+		public const int DEFAULT_FADE_SPEED = 3;
+		public const int ALWAYS_PRESENT_MAP_LIGHT_GROUP = -1;
 		
 		public MapLocation location;
 		public float range;

@@ -22,7 +22,7 @@ namespace SelroBex
 
         public override void update(int ms)
         {
-            
+            base.update(ms);
             if (GameApp.initLoadCompleted == true)
             {
                 GamePadState padState;

@@ -78,12 +78,12 @@ namespace SelroBex
 
             random = new RandomHelper();
 
+            doExit = false;
+            didExit = false;
+
             svThread = new Thread(ServerThread);
             svThread.Name = "SvThread " + DateTime.Now.ToShortTimeString();
             svThread.Start();
-
-            doExit = false;
-            didExit = false;
         }
 
 
@@ -1001,7 +1001,7 @@ namespace SelroBex
 
             try
             {
-                if (iNetworkSession.SessionState == NetworkSessionState.InGame)
+                if (iNetworkSession.SessionState == NetworkSessionState.Playing)
                 {
                     for (i = 0; i < gamerToJoin.Length; i++)
                     {

@@ -81,7 +81,7 @@ namespace SelroBex
                 wantedReplayInfoList = null;
             }
 
-            if (replayInfoList.Count < replayListOffset)
+            if (replayInfoList.Count <= replayListOffset)
                 replayListOffset = 0;
 
             base.update(ms, menuButtons);

@@ -472,7 +472,7 @@ namespace SelroBex
 
 		public override void drawFX()
 		{
-			if (itemType == 21 && (flags & 524288) != 0) {
+			if (itemType == 21 && (flags & 33554432) != 0) {
 				lock (this) {
 					if (particles != null) {
 						this.particles.draw(ref this.currentTransformation);
@@ -736,7 +736,7 @@ namespace SelroBex
 
 		public override void drawFX()
 		{
-			if ((flags & 524288) != 0) {
+			if ((flags & 33554432) != 0) {
 				lock (this) {
 					particles.draw(ref this.currentTransformation);
 				}

@@ -106,6 +106,28 @@ namespace SelroBex
 
     public class Menu
     {
+        public enum MENUIDS
+        {
+            MENU_MAIN = 1,
+            MULTIPLAYER_JOIN_GAME_LIST = 5,
+            WAIT_FOR_ASYNC_RESULT = 6,
+            MULTIPLAYER_GAME_ONLINE = 11,
+            REPLAY_LIST = 12,
+            CONFIG_MENU_CONTROLS = 16,
+            HELP_MENU = 18,
+            HELP_MENU_DESC2 = 21,
+            HELP_MENU_DESC3 = 22,
+            HELP_MENU_DESC4 = 23,
+            HELP_MENU_HOWTOPLAY2 = 24
+        }
+
+        public enum menuNames
+        {
+            MainMenu = 1,
+            PlayingTheGameRulesMenu = 4,
+            HelpHowToPlay1Menu = 19
+        }
+
         private bool initialized = false;
         private static int MENU_CHANGE_TIME = 500;
 
@@ -163,6 +185,10 @@ namespace SelroBex
 
         public void changeMenu(int menuId)
         {
+            int leaving = currentMenuId.WantedValue();
+            if (leaving == TConfiguration.MENUID_CONTROLOPTIONS || leaving == TConfiguration.MENUID_OPTIONS ||
+                leaving == TConfiguration.MENUID_NETWORKOPTIONS || leaving == GameApp.MENU_ID_INGAME_CONFIG)
+                TConfiguration.SaveSettings();
             currentMenuId.tick(menuId, 0);
             menuFrame[menuId].menuActivated();
         }
@@ -388,7 +414,7 @@ namespace SelroBex
                 }
 
                 GamerPrivileges gpTmp = GamerServicesHelper.getControllingGamerPrivileges();
-                if (gpTmp.AllowOnlineSessions == false)
+                if (gpTmp == null || gpTmp.AllowOnlineSessions == false)
                 {
                     this.menu.showMessageBoxError("Your current profile settings don't allow multiplayer sessions");
                     return;

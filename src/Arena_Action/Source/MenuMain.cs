@@ -39,7 +39,7 @@ namespace SelroBex
             // check for single player but not for create / activate
             if (TConfiguration.gameType != GameApp.type_sp)
             {
-                if (gpTmp.AllowOnlineSessions == false)
+                if (gpTmp == null || gpTmp.AllowOnlineSessions == false)
                 {
                     this.menu.showMessageBoxError("Your current profile settings don't allow multiplayer sessions");
                     return;

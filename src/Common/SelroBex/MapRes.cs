@@ -351,7 +351,7 @@ public class MapRes
 
 	public int getFloorplanPolygonIndexForPosition(ref Vector3 position)
 	{
-		 return iMapFloorplan.getFloorplanPolygonForPosition(ref position);
+		 return iMapFloorplan.getFloorplanPolygonIndexForPosition(ref position);
 	}
 	
 	public MapCollision[] getCollisionMaps(bool clientCollisionMaps)

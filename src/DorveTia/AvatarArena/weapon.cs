@@ -195,13 +195,12 @@ namespace SelroBex
         public GameReplay(byte[] replayData)
         {
             replayReader = new Reader(replayData, replayData.Length);
+            doExit = false;
+            didExit = false;
 
             replayThread = new System.Threading.Thread(ReplayThread);
             replayThread.Name = "ReplayThread" + DateTime.Now.ToShortTimeString();
             replayThread.Start();
-
-            doExit = false;
-            didExit = false;
         }
 
         public void Dispose()
@@ -311,6 +310,7 @@ namespace SelroBex
             }
             catch (Exception e)
             {
+                localClientStreamSemaphore.Unlock();
                 last_error_message = e.Message;
             }
 

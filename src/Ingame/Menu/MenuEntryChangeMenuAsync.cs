@@ -219,7 +219,7 @@ namespace SelroBex
                 {
                     container.Dispose();
                 }
-                menu.showMessageBoxError("Unable to save replay: " + e.Message);
+                menu.showMessageBoxError("Unable to list replays: " + e.Message);
                 waitMenu.targetMenuId = (int)Menu.MENUIDS.MULTIPLAYER_GAME_ONLINE;
             }
         }

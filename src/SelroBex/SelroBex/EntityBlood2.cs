@@ -39,11 +39,15 @@ namespace SelroBex
             Vector3 position;
 
             position = reader.readCompactPositionVarBitsLowAccuracy();
-            reader.readLowAccuracyNormalVectorBits();   // Discard the result
+            Vector3 direction = reader.readLowAccuracyNormalVectorBits();
             short hitEntityId;
             hitEntityId = (short)(reader.readBitUnsignedValue(Entity.numEntityIdBits));
 
             MapLocation location = MapLocation.createClient(ref position, game.GetMap(), null);
+            if (location != null)
+            {
+                create(location, ref direction);
+            }
 
             //  Find the player hit and set up an blood flash to start when this 
             //  player's turn comes around in this frame

@@ -4,8 +4,27 @@ using Microsoft.Xna.Framework.Content;
 
 namespace SelroBex
 {
+    public enum TextureId
+    {
+        BACKGROUND_MENU = 7,
+        BACKGROUND_RADAR = 21,
+        BACKGROUND_RADAR_BLOCKER = 22
+    }
+
     public class ResInterfaceTexture
     {
+        public const int HUD_WAPON_LIST = 0;
+        public const int HUD_STATUS = 2;
+        public const int HUD_WAPON_STATUS = 3;
+        public const int HUD_CROSSHAIRS = 4;
+        public const int HUD_TAB = 6;
+        public const int HUD_ICON_UNKNOWN_GAMER = 12;
+        public const int numberString = 3;
+        public const int buttonSelectableTextureString = 9;
+        public const int buttonNonSelectableTextureString = 10;
+        public const int buttonATextureString = 17;
+        public const int buttonXTextureString = 19;
+
         public static int GAMER_ICON_WIDTH = 128;
         public static int GAMER_ICON_HEIGHT = 128;
 

@@ -181,6 +181,7 @@ namespace SelroBex
             GameApp.graphics.GraphicsDevice.Clear(Color.Black);
 
             effect.CurrentTechnique = techniqueFXAA;
+            effectParameterHalfPixel.SetValue(new Vector2(0.5f / QuadRenderComponent.gameRenderTargetPreFXAA.Width, 0.5f / QuadRenderComponent.gameRenderTargetPreFXAA.Height));
             effectParameterDiffuseTexture.SetValue(QuadRenderComponent.gameRenderTargetPreFXAA);
 
             for (int pass = 0; pass < effect.CurrentTechnique.Passes.Count; pass++)
@@ -260,7 +261,7 @@ namespace SelroBex
                             continue;
 
                         xnaGraphicsDevice = modelMeshPart.VertexBuffer.GraphicsDevice;
-                        xnaGraphicsDevice.SetVertexBuffer(modelMeshPart.VertexBuffer, modelMeshPart.VertexOffset);
+                        xnaGraphicsDevice.SetVertexBuffer(modelMeshPart.VertexBuffer);
                         xnaGraphicsDevice.Indices = modelMeshPart.IndexBuffer;
 
                         for (int k = 0; k < xnaTechniquePassesCount; k++)

@@ -9,6 +9,8 @@ namespace SelroBex
 {
     public class EntityMuzzle : EntityParticle
     {
+        public enum MuzzleTypes { NONE = 0, PISTOL = 1, MACHINE_GUN = 2, SHOTGUN = 3, AMMO_ROCKET = 4, PASRIFLE = 5 }
+
         const int PARTICLE_LIFETIME = 128;
 
 		int lifetime;

@@ -21,6 +21,7 @@ namespace SelroBex
 		public int[] particleLifetime;
 		private DynamicVertexBuffer vertexBuffer;
 		public int techniqueIndex;
+		private bool dataChanged;
 		public ParticleRenderComponent.PositionTextureCoord[] vertexPositionTexCoord;
 
 		public EntityParticleGroup()
@@ -60,6 +61,11 @@ namespace SelroBex
 				vertexPositionTexCoord[i].Position = particlePosition[i];
 				vertexPositionTexCoord[i].Color = particleColor[i];
 			}
+			dataChanged = true;
+		}
+		private void uploadData()
+		{
+			dataChanged = false;
 			try
 			{
 				vertexBuffer.SetData<ParticleRenderComponent.PositionTextureCoord>(vertexPositionTexCoord, 0, numParticles, SetDataOptions.Discard);
@@ -83,6 +89,10 @@ namespace SelroBex
 				return;
 			}
 
+			if (dataChanged)
+			{
+				uploadData();
+			}
 			if (vertexBuffer != null)
 			{
 				ParticleRenderComponent.drawParticles(ref transformation, vertexBuffer, particleTexture, numParticles, pointSize, techniqueIndex);

@@ -97,12 +97,12 @@ namespace SelroBex
             if (controlledPlayer.health < ((200 * conservative) / 100))
                 requiredItemFlags = Define.ENTITY_FLAG_ITEM_HEALTH;
             if (controlledPlayer.armor < ((200 * conservative) / 100))
-                requiredItemFlags = Define.ENTITY_FLAG_ITEM_ARMOR;
+                requiredItemFlags |= Define.ENTITY_FLAG_ITEM_ARMOR;
 
             if (((controlledPlayer.svAvailableWeaponsFlag & Define.PLAYER_WEAPON_FLAG_GAUSS) == 0) &&
                 ((controlledPlayer.svAvailableWeaponsFlag & Define.PLAYER_WEAPON_FLAG_LIGHTNING) == 0) &&
                 ((controlledPlayer.svAvailableWeaponsFlag & Define.PLAYER_WEAPON_FLAG_PLASMA) == 0))
-                    requiredItemFlags = Define.ENTITY_FLAG_ITEM_WEAPON;
+                    requiredItemFlags |= Define.ENTITY_FLAG_ITEM_WEAPON;
 
             if ((controlledPlayer.ammo_bullets < ((100 * conservative) / 100)) && (controlledPlayer.ammo_shells < ((25 * conservative) / 100)) && (controlledPlayer.ammo_rockets < ((20 * conservative) / 100))  && (controlledPlayer.ammo_rod < ((15 * conservative) / 100)))
                 requiredItemFlags |= 144;

@@ -75,7 +75,7 @@ namespace SelroBex
 
             addMenuEntry(new MenuEntryAutoWeaponSwitch(0.2f, 0.75f, 0.6f, 0.1f, menu));
 
-            addMenuEntry(new MenuEntryChangeMenu(0.2f, 0.85f, 0.6f, 0.1f, "Back", (int)Menu.menuNames.ControlOptionsMenu, menu));
+            addMenuEntry(new MenuEntryChangeMenu(0.2f, 0.85f, 0.6f, 0.1f, "Back", TConfiguration.MENUID_OPTIONS, menu));
             
             iMenu = menu;
         }
@@ -84,7 +84,7 @@ namespace SelroBex
         {
             if (menuButtons.backPressed)
             {
-                iMenu.changeMenu((int)Menu.menuNames.ControlOptionsMenu);
+                iMenu.changeMenu(TConfiguration.MENUID_OPTIONS);
             }
             base.update(ms, menuButtons);
         }

@@ -17,6 +17,11 @@ namespace SelroBex
 {
     public class MenuEntryBase
     {
+        public enum MENU_ENTRY_LABELED_ICON_BOX_COL
+        {
+            CENTER = 27
+        }
+
         public static int MENU_ENTRY_SWITCH_TIME = (500 / 5); // in ms
         public static Color MENU_ENTRY_HIGHLIGHT_COLOR = new Color(0.0f, 1.0f, 0.0f);
          
@@ -345,7 +350,7 @@ namespace SelroBex
                     drawTex(ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonATextureString), ResInterfaceTexture.menuControllerButtonARectangle, buttonARectangle, color, spriteBatch);
 
                 if (helpString != null)
-                    drawTex(ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonXTextureString), ResInterfaceTexture.menuControllerButtonARectangle, buttonRectangle, color, spriteBatch);
+                    drawTex(ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonXTextureString), ResInterfaceTexture.menuControllerButtonXRectangle, buttonRectangle, color, spriteBatch);
             }
         }
 

@@ -10,6 +10,8 @@ namespace SelroBex
 {
     public class MapLocation
     {
+        public const int CASTLINE_RESULT_LINE_NOT_INTERSECTED = 0, CASTLINE_RESULT_LINE_INTERSECTED = 1;
+
         // If this is the location of an entity, it must be set so that we can call 
         // addEntityAfterMove/removeEntityBeforeMove, as they are dependent on the entities position.
         Vector3 position = new Vector3();

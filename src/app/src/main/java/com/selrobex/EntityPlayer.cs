@@ -753,8 +753,9 @@ namespace SelroBex
                     }
                     for (int i = 0; i < scl; i++)
                     {
-                        ai.calcFrame(ms2);
-                        doMovePlayer(ms2, clWantedSpeed);
+                        int step = (i == scl - 1) ? ms - ms2 * (scl - 1) : ms2;
+                        ai.calcFrame(step);
+                        doMovePlayer(step, clWantedSpeed);
                         svAttackWeaponPosition = location.getPosition();
                         svCurrentWeaponFlag = (byte)clCurrentWeaponFlag.Value();
                     }
@@ -1997,12 +1998,12 @@ namespace SelroBex
                     else if (model.modelStruct.modelId == 26)
                     {
                         XnaVector2 m = new XnaVector2(1, 1);
-                        ModelRes.iModelRes.getModel(clStaticWeaponModelId).draw(null, ref clStaticWeaponModelTransformation, ref clStaticWeaponModelPosition, ref m, 0, map, 0, XnaVector3.Zero, shaderUsesTextures);
+                        ModelRes.iModelRes.getModel(clStaticWeaponModelId).draw(null, ref clStaticWeaponModelTransformation, ref clStaticWeaponModelPosition, ref m, 0, map, XnaVector3.Zero, shaderUsesTextures);
                     }
                     else
                     {
                         XnaVector2 m = new XnaVector2(1, 1);
-                        model.draw(modelAnimationState, ref currentModelTransformation, ref pos, ref m, 0, map, 0, XnaVector3.Zero, shaderUsesTextures);
+                        model.draw(modelAnimationState, ref currentModelTransformation, ref pos, ref m, 0, map, XnaVector3.Zero, shaderUsesTextures);
                     }
                 }
             }

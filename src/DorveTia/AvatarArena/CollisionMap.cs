@@ -1,0 +1,10 @@
+namespace SelroBex
+{
+    public class CollisionMap
+    {
+        public enum CollisionType
+        {
+            NONE = 0
+        }
+    }
+}

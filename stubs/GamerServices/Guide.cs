@@ -1,0 +1,28 @@
+// Stands in for XNA's Xbox Guide: trial check, sign-in and on-screen keyboard (which answers with the text it is given).
+using System;
+
+namespace Microsoft.Xna.Framework.GamerServices
+{
+    public static class Guide
+    {
+        public static bool SimulateTrialMode { get; set; } = true;
+
+        public static bool IsTrialMode { get { return SimulateTrialMode; } }
+
+        public static bool IsVisible { get { return false; } }
+
+        public static void ShowSignIn(int paneCount, bool onlineOnly)
+        {
+        }
+
+        public static IAsyncResult BeginShowKeyboardInput(PlayerIndex player, string title, string description, string defaultText, AsyncCallback callback, object state)
+        {
+            return CompletedAsyncResult.Complete(defaultText, callback, state);
+        }
+
+        public static string EndShowKeyboardInput(IAsyncResult result)
+        {
+            return (string)CompletedAsyncResult.End(result);
+        }
+    }
+}
