@@ -57,7 +57,11 @@ namespace SelroBex.Tests
             TConfiguration.gameType = TConfiguration.GAME_TYPE_MULTIPLAYER_SYSTEM_LINK;
             TConfiguration.numPlayers = players;
             TConfiguration.mapToPlay = 1;
-            f.Run(() => Entry<MenuEntryStartGame>(TConfiguration.MENUID_GAMECREATE).selectPressed());
+            f.Run(() =>
+            {
+                GameApp.iMenu.forceAndShowMenu(TConfiguration.MENUID_GAMECREATE);
+                Entry<MenuEntryStartGame>(TConfiguration.MENUID_GAMECREATE).selectPressed();
+            });
             Assert.True(f.FramesUntil(() => GameApp.iGameClient != null && !GameApp.iMenu.menuShown, 1200));
             return GameApp.iGameClient;
         }
@@ -146,7 +150,13 @@ namespace SelroBex.Tests
         {
             HostSystemLinkGame(players);
             GameServer server = GameApp.iGameServer;
-            f.Run(() => { GameApp.iGameServer = null; GameApp.iGameClient = null; GameApp.gameRunning = false; });
+            f.Run(() =>
+            {
+                GameApp.iGameServer = null;
+                GameApp.iGameClient = null;
+                GameApp.gameRunning = false;
+                GameApp.iMenu.forceAndShowMenu(TConfiguration.MENUID_JOINGAMESEARCH);
+            });
             return server;
         }
 
@@ -171,7 +181,9 @@ namespace SelroBex.Tests
                 f.Run(() => game.selectPressed());
                 Assert.True(GameApp.gameRunning);
                 GameClient joiner = GameApp.iGameClient;
-                Assert.True(f.FramesUntil(() => !GameApp.iMenu.menuShown && PlayerOf(joiner, 1) != null, 600), joiner.last_error_message);
+                bool ok = f.FramesUntil(() => !GameApp.iMenu.menuShown && PlayerOf(joiner, 1) != null, 300);
+                log.WriteLine("menu " + GameApp.iMenu.getCurrentMenu() + " shown " + GameApp.iMenu.menuShown + " map " + (ClientMap(joiner) != null) + " p1 " + (PlayerOf(joiner, 1) != null) + " p0 " + (PlayerOf(joiner, 0) != null) + " err " + joiner.last_error_message + " load " + TConfiguration.loadPercentage + " client same " + (joiner == GameApp.iGameClient) + " box " + MessageBoxText());
+                Assert.True(ok, joiner.last_error_message);
             }
             finally
             {
@@ -191,7 +203,7 @@ namespace SelroBex.Tests
                 EntityPlayer[] svPlayers = Field<EntityPlayer[]>(GameApp.iGameServer, "playerEntity");
                 GameClient first = null;
                 f.Run(() => first = new GameClient(Join()));
-                Assert.True(Play(first, false, () => PlayerOf(host, 1) != null, 600), first.last_error_message);
+                Assert.True(Play(first, false, () => PlayerOf(first, 1) != null && PlayerOf(host, 1) != null, 600), first.last_error_message);
                 f.Run(() => first.Dispose());
                 Assert.True(f.FramesUntil(() => PlayerOf(host, 1) == null, 200));
                 Assert.Equal(1, svPlayers.Count(p => p != null));

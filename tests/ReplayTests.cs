@@ -22,6 +22,7 @@ namespace SelroBex.Tests
             Guide.SimulateTrialMode = false;
             if (TConfiguration.controllingPlayerGamePadIndex == -1)
             {
+                f.Run(() => GameApp.iMenu.forceAndShowMenu(GameApp.MENU_ID_START));
                 f.Press(Buttons.Start);
                 f.Frames(40);
             }
@@ -33,6 +34,7 @@ namespace SelroBex.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("AVATARARENA_STORAGE", f.StoragePath);
+            Guide.SimulateTrialMode = true;
         }
 
         void Store(string name, byte[] data)
@@ -59,6 +61,7 @@ namespace SelroBex.Tests
             Assert.True(f.FramesUntil(() => !GameApp.iMenu.menuShown, 1200));
             Stopwatch played = Stopwatch.StartNew();
             f.FramesUntil(() => played.ElapsedMilliseconds > 3000, 100000);
+            Assert.True(GameApp.gameRunning);
             f.Run(GameApp.terminateGame);
             recording = GameClient.recorderWriter.getBytes()[..GameClient.recorderWriter.getPosition()];
             return recording;
@@ -150,21 +153,24 @@ namespace SelroBex.Tests
         [Fact]
         public void RenamesAndDeletesFromTheList()
         {
-            Store("a", new byte[] { 1, 2, 3 });
-            Store("b", new byte[] { 4, 5 });
+            foreach (string n in new[] { "a", "b", "c", "d" })
+                Store(n, new byte[] { 1, 2, 3 });
             MenuGameReplayList list = List();
-            Assert.Equal(2, list.replayInfoList.Count);
-            string name = list.replayInfoList[0].filename;
-            string other = list.replayInfoList[1].filename;
+            Assert.Equal(4, list.replayInfoList.Count);
+            // the second page holds the fourth replay alone
             MenuEntryGameReplay entry = new MenuEntryGameReplay(0, 0, 1, 1, 0, list, GameApp.iMenu);
+            entry.rightPressed();
+            string name = list.replayInfoList[3].filename;
 
             // the keyboard stand-in answers the old name: the replay stays as it was
             f.Run(entry.alt2Pressed);
-            Assert.Equal(name == "a" ? 3 : 2, File.ReadAllBytes(Path.Combine(container, name)).Length);
+            Assert.Equal(3, File.ReadAllBytes(Path.Combine(container, name)).Length);
 
             f.Run(entry.alt1Pressed);
             Assert.False(File.Exists(Path.Combine(container, name)));
-            Assert.Equal(other, Assert.Single(list.wantedReplayInfoList).filename);
+            f.Frames(1);
+            Assert.Equal(3, list.replayInfoList.Count);
+            Assert.Equal(0, list.replayListOffset);
         }
 
         [Fact]
