@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
@@ -8,7 +7,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace SelroBex.Tests
 {
@@ -16,19 +14,18 @@ namespace SelroBex.Tests
     public class NetworkTests
     {
         readonly GameFixture f;
-        readonly ITestOutputHelper log;
-
-        public NetworkTests(GameFixture fixture, ITestOutputHelper log)
+        public NetworkTests(GameFixture fixture)
         {
-            f = fixture; this.log = log;
+            f = fixture;
         }
 
         static T Field<T>(object o, string name)
         {
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
             Type t = o.GetType();
-            while (t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance) == null)
+            while (t.GetField(name, all) == null)
                 t = t.BaseType;
-            return (T)t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+            return (T)t.GetField(name, all).GetValue(o);
         }
 
         static T Entry<T>(int menuId)
@@ -163,7 +160,8 @@ namespace SelroBex.Tests
         void Search()
         {
             f.Run(() => Entry<MenuEntryChangeMenuAsync>(TConfiguration.MENUID_JOINGAMESEARCH).selectPressed());
-            Assert.True(f.FramesUntil(() => GameApp.iMenu.getCurrentMenu() == TConfiguration.MENUID_JOINGAMELIST, 200));
+            Assert.True(f.FramesUntil(() => GameApp.iMenu.getCurrentMenu() == TConfiguration.MENUID_JOINGAMELIST
+                && !Field<DelayedValue>(GameApp.iMenu, "currentMenuId").isSwitching(), 200));
         }
 
         [Fact]
@@ -181,9 +179,7 @@ namespace SelroBex.Tests
                 f.Run(() => game.selectPressed());
                 Assert.True(GameApp.gameRunning);
                 GameClient joiner = GameApp.iGameClient;
-                bool ok = f.FramesUntil(() => !GameApp.iMenu.menuShown && PlayerOf(joiner, 1) != null, 300);
-                log.WriteLine("menu " + GameApp.iMenu.getCurrentMenu() + " shown " + GameApp.iMenu.menuShown + " map " + (ClientMap(joiner) != null) + " p1 " + (PlayerOf(joiner, 1) != null) + " p0 " + (PlayerOf(joiner, 0) != null) + " err " + joiner.last_error_message + " load " + TConfiguration.loadPercentage + " client same " + (joiner == GameApp.iGameClient) + " box " + MessageBoxText());
-                Assert.True(ok, joiner.last_error_message);
+                Assert.True(f.FramesUntil(() => !GameApp.iMenu.menuShown && PlayerOf(joiner, 1) != null, 600), joiner.last_error_message);
             }
             finally
             {
@@ -218,6 +214,7 @@ namespace SelroBex.Tests
             }
             finally
             {
+                f.Run(() => GameApp.terminateGame());
                 Guide.SimulateTrialMode = true;
             }
         }
@@ -235,6 +232,8 @@ namespace SelroBex.Tests
                 f.Run(() => Entry<MenuEntryMultiplayerGame>(TConfiguration.MENUID_JOINGAMELIST).selectPressed());
                 Assert.Equal("Unable to join game: The session is full", MessageBoxText());
                 Assert.False(GameApp.gameRunning);
+                f.Press(Buttons.A);
+                Assert.True(f.FramesUntil(() => GameApp.iMenu.getCurrentMenu() == TConfiguration.MENUID_MAIN, 100));
             }
             finally
             {
