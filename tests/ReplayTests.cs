@@ -162,9 +162,15 @@ namespace SelroBex.Tests
             entry.rightPressed();
             string name = list.replayInfoList[3].filename;
 
-            // the keyboard stand-in answers the old name: the replay stays as it was
+            // the old name answered leaves the replay as it was; a new one renames it
             f.Run(entry.alt2Pressed);
             Assert.Equal(3, File.ReadAllBytes(Path.Combine(container, name)).Length);
+            Guide.SimulatedKeyboardInput = "renamed";
+            try { f.Run(entry.alt2Pressed); } finally { Guide.SimulatedKeyboardInput = null; }
+            Assert.False(File.Exists(Path.Combine(container, name)));
+            Assert.Equal(3, File.ReadAllBytes(Path.Combine(container, "renamed")).Length);
+            f.Frames(1);
+            name = list.replayInfoList[3].filename;
 
             f.Run(entry.alt1Pressed);
             Assert.False(File.Exists(Path.Combine(container, name)));

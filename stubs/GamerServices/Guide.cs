@@ -1,4 +1,4 @@
-// Stands in for XNA's Xbox Guide: trial check, sign-in and on-screen keyboard (which answers with the text it is given).
+// Stands in for XNA's Xbox Guide: trial check, sign-in and on-screen keyboard (which answers what a test typed, else the text it is given).
 using System;
 
 namespace Microsoft.Xna.Framework.GamerServices
@@ -9,6 +9,8 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public static bool IsTrialMode { get { return SimulateTrialMode; } }
 
+        public static string SimulatedKeyboardInput { get; set; }
+
         public static bool IsVisible { get { return false; } }
 
         public static void ShowSignIn(int paneCount, bool onlineOnly)
@@ -17,7 +19,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public static IAsyncResult BeginShowKeyboardInput(PlayerIndex player, string title, string description, string defaultText, AsyncCallback callback, object state)
         {
-            return CompletedAsyncResult.Complete(defaultText, callback, state);
+            return CompletedAsyncResult.Complete(SimulatedKeyboardInput ?? defaultText, callback, state);
         }
 
         public static string EndShowKeyboardInput(IAsyncResult result)
