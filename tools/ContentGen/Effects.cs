@@ -80,9 +80,9 @@ static partial class ContentGen
 		Effect("modelfx", new Fx().M(Camera).V(4, "cameraPosition").V(4, "lightPosition").V(4, "lightColor", 1, 1, 1, 1).V(3, "candyColor", 1, 1, 1).T("diffuseTexture")
 			.Tech("AVPOV", modelVs, "uniform sampler2D diffuseTexture; varying vec2 uv; varying vec3 n;\n" +
 				"void main() { float d = max(dot(normalize(n), normalize(lightPosition.xyz + 0.0001)), 0.0);\n" +
-				" gl_FragColor = vec4(texture2D(diffuseTexture, uv).rgb * candyColor * (0.5 + 0.5 * d * lightColor.rgb), 1.0); }", BlendState.Opaque, DepthOn)
+				" gl_FragColor = vec4(mix(texture2D(diffuseTexture, uv).rgb, candyColor, 0.5) * (0.5 + 0.5 * d * lightColor.rgb), 1.0); }", BlendState.Opaque, DepthOn)
 			.Tech("TDEF", modelVs, "uniform sampler2D diffuseTexture; varying vec2 uv; varying vec3 n;\n" +
-				"void main() { gl_FragData[0] = vec4(0.0, 0.0, 0.0, 1.0); gl_FragData[1] = vec4(texture2D(diffuseTexture, uv).rgb * candyColor, 1.0); gl_FragData[2] = vec4(normalize(n) * 0.5 + 0.5, 1.0); }", BlendState.Opaque, DepthOn)
+				"void main() { gl_FragData[0] = vec4(0.0, 0.0, 0.0, 1.0); gl_FragData[1] = vec4(mix(texture2D(diffuseTexture, uv).rgb, candyColor, 0.5), 1.0); gl_FragData[2] = vec4(normalize(n) * 0.5 + 0.5, 1.0); }", BlendState.Opaque, DepthOn)
 			.Tech("TDEF2", modelVs, "varying vec2 dc;\nvoid main() { " + PsDepth + " gl_FragData[1] = vec4(0.0); gl_FragData[2] = vec4(0.0); }", BlendState.Opaque, DepthOn));
 
 		string quadPs = "uniform sampler2D diffuseTexture; varying vec2 uv;\nvoid main() { gl_FragColor = texture2D(diffuseTexture, uv); }";

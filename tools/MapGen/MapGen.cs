@@ -61,10 +61,11 @@ namespace SelroBex
 
             writeEntities(mapNum);
 
-            // one material of one texture; one shadowmap group of one shadowmap
+            // one material (diffuse, black fullbright); one shadowmap group of one shadowmap
             w.writeInt(1);
-            w.writeInt(1);
+            w.writeInt(2);
             writeTexture(TEXTURE);
+            writeTexture("interface/black_opaque");
             w.writeInt(1);
             w.writeInt(1);
             writeTexture(TEXTURE);
