@@ -65,7 +65,7 @@ namespace SelroBex
                     using (StorageContainer container = MenuEntryGameReplay.openContainer(device))
                     using (Stream stream = container.CreateFile(fileName))
                     {
-                        stream.Write(GameClient.recorderWriter.getBytes(), 0, GameClient.recorderWriter.getPosition());
+                        GameClient.recorderWriter.CopyTo(stream);
                     }
                 }
             }

@@ -293,7 +293,7 @@ namespace Microsoft.Xna.Framework.Net
             }
             if (!sender.IsLocal)
             {
-                sender.RoundtripTime = TimeSpan.FromTicks(2 * (Stopwatch.GetTimestamp() - sentAt) * TimeSpan.TicksPerSecond / Stopwatch.Frequency);
+                sender.RoundtripTime = Stopwatch.GetElapsedTime(sentAt) * 2;
             }
             bytesReceived += data.Length;
             localGamers[0].received.Enqueue(new KeyValuePair<NetworkGamer, byte[]>(sender, data));
@@ -302,7 +302,7 @@ namespace Microsoft.Xna.Framework.Net
         internal void MeasureQualityOfService(QualityOfService qos)
         {
             long sentAt = Stopwatch.GetTimestamp();
-            Post(() => qos.Measured(TimeSpan.FromTicks((Stopwatch.GetTimestamp() - sentAt) * TimeSpan.TicksPerSecond / Stopwatch.Frequency)));
+            Post(() => qos.Measured(Stopwatch.GetElapsedTime(sentAt)));
         }
     }
 
