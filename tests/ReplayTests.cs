@@ -163,7 +163,8 @@ namespace SelroBex.Tests
             string name = list.replayInfoList[3].filename;
 
             // the old name answered leaves the replay as it was; a new one renames it
-            f.Run(entry.alt2Pressed);
+            Guide.SimulatedKeyboardInput = name;
+            try { f.Run(entry.alt2Pressed); } finally { Guide.SimulatedKeyboardInput = null; }
             Assert.Equal(3, File.ReadAllBytes(Path.Combine(container, name)).Length);
             Guide.SimulatedKeyboardInput = "renamed";
             try { f.Run(entry.alt2Pressed); } finally { Guide.SimulatedKeyboardInput = null; }

@@ -1,4 +1,5 @@
-// Stands in for the IAsyncResult of the Xbox-only XNA asynchronous calls; they complete at once, calling back on the caller's thread.
+// Stands in for the IAsyncResult of the Xbox-only XNA asynchronous calls; most complete at once, calling back on the caller's thread,
+// the on-screen keyboard's when its line is read.
 using System;
 using System.Threading;
 
@@ -6,33 +7,47 @@ namespace Microsoft.Xna.Framework.GamerServices
 {
     internal class CompletedAsyncResult : IAsyncResult
     {
-        static readonly ManualResetEvent completed = new ManualResetEvent(true);
+        readonly ManualResetEvent completed = new ManualResetEvent(false);
 
-        public readonly object Result;
+        public object Result;
 
-        CompletedAsyncResult(object result, object state)
+        CompletedAsyncResult(object state)
         {
-            Result = result;
             AsyncState = state;
         }
 
         public object AsyncState { get; private set; }
         public WaitHandle AsyncWaitHandle { get { return completed; } }
-        public bool CompletedSynchronously { get { return true; } }
-        public bool IsCompleted { get { return true; } }
+        public bool CompletedSynchronously { get; private set; }
+        public bool IsCompleted { get; private set; }
 
         public static IAsyncResult Complete(object result, AsyncCallback callback, object state)
         {
-            CompletedAsyncResult r = new CompletedAsyncResult(result, state);
+            CompletedAsyncResult r = new CompletedAsyncResult(state);
+            r.CompletedSynchronously = true;
+            r.Finish(result, callback);
+            return r;
+        }
+
+        public static CompletedAsyncResult Pending(object state)
+        {
+            return new CompletedAsyncResult(state);
+        }
+
+        public void Finish(object result, AsyncCallback callback)
+        {
+            Result = result;
+            IsCompleted = true;
+            completed.Set();
             if (callback != null)
             {
-                callback(r);
+                callback(this);
             }
-            return r;
         }
 
         public static object End(IAsyncResult result)
         {
+            result.AsyncWaitHandle.WaitOne();
             return ((CompletedAsyncResult)result).Result;
         }
     }
