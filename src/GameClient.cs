@@ -812,7 +812,7 @@ namespace SelroBex
             MapRes map = null;
             EntityPlayer controlledPlayer = null;
 
-            if (doExit)
+            if (doExit && mapLoadThread == null)
             {
                 return false;
             }

@@ -207,10 +207,22 @@ namespace SelroBex.Tests
                 GameClient second = null;
                 f.Run(() => second = new GameClient(Join()));
                 Assert.True(Play(second, false, () => PlayerOf(second, 2) != null, 600), second.last_error_message);
+
+                // a third is still loading the map (its GL work waits for the game thread) when the host ends
+                GameClient third = null;
+                NetworkSession thirdSession = Join();
+                f.Run(() => third = new GameClient(thirdSession));
+                for (int i = 0; i < 400 && Field<System.Threading.Thread>(third, "mapLoadThread") == null; i++)
+                    f.Run(() => { third.calculateFrame(16, false); System.Threading.Thread.Sleep(5); });
+                Assert.NotNull(Field<System.Threading.Thread>(third, "mapLoadThread"));
                 f.Run(() => GameApp.terminateGame());
-                Assert.False(Play(second, false, () => false, 10));
-                Assert.Equal("The game session was ended.", second.last_error_message);
-                f.Run(() => second.Dispose());
+                Assert.True(Arrived(thirdSession, () => thirdSession.SessionState == NetworkSessionState.Ended));
+                foreach (GameClient joiner in new[] { third, second })
+                {
+                    Assert.False(Play(joiner, false, () => false, 600));
+                    Assert.Equal("The game session was ended.", joiner.last_error_message);
+                    f.Run(() => joiner.Dispose());
+                }
             }
             finally
             {
@@ -256,6 +268,17 @@ namespace SelroBex.Tests
             sender.SendData(data, SendDataOptions.ReliableInOrder, to);
         }
 
+        // The bytes go through sockets: a session's Update hands on what its links have read by then.
+        static bool Arrived(NetworkSession session, Func<bool> condition)
+        {
+            for (int i = 0; i < 400 && !condition(); i++)
+            {
+                System.Threading.Thread.Sleep(5);
+                session.Update();
+            }
+            return condition();
+        }
+
         // The test's own session hosts; a GameClient and a second gamer join it.
         [Fact]
         public void ClientObeysOnlyItsHostAndRefusesAnotherProtocolVersion()
@@ -267,11 +290,13 @@ namespace SelroBex.Tests
             {
                 GameClient client = null;
                 bool running = false;
-                f.Run(() => client = new GameClient(Join()));
+                NetworkSession joined = Join();
+                f.Run(() => client = new GameClient(joined));
                 peer = Join();
                 host.Update();
                 peer.Update();
                 SendFrom(peer.LocalGamers[0], peer.RemoteGamers.First(g => g.Id == 1), w => { w.writeBitUnsignedValue(3, 4); w.writeBitString("bye"); });
+                Assert.True(Arrived(joined, () => joined.LocalGamers[0].IsDataAvailable));
                 f.Run(() => running = client.calculateFrame(16, false));
                 Assert.True(running);
                 Assert.Null(client.last_error_message);
@@ -284,11 +309,11 @@ namespace SelroBex.Tests
                     w.writeBitUnsignedValue(100, 16);
                     w.writeBitUnsignedValue(1, 16);
                 });
+                Assert.True(Arrived(joined, () => joined.LocalGamers[0].IsDataAvailable));
                 f.Run(() => running = client.calculateFrame(16, false));
                 Assert.False(running);
                 Assert.Equal("network protocol version mismatch", client.last_error_message);
-                host.Update();
-                Assert.DoesNotContain(host.RemoteGamers, g => g.Id == 1);
+                Assert.True(Arrived(host, () => host.RemoteGamers.All(g => g.Id != 1)));
             }
             finally
             {

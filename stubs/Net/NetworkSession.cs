@@ -1,9 +1,14 @@
-// Stands in for XNA's Xbox network sessions (Local, System Link, Player Match): sessions live in this process, hosts are found and joined and data is carried between them in order.
+// Stands in for XNA's Xbox network sessions (Local, System Link, Player Match). Local sessions live in this process. A System Link
+// or Player Match host listens on this machine (NetworkLink.cs: AVATARARENA_NET_ADDRESS, AVATARARENA_NET_PORT), where any program
+// finds and joins it; the host carries the data between its gamers in order and tells them of gamers joining and leaving.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using Microsoft.Xna.Framework.GamerServices;
 
 namespace Microsoft.Xna.Framework.Net
@@ -24,14 +29,13 @@ namespace Microsoft.Xna.Framework.Net
 
     public sealed class NetworkSession : IDisposable
     {
-        static readonly List<NetworkSession> hostedSessions = new List<NetworkSession>();
-
         readonly NetworkSessionType type;
         readonly int maxGamers;
         readonly int privateGamerSlots;
         internal readonly NetworkSessionProperties properties;
-        readonly NetworkSession hostSession;
-        readonly List<NetworkSession> peers = new List<NetworkSession>();
+        TcpListener listener;
+        readonly List<NetworkLink> links = new List<NetworkLink>();
+        NetworkLink hostLink;
         readonly List<Action> inbox = new List<Action>();
         readonly List<LocalNetworkGamer> localGamers = new List<LocalNetworkGamer>();
         readonly List<NetworkGamer> remoteGamers = new List<NetworkGamer>();
@@ -46,13 +50,12 @@ namespace Microsoft.Xna.Framework.Net
         public event EventHandler<GameEndedEventArgs> GameEnded;
         public event EventHandler<NetworkSessionEndedEventArgs> SessionEnded;
 
-        NetworkSession(NetworkSessionType type, int maxGamers, int privateGamerSlots, NetworkSessionProperties properties, NetworkSession hostSession)
+        NetworkSession(NetworkSessionType type, int maxGamers, int privateGamerSlots, NetworkSessionProperties properties)
         {
             this.type = type;
             this.maxGamers = maxGamers;
             this.privateGamerSlots = privateGamerSlots;
             this.properties = properties ?? new NetworkSessionProperties();
-            this.hostSession = hostSession ?? this;
             LocalGamers = new ReadOnlyCollection<LocalNetworkGamer>(localGamers);
             RemoteGamers = new ReadOnlyCollection<NetworkGamer>(remoteGamers);
         }
@@ -68,44 +71,53 @@ namespace Microsoft.Xna.Framework.Net
 
         int OpenPublicGamerSlots
         {
-            get { return Math.Max(0, maxGamers - privateGamerSlots - peers.Count); }
+            get { return Math.Max(0, maxGamers - privateGamerSlots - 1 - links.Count); }
         }
 
         public static NetworkSession Create(NetworkSessionType sessionType, IEnumerable<SignedInGamer> localGamers,
             int maxGamers, int privateGamerSlots, NetworkSessionProperties sessionProperties)
         {
-            NetworkSession session = new NetworkSession(sessionType, maxGamers, privateGamerSlots, sessionProperties, null);
+            NetworkSession session = new NetworkSession(sessionType, maxGamers, privateGamerSlots, sessionProperties);
             LocalNetworkGamer host = new LocalNetworkGamer(session, session.nextGamerId++, true, localGamers.First().Gamertag);
             session.Host = host;
             session.localGamers.Add(host);
-            session.peers.Add(session);
             session.Post(() => session.Joined(host));
             if (sessionType != NetworkSessionType.Local)
             {
-                lock (hostedSessions)
-                {
-                    hostedSessions.Add(session);
-                }
+                session.listener = NetworkLink.Listen(session.Serve);
             }
             return session;
         }
 
+        // asks every port a host may listen on; a session answers with what the list shows
         public static IAsyncResult BeginFind(NetworkSessionType sessionType, IEnumerable<SignedInGamer> localGamers,
             NetworkSessionProperties searchProperties, AsyncCallback callback, object asyncState)
         {
             List<AvailableNetworkSession> found = new List<AvailableNetworkSession>();
-            lock (hostedSessions)
+            for (int port = NetworkLink.FirstPort; port < NetworkLink.FirstPort + NetworkLink.Ports; port++)
             {
-                foreach (NetworkSession s in hostedSessions)
+                try
                 {
-                    lock (s.peers)
+                    NetworkLink link = NetworkLink.Connect(port);
+                    long askedAt = Stopwatch.GetTimestamp();
+                    int asked = link.Send(NetworkLink.Find, w => w.Write(new byte[NetworkLink.Probe]));
+                    BinaryReader answer = link.Receive();
+                    TimeSpan roundtrip = Stopwatch.GetElapsedTime(askedAt);
+                    link.Close();
+                    if (answer.ReadByte() != NetworkLink.Found)
                     {
-                        if (s.type == sessionType && s.OpenPublicGamerSlots > 0 && s.properties.Matches(searchProperties))
-                        {
-                            found.Add(new AvailableNetworkSession(s, localGamers.First(), s.Host.Gamertag, s.peers.Count,
-                                s.OpenPublicGamerSlots, s.privateGamerSlots));
-                        }
+                        continue;
                     }
+                    AvailableNetworkSession s = new AvailableNetworkSession(port, localGamers.First(), answer,
+                        new QualityOfService(roundtrip, asked, (int)answer.BaseStream.Length + 4));
+                    if (s.type == sessionType && s.OpenPublicGamerSlots > 0 && s.SessionProperties.Matches(searchProperties))
+                    {
+                        found.Add(s);
+                    }
+                }
+                catch (Exception)
+                {
+                    // no session on this port
                 }
             }
             return CompletedAsyncResult.Complete(new AvailableNetworkSessionCollection(found), callback, asyncState);
@@ -118,37 +130,55 @@ namespace Microsoft.Xna.Framework.Net
 
         public static IAsyncResult BeginJoin(AvailableNetworkSession availableSession, AsyncCallback callback, object asyncState)
         {
-            NetworkSession host = availableSession.hostSession;
-            NetworkSession session;
-            lock (host.peers)
+            NetworkLink link = null;
+            BinaryReader answer;
+            try
             {
-                if (host.IsDisposed)
-                {
-                    throw new InvalidOperationException("The session is no longer available");
-                }
-                if (host.OpenPublicGamerSlots == 0)
-                {
-                    throw new InvalidOperationException("The session is full");
-                }
-                session = new NetworkSession(host.type, host.maxGamers, host.privateGamerSlots, host.properties, host);
-                LocalNetworkGamer me = new LocalNetworkGamer(session, host.nextGamerId++, false, availableSession.gamer.Gamertag);
-                session.localGamers.Add(me);
-                session.Post(() => session.Joined(me));
-                foreach (NetworkSession peer in host.peers)
-                {
-                    NetworkSession p = peer;
-                    NetworkGamer other = p.localGamers[0];
-                    NetworkGamer otherHere = new NetworkGamer(session, other.Id, other.IsHost, other.Gamertag);
-                    if (other.IsHost)
-                    {
-                        session.Host = otherHere;
-                    }
-                    session.Post(() => session.Joined(otherHere));
-                    NetworkGamer meThere = new NetworkGamer(p, me.Id, false, me.Gamertag);
-                    p.Post(() => p.Joined(meThere));
-                }
-                host.peers.Add(session);
+                link = NetworkLink.Connect(availableSession.port);
+                link.Send(NetworkLink.Join, w => w.Write(availableSession.gamer.Gamertag));
+                answer = link.Receive();
             }
+            catch (Exception)
+            {
+                if (link != null)
+                {
+                    link.Close();
+                }
+                throw new InvalidOperationException("The session is no longer available");
+            }
+            if (answer.ReadByte() == NetworkLink.Refused)
+            {
+                link.Close();
+                throw new InvalidOperationException(answer.ReadString());
+            }
+            NetworkSession session = new NetworkSession(availableSession.type, availableSession.maxGamers,
+                availableSession.OpenPrivateGamerSlots, availableSession.SessionProperties);
+            session.hostLink = link;
+            LocalNetworkGamer me = new LocalNetworkGamer(session, answer.ReadByte(), false, availableSession.gamer.Gamertag);
+            session.localGamers.Add(me);
+            session.Post(() => session.Joined(me));
+            for (int n = answer.ReadByte(); n > 0; n--)
+            {
+                NetworkGamer other = session.ReadGamer(answer);
+                if (other.IsHost)
+                {
+                    session.Host = link.gamer = other;
+                }
+                session.Post(() => session.Joined(other));
+            }
+            link.KeepOpen();
+            NetworkLink.Start(() =>
+            {
+                try
+                {
+                    session.Relay(link);
+                }
+                catch (Exception)
+                {
+                    // the host has gone
+                }
+                session.Post(() => session.Left(session.Host.Id, true));
+            });
             return CompletedAsyncResult.Complete(session, callback, asyncState);
         }
 
@@ -176,10 +206,18 @@ namespace Microsoft.Xna.Framework.Net
             long now = Stopwatch.GetTimestamp();
             if (now - rateWindowStart >= Stopwatch.Frequency)
             {
-                BytesPerSecondSent = (int)(bytesSent * Stopwatch.Frequency / (now - rateWindowStart));
-                BytesPerSecondReceived = (int)(bytesReceived * Stopwatch.Frequency / (now - rateWindowStart));
-                bytesSent = bytesReceived = 0;
+                BytesPerSecondSent = (int)(Interlocked.Exchange(ref bytesSent, 0) * Stopwatch.Frequency / (now - rateWindowStart));
+                BytesPerSecondReceived = (int)(Interlocked.Exchange(ref bytesReceived, 0) * Stopwatch.Frequency / (now - rateWindowStart));
                 rateWindowStart = now;
+                NetworkLink[] others;
+                lock (links)
+                {
+                    others = hostLink != null ? new[] { hostLink } : links.ToArray();
+                }
+                foreach (NetworkLink link in others)
+                {
+                    Send(link, NetworkLink.Ping, w => w.Write(now));
+                }
             }
         }
 
@@ -194,25 +232,25 @@ namespace Microsoft.Xna.Framework.Net
             {
                 return;
             }
-            IsDisposed = true;
-            SessionState = NetworkSessionState.Ended;
-            lock (hostedSessions)
+            NetworkLink[] others;
+            lock (links)
             {
-                hostedSessions.Remove(this);
+                IsDisposed = true;
+                others = links.ToArray();
+                links.Clear();
             }
-            byte id = localGamers[0].Id;
-            lock (hostSession.peers)
+            SessionState = NetworkSessionState.Ended;
+            if (listener != null)
             {
-                hostSession.peers.Remove(this);
-                foreach (NetworkSession peer in hostSession.peers)
-                {
-                    NetworkSession p = peer;
-                    p.Post(() => p.Left(id, this == hostSession));
-                }
-                if (this == hostSession)
-                {
-                    peers.Clear();
-                }
+                listener.Stop();
+            }
+            foreach (NetworkLink link in others)
+            {
+                link.Close();
+            }
+            if (hostLink != null)
+            {
+                hostLink.Close();
             }
             foreach (NetworkGamer g in localGamers.Concat<NetworkGamer>(remoteGamers))
             {
@@ -262,47 +300,180 @@ namespace Microsoft.Xna.Framework.Net
             }
         }
 
+        // the host's side of a link from another program: a search is answered, a joining gamer is let in or refused
+        void Serve(NetworkLink link)
+        {
+            try
+            {
+                BinaryReader request = Receive(link);
+                lock (links)
+                {
+                    if (request.ReadByte() == NetworkLink.Find)
+                    {
+                        Send(link, NetworkLink.Found, w =>
+                        {
+                            WriteDescription(w);
+                            w.Write(new byte[NetworkLink.Probe]);
+                        });
+                        return;
+                    }
+                    string refusal = IsDisposed ? "The session is no longer available" : OpenPublicGamerSlots == 0 ? "The session is full" : null;
+                    if (refusal != null)
+                    {
+                        Send(link, NetworkLink.Refused, w => w.Write(refusal));
+                        return;
+                    }
+                    NetworkGamer gamer = link.gamer = new NetworkGamer(this, nextGamerId++, false, request.ReadString());
+                    Send(link, NetworkLink.Welcome, w =>
+                    {
+                        w.Write(gamer.Id);
+                        w.Write((byte)(links.Count + 1));
+                        WriteGamer(w, Host);
+                        links.ForEach(l => WriteGamer(w, l.gamer));
+                    });
+                    links.ForEach(l => Send(l, NetworkLink.Joined, w => WriteGamer(w, gamer)));
+                    links.Add(link);
+                    Post(() => Joined(gamer));
+                }
+                Relay(link);
+            }
+            catch (Exception)
+            {
+                // the other program has gone
+            }
+            finally
+            {
+                link.Close();
+                lock (links)
+                {
+                    if (links.Remove(link))
+                    {
+                        byte id = link.gamer.Id;
+                        links.ForEach(l => Send(l, NetworkLink.Left, w => w.Write(id)));
+                        Post(() => Left(id, false));
+                    }
+                }
+            }
+        }
+
+        // carries the messages of one link until it closes; the host passes data for another gamer on to that gamer's link
+        void Relay(NetworkLink link)
+        {
+            while (true)
+            {
+                BinaryReader message = Receive(link);
+                switch (message.ReadByte())
+                {
+                    case NetworkLink.Data:
+                        byte senderId = message.ReadByte();
+                        byte recipientId = message.ReadByte();
+                        byte[] data = message.ReadBytes(message.ReadInt32());
+                        if (recipientId == localGamers[0].Id)
+                        {
+                            Post(() => Receive(data, senderId));
+                        }
+                        else
+                        {
+                            SendData(data, senderId, recipientId);
+                        }
+                        break;
+                    case NetworkLink.Joined:
+                        NetworkGamer gamer = ReadGamer(message);
+                        Post(() => Joined(gamer));
+                        break;
+                    case NetworkLink.Left:
+                        byte id = message.ReadByte();
+                        Post(() => Left(id, false));
+                        break;
+                    case NetworkLink.Ping:
+                        long pingedAt = message.ReadInt64();
+                        Send(link, NetworkLink.Pong, w => w.Write(pingedAt));
+                        break;
+                    case NetworkLink.Pong:
+                        TimeSpan roundtrip = Stopwatch.GetElapsedTime(message.ReadInt64());
+                        Post(() => link.gamer.RoundtripTime = roundtrip);
+                        break;
+                }
+            }
+        }
+
+        BinaryReader Receive(NetworkLink link)
+        {
+            BinaryReader message = link.Receive();
+            Interlocked.Add(ref bytesReceived, (int)message.BaseStream.Length + 4);
+            return message;
+        }
+
+        void Send(NetworkLink link, byte kind, Action<BinaryWriter> body)
+        {
+            Interlocked.Add(ref bytesSent, link.Send(kind, body));
+        }
+
+        void WriteDescription(BinaryWriter w)
+        {
+            w.Write((byte)type);
+            w.Write(maxGamers);
+            w.Write(privateGamerSlots);
+            properties.Write(w);
+            w.Write(Host.Gamertag);
+            w.Write(links.Count + 1);
+            w.Write(OpenPublicGamerSlots);
+        }
+
+        static void WriteGamer(BinaryWriter w, NetworkGamer gamer)
+        {
+            w.Write(gamer.Id);
+            w.Write(gamer.IsHost);
+            w.Write(gamer.Gamertag);
+        }
+
+        NetworkGamer ReadGamer(BinaryReader r)
+        {
+            return new NetworkGamer(this, r.ReadByte(), r.ReadBoolean(), r.ReadString());
+        }
+
         internal void Send(byte[] data, LocalNetworkGamer sender, NetworkGamer recipient)
         {
             if (IsDisposed)
             {
                 throw new ObjectDisposedException("NetworkSession");
             }
-            bytesSent += data.Length;
-            long sentAt = Stopwatch.GetTimestamp();
-            byte senderId = sender.Id;
-            lock (hostSession.peers)
+            if (recipient.IsLocal)
             {
-                foreach (NetworkSession peer in hostSession.peers)
+                Post(() => Receive(data, sender.Id));
+                return;
+            }
+            SendData(data, sender.Id, recipient.Id);
+        }
+
+        // a joiner's data goes to the host, who passes it on; the host's goes to the recipient's link
+        void SendData(byte[] data, byte senderId, byte recipientId)
+        {
+            NetworkLink link;
+            lock (links)
+            {
+                link = hostLink ?? links.Find(l => l.gamer.Id == recipientId);
+            }
+            if (link != null)
+            {
+                Send(link, NetworkLink.Data, w =>
                 {
-                    NetworkSession p = peer;
-                    if (p.localGamers[0].Id == recipient.Id)
-                    {
-                        p.Post(() => p.Receive(data, senderId, sentAt));
-                    }
-                }
+                    w.Write(senderId);
+                    w.Write(recipientId);
+                    w.Write(data.Length);
+                    w.Write(data);
+                });
             }
         }
 
-        void Receive(byte[] data, byte senderId, long sentAt)
+        void Receive(byte[] data, byte senderId)
         {
             NetworkGamer sender = localGamers.Concat<NetworkGamer>(remoteGamers).FirstOrDefault(g => g.Id == senderId);
             if (sender == null)
             {
                 return;
             }
-            if (!sender.IsLocal)
-            {
-                sender.RoundtripTime = Stopwatch.GetElapsedTime(sentAt) * 2;
-            }
-            bytesReceived += data.Length;
             localGamers[0].received.Enqueue(new KeyValuePair<NetworkGamer, byte[]>(sender, data));
-        }
-
-        internal void MeasureQualityOfService(QualityOfService qos)
-        {
-            long sentAt = Stopwatch.GetTimestamp();
-            Post(() => qos.Measured(Stopwatch.GetElapsedTime(sentAt)));
         }
     }
 
@@ -327,31 +498,55 @@ namespace Microsoft.Xna.Framework.Net
             }
             return true;
         }
+
+        internal void Write(BinaryWriter w)
+        {
+            foreach (int? value in values)
+            {
+                w.Write(value.HasValue);
+                w.Write(value ?? 0);
+            }
+        }
+
+        internal static NetworkSessionProperties Read(BinaryReader r)
+        {
+            NetworkSessionProperties properties = new NetworkSessionProperties();
+            for (int i = 0; i < properties.values.Length; i++)
+            {
+                bool hasValue = r.ReadBoolean();
+                int value = r.ReadInt32();
+                properties.values[i] = hasValue ? value : (int?)null;
+            }
+            return properties;
+        }
     }
 
     public class AvailableNetworkSession
     {
-        internal readonly NetworkSession hostSession;
+        internal readonly int port;
         internal readonly SignedInGamer gamer;
+        internal readonly NetworkSessionType type;
+        internal readonly int maxGamers;
 
-        internal AvailableNetworkSession(NetworkSession hostSession, SignedInGamer gamer, string hostGamertag, int currentGamerCount,
-            int openPublicGamerSlots, int openPrivateGamerSlots)
+        internal AvailableNetworkSession(int port, SignedInGamer gamer, BinaryReader description, QualityOfService qualityOfService)
         {
-            this.hostSession = hostSession;
+            this.port = port;
             this.gamer = gamer;
-            HostGamertag = hostGamertag;
-            CurrentGamerCount = currentGamerCount;
-            OpenPublicGamerSlots = openPublicGamerSlots;
-            OpenPrivateGamerSlots = openPrivateGamerSlots;
-            QualityOfService = new QualityOfService();
-            hostSession.MeasureQualityOfService(QualityOfService);
+            type = (NetworkSessionType)description.ReadByte();
+            maxGamers = description.ReadInt32();
+            OpenPrivateGamerSlots = description.ReadInt32();
+            SessionProperties = NetworkSessionProperties.Read(description);
+            HostGamertag = description.ReadString();
+            CurrentGamerCount = description.ReadInt32();
+            OpenPublicGamerSlots = description.ReadInt32();
+            QualityOfService = qualityOfService;
         }
 
         public string HostGamertag { get; private set; }
         public int CurrentGamerCount { get; private set; }
         public int OpenPublicGamerSlots { get; private set; }
         public int OpenPrivateGamerSlots { get; private set; }
-        public NetworkSessionProperties SessionProperties { get { return hostSession.properties; } }
+        public NetworkSessionProperties SessionProperties { get; private set; }
         public QualityOfService QualityOfService { get; private set; }
     }
 
@@ -363,19 +558,21 @@ namespace Microsoft.Xna.Framework.Net
         }
     }
 
+    // measured from the search's own question and answer, each taken to need half the roundtrip
     public class QualityOfService
     {
+        internal QualityOfService(TimeSpan roundtrip, int bytesUp, int bytesDown)
+        {
+            AverageRoundtripTime = roundtrip;
+            BytesPerSecondUpstream = (int)Math.Min(int.MaxValue, bytesUp * 2 / roundtrip.TotalSeconds);
+            BytesPerSecondDownstream = (int)Math.Min(int.MaxValue, bytesDown * 2 / roundtrip.TotalSeconds);
+            IsAvailable = true;
+        }
+
         public bool IsAvailable { get; private set; }
         public TimeSpan AverageRoundtripTime { get; private set; }
         public int BytesPerSecondDownstream { get; private set; }
         public int BytesPerSecondUpstream { get; private set; }
-
-        internal void Measured(TimeSpan oneWay)
-        {
-            AverageRoundtripTime = oneWay + oneWay;
-            BytesPerSecondDownstream = BytesPerSecondUpstream = int.MaxValue;
-            IsAvailable = true;
-        }
     }
 
     public class GamerJoinedEventArgs : EventArgs
