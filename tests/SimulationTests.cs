@@ -234,5 +234,46 @@ namespace SelroBex.Tests
                 Assert.Equal(100, player.health);
             });
         }
+
+        static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        [Fact]
+        public void JumpPadThrowsTowardsItsTargetAndTheTeleporterPutsAtItsTarget()
+        {
+            OnMap(map =>
+            {
+                EntityPlayer player = EntityPlayer.create(map, -1, "CPU1", null);
+                Frame(map, 1);
+                Frame(map, 6100);
+                for (int i = 0; i < 10; i++)
+                    Frame(map, 50);
+                Assert.NotEqual(0, player.flags & (int)FLAGS.GROUNDED);
+
+                Entity pad = Entities(map, e => !(e is EntityJumpPad)).Single();
+                Vector3 from = pad.location.getPosition(), target = Field<Vector3>(pad, "jumpPadTarget");
+                Vector2 toward = new Vector2(target.X - from.X, target.Z - from.Z);
+                player.location.setPosition(from);
+                Frame(map, 20);
+                Assert.Equal(0, player.flags & (int)FLAGS.GROUNDED);
+                Assert.True(player.location.getPosition().Y > from.Y && player.speed.Y > 0);
+                Assert.True(Vector2.Dot(Vector2.Normalize(new Vector2(player.speed.X, player.speed.Z)), Vector2.Normalize(toward)) > 0.99f);
+                for (int ms = 0; (player.flags & (int)FLAGS.GROUNDED) == 0 && ms < 5000; ms += 50)
+                    Frame(map, 50);
+                Vector3 landed = player.location.getPosition();
+                Assert.InRange(landed.Y, 32f, 33f);
+                Assert.True(new Vector2(landed.X - from.X, landed.Z - from.Z).Length() > toward.Length(), "thrown past the target");
+
+                Entity teleporter = Entities(map, e => !(e is EntityTeleporter)).Single();
+                player.angle = Vector3.Zero;
+                player.location.setPosition(teleporter.location.getPosition());
+                Frame(map, 1);
+                Assert.InRange(Vector3.Distance(player.location.getPosition(), Field<MapLocation>(teleporter, "teleportTargetLocation").getPosition()), 0f, 1f);
+                Assert.True(Math.Cos(player.angle.Y - Field<Vector3>(teleporter, "teleportTargetAngles").Y) > 0.99, "facing the target angles");
+                Assert.True(Active(player) && player.health > 0);
+            });
+        }
     }
 }

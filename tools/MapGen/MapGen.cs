@@ -188,7 +188,7 @@ namespace SelroBex
 
         static void writeEntities(int mapNum)
         {
-            w.writeInt(8 + ITEM_TYPES.Length + 1);
+            w.writeInt(8 + ITEM_TYPES.Length + 3);
 
             // spawn points on a circle, facing the centre
             for (int i = 0; i < 8; i++)
@@ -209,6 +209,17 @@ namespace SelroBex
             w.writeInt(0);
             writeFloat(512);
             writeVect(Vector3.One);
+
+            // a jump pad by the wall at -x throwing players across the room: its target above the floor
+            writeEntity(15, new Vector3(-208, FLOOR_HEIGHT, 0), Vector3.Zero, 0);
+            writeVect(new Vector3(-80, FLOOR_HEIGHT + 64, 0));
+
+            // a teleporter by the wall at +z, player sized as its target must be: target position, angles
+            // (facing +z, into the room) and ejection speed
+            writeEntity(14, new Vector3(0, FLOOR_HEIGHT, 208), Vector3.Zero, 2);
+            writeVect(new Vector3(0, FLOOR_HEIGHT + 16, -208));
+            writeVect(new Vector3(0, MathHelper.Pi, 0));
+            writeVect(new Vector3(0, 0, 128));
         }
 
         static void writeGeometry(Vector3 min, Vector3 max)
