@@ -96,14 +96,14 @@ namespace Microsoft.Xna.Framework.Net
             List<AvailableNetworkSession> found = new List<AvailableNetworkSession>();
             for (int port = NetworkLink.FirstPort; port < NetworkLink.FirstPort + NetworkLink.Ports; port++)
             {
+                NetworkLink link = null;
                 try
                 {
-                    NetworkLink link = NetworkLink.Connect(port);
+                    link = NetworkLink.Connect(port);
                     long askedAt = Stopwatch.GetTimestamp();
                     int asked = link.Send(NetworkLink.Find, w => w.Write(new byte[NetworkLink.Probe]));
                     BinaryReader answer = link.Receive();
                     TimeSpan roundtrip = Stopwatch.GetElapsedTime(askedAt);
-                    link.Close();
                     if (answer.ReadByte() != NetworkLink.Found)
                     {
                         continue;
@@ -118,6 +118,13 @@ namespace Microsoft.Xna.Framework.Net
                 catch (Exception)
                 {
                     // no session on this port
+                }
+                finally
+                {
+                    if (link != null)
+                    {
+                        link.Close();
+                    }
                 }
             }
             return CompletedAsyncResult.Complete(new AvailableNetworkSessionCollection(found), callback, asyncState);
