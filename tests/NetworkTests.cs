@@ -19,7 +19,7 @@ namespace SelroBex.Tests
             f = fixture;
         }
 
-        static T Field<T>(object o, string name)
+        internal static T Field<T>(object o, string name)
         {
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
             Type t = o.GetType();

@@ -235,11 +235,6 @@ namespace SelroBex.Tests
             });
         }
 
-        static T Field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
         [Fact]
         public void JumpPadThrowsTowardsItsTargetAndTheTeleporterPutsAtItsTarget()
         {
@@ -253,7 +248,7 @@ namespace SelroBex.Tests
                 Assert.NotEqual(0, player.flags & (int)FLAGS.GROUNDED);
 
                 Entity pad = Entities(map, e => !(e is EntityJumpPad)).Single();
-                Vector3 from = pad.location.getPosition(), target = Field<Vector3>(pad, "jumpPadTarget");
+                Vector3 from = pad.location.getPosition(), target = NetworkTests.Field<Vector3>(pad, "jumpPadTarget");
                 Vector2 toward = new Vector2(target.X - from.X, target.Z - from.Z);
                 player.location.setPosition(from);
                 Frame(map, 20);
@@ -270,8 +265,8 @@ namespace SelroBex.Tests
                 player.angle = Vector3.Zero;
                 player.location.setPosition(teleporter.location.getPosition());
                 Frame(map, 1);
-                Assert.InRange(Vector3.Distance(player.location.getPosition(), Field<MapLocation>(teleporter, "teleportTargetLocation").getPosition()), 0f, 1f);
-                Assert.True(Math.Cos(player.angle.Y - Field<Vector3>(teleporter, "teleportTargetAngles").Y) > 0.99, "facing the target angles");
+                Assert.InRange(Vector3.Distance(player.location.getPosition(), NetworkTests.Field<MapLocation>(teleporter, "teleportTargetLocation").getPosition()), 0f, 1f);
+                Assert.True(Math.Cos(player.angle.Y - NetworkTests.Field<Vector3>(teleporter, "teleportTargetAngles").Y) > 0.99, "facing the target angles");
                 Assert.True(Active(player) && player.health > 0);
             });
         }
