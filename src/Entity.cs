@@ -193,6 +193,7 @@ namespace SelroBex
 			if (modelAnimationState != null)
 			{
 				modelAnimationState.Dispose();
+				modelAnimationState = null;
 			}
 			
 			model = ModelRes.iModelRes.getModel(modelId);

@@ -26,10 +26,13 @@ namespace SelroBex
 // NOTE if this gets modified, you must modify ALL the subclasses/descendants accordingly!!!	
 		public override void Dispose()
 		{
+			Monitor.Enter(this);
 			if (particles != null)
 			{
 				EntityParticleGroupCollection.freeInstance(particles);
+				particles = null;
 			}
+			Monitor.Exit(this);
 			base.Dispose();
 		}	
 		

@@ -268,6 +268,13 @@ namespace SelroBex.Tests
                 Assert.InRange(Vector3.Distance(player.location.getPosition(), NetworkTests.Field<MapLocation>(teleporter, "teleportTargetLocation").getPosition()), 0f, 1f);
                 Assert.True(Math.Cos(player.angle.Y - NetworkTests.Field<Vector3>(teleporter, "teleportTargetAngles").Y) > 0.99, "facing the target angles");
                 Assert.True(Active(player) && player.health > 0);
+
+                // an explosion right where the player stands throws it straight up
+                Writer writer = new Writer();
+                writer.beginWriteBits();
+                Vector3 before = player.speed;
+                WeaponExplosion.doDamage(MapLocation.create(player.location, null), null, writer, writer);
+                Assert.Equal(before + Vector3.Up * 384, player.speed);
             });
         }
     }

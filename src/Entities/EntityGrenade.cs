@@ -171,6 +171,10 @@ namespace SelroBex
                         break;
                     }
                     speedLeft -= 38.4f;
+                    if (speedLeft < 0f)
+                    {
+                        speedLeft = 0f;
+                    }
                     speed.Normalize();
                     speed *= speedLeft;
                 }
@@ -287,6 +291,10 @@ namespace SelroBex
 
             int i;
             float deltaTimeInSeconds = ((float)ms) * 0.001f;
+            if (corpseParticles == null)
+            {
+                return;
+            }
             for (i = 0; i < NUM_PARTICLES; i++)
             {
                 corpseParticles.particleLifetime[i] += ms;

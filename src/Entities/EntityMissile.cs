@@ -177,6 +177,11 @@ namespace SelroBex
                 return;
             }
             System.Threading.Monitor.Enter(this);
+            if (corpseParticles == null)
+            {
+                System.Threading.Monitor.Exit(this);
+                return;
+            }
             float distFromCenterLerp;
             float distAdder = 0f;
             float distMultiplier = 0.0625f;

@@ -547,8 +547,11 @@ namespace SelroBex
 
 		public override void Dispose()
 		{
-			if (particles != null) {
-				EntityParticleGroupCollection.freeInstance(particles);
+			lock (this) {
+				if (particles != null) {
+					EntityParticleGroupCollection.freeInstance(particles);
+					particles = null;
+				}
 			}
 
 			base.Dispose();
@@ -676,6 +679,9 @@ namespace SelroBex
 			Vector3 zero = new Vector3(0, 0, 0);
 			Vector3 heightVector = new Vector3(0, 64.0f, 0);
 
+			if (particles == null) {
+				return;
+			}
 			for (i = 0; i < NUM_PARTICLES; i++) {
 				particles.particleLifetime[i] += ms;
 

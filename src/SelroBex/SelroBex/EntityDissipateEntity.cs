@@ -40,7 +40,7 @@ namespace SelroBex
             if (dissipatingEntity.avatarModel != null)
             {
                 int n = 0;
-                for (i = 2; i < dissipatingEntity.avatarModel.absBones.Count; i++)
+                for (i = 2; i < dissipatingEntity.avatarModel.absBones.Count && n < NUM_PARTICLES; i++)
                 {
                     if (AvatarModel.parentBones[i] != -1)
                     {

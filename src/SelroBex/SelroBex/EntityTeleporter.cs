@@ -54,10 +54,13 @@ namespace SelroBex
                 MapLight.RemoveSceneLight(mapLight);
                 mapLight = null;
             }
+            Monitor.Enter(this);
             if (particles != null)
             {
                 EntityParticleGroupCollection.freeInstance(particles);
+                particles = null;
             }
+            Monitor.Exit(this);
             base.Dispose();
         }
 
@@ -173,6 +176,10 @@ namespace SelroBex
             int i;
             float seconds = ms * 0.001f;
 
+            if (particles == null)
+            {
+                return;
+            }
             for (i = 0; i < NUM_PARTICLES; i++)
             {
                 particles.particleLifetime[i] += ms;

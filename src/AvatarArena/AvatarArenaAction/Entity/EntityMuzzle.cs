@@ -192,7 +192,7 @@ namespace SelroBex
         {
             int i;
             float scalar = 0.001f * ms;
-            int color = intColor | (((PARTICLE_LIFETIME * lifetime) / PARTICLE_LIFETIME) << 24);
+            int color = intColor | (((0xff * lifetime) / PARTICLE_LIFETIME) << 24);
             for (i = 0; i < particles.numParticles; i++)
             {
 				particles.particlePosition[i] += particles.particleSpeed[i] * scalar;

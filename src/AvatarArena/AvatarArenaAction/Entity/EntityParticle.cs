@@ -48,6 +48,11 @@ namespace SelroBex
 			particleSpeed = null;
 			particleColor = null;
 			particleLifetime = null;
+			if (vertexBuffer != null)
+			{
+				vertexBuffer.Dispose();
+				vertexBuffer = null;
+			}
 		}
 		public void setData()
 		{

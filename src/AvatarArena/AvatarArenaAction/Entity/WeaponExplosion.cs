@@ -65,7 +65,14 @@ namespace SelroBex
                         float scalar = (EXPLOSION_RADIUS - blowDirection.Length()) / EXPLOSION_RADIUS;
                         if (scalar > 0)
                         {
-                            blowDirection.Normalize();
+                            if (blowDirection.Length() > 0.0001f)
+                            {
+                                blowDirection.Normalize();
+                            }
+                            else
+                            {
+                                blowDirection = Vector3.Up;
+                            }
                             player.speed += blowDirection * (384 * scalar);
                             if (blowDirection.Y > 0.0001f)
                             {

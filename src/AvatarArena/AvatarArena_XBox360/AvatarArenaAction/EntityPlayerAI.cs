@@ -362,7 +362,7 @@ namespace SelroBex
                     else
                     {
                         Vector3 other = attackTarget.location.getPosition() - controlledPlayer.location.getPosition();
-                        if ((other.Length() > ((attackTarget.location.getPosition() - controlledPlayer.previousAttacker.location.getPosition()).Length()))
+                        if ((other.Length() > ((controlledPlayer.location.getPosition() - controlledPlayer.previousAttacker.location.getPosition()).Length()))
                             || (!lineOfSight(attackTarget)))
                         {
                             attackTarget = controlledPlayer.previousAttacker;

@@ -1009,7 +1009,10 @@ namespace SelroBex
             updateBoundingBox();
 
             if (TConfiguration.loadNewAvatarModel)
+            {
+                avatarModel.Dispose();
                 avatarModel = new AvatarModel(null);
+            }
 
             // Handle death and spawn
             if (health <= 0)
@@ -2614,6 +2617,8 @@ namespace SelroBex
                 svHealthAndArmorReductionTimer += 1000;
                 if (health > MAX_NORMAL_HEALTH)
                     health -= ((health - MAX_NORMAL_HEALTH) / 25) + 1;
+                if (armor > MAX_NORMAL_ARMOR)
+                    armor -= ((armor - MAX_NORMAL_ARMOR) / 25) + 1;
             }
         }
     }
