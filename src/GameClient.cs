@@ -109,9 +109,10 @@ namespace SelroBex
         public void Dispose()
         {
             doExit = true;
-            if (mapLoadThread != null)
+            Thread loadThread = mapLoadThread;
+            if (loadThread != null)
             {
-                mapLoadThread.Join();
+                loadThread.Join();
                 mapLoadThread = null;
             }
             if (!isLocalSession || isReplay)

@@ -108,6 +108,9 @@ namespace SelroBex {
 			for (int i = 0; i < numTouchedPolyhedra && i < MAX_TOUCHED_POLYHEDRA; ++i) {
 				touchedPolyhedron[i] = temp[i];
 			}
+			if( numTouchedPolyhedra > MAX_TOUCHED_POLYHEDRA ) {
+				numTouchedPolyhedra = MAX_TOUCHED_POLYHEDRA;
+			}
 		}
 
 		public void setRange( float newRange ) {

@@ -69,6 +69,17 @@ namespace SelroBex.Tests
             Assert.Equal(1, players.lineCollisionMapInt(ref start, ref throughFloor, 0, ref normal));
             Assert.InRange(throughFloor.Y, 32f, 32.2f);
 
+            // a box whose origin is at its feet stops with its feet on a crate's top, and its head under the crate's bottom
+            BoundingBox crate = new BoundingBox(new Vector3(0, 0, 0), new Vector3(10, 10, 10));
+            BoundingBox feetAtOrigin = new BoundingBox(new Vector3(-1, 0, -1), new Vector3(1, 4, 1));
+            Vector3 from = new Vector3(5, 20, 5), to = new Vector3(5, -20, 5), down = Vector3.Down, up = Vector3.Up;
+            Assert.Equal(1, crate.lineBBoxInt(ref from, ref to, ref down, ref normal, ref feetAtOrigin, new MapCalcSet()));
+            Assert.Equal(new Vector3(5, 10, 5), to);
+            from = new Vector3(5, -20, 5);
+            to = new Vector3(5, 20, 5);
+            Assert.Equal(1, crate.lineBBoxInt(ref from, ref to, ref up, ref normal, ref feetAtOrigin, new MapCalcSet()));
+            Assert.Equal(new Vector3(5, -4, 5), to);
+
             Vector3 outside = new Vector3(0, 100, 250);
             Assert.False(players.polyhedron[0].pointInside(outside));
             Assert.Equal(-1, players.getVectorPolyhedronIndex(ref outside, 0));

@@ -200,6 +200,9 @@ namespace SelroBex.Tests
                 GameClient first = null;
                 f.Run(() => first = new GameClient(Join()));
                 Assert.True(Play(first, false, () => PlayerOf(first, 1) != null && PlayerOf(host, 1) != null, 600), first.last_error_message);
+                // as on the console, the host's gamer object may already be disposed when its update loop sees the leave
+                NetworkGamer leaving = Field<NetworkSession>(GameApp.iGameServer, "iNetworkSession").RemoteGamers.First(g => g.Id == 1);
+                typeof(NetworkGamer).GetProperty("IsDisposed").SetValue(leaving, true);
                 f.Run(() => first.Dispose());
                 Assert.True(f.FramesUntil(() => PlayerOf(host, 1) == null, 200));
                 Assert.Equal(1, svPlayers.Count(p => p != null));

@@ -162,6 +162,7 @@ public class MenuEntryMessageBox : MenuEntryBase
         }
         
         spriteBatch.End();
+        rasterizerState.Dispose();
         spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
     }
 

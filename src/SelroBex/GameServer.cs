@@ -434,11 +434,6 @@ namespace SelroBex
 
         void disconnectPlayer(NetworkGamer gamer, string reason)
         {
-            if (gamer.IsDisposed)
-            {
-                return;
-            }
-
             for (int i = 0; i < playerEntity.Length; i++)
             {
                 if (playerEntity[i] != null && playerEntity[i].controllingGamerId == gamer.Id)
@@ -450,7 +445,7 @@ namespace SelroBex
                 }
             }
 
-            if (gamer.HasLeftSession)
+            if (gamer.IsDisposed || gamer.HasLeftSession)
             {
                 return;
             }
@@ -996,6 +991,7 @@ namespace SelroBex
             }
             catch (Exception e)
             {
+                netSendSemaphore.Unlock();
                 last_error_message = e.Message;
             }
 

@@ -69,8 +69,15 @@ namespace SelroBex
                 this.entity[index].Dispose();
             }
 
+            for (int index = 0; index < this.numNewEntities; index++)
+            {
+                this.newEntity[index].Dispose();
+                this.newEntity[index] = null;
+            }
+
             this.entity = null;
             this.numEntities = 0;
+            this.numNewEntities = 0;
         }
 
         public void init()

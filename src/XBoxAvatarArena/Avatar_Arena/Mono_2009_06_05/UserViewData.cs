@@ -228,7 +228,7 @@ namespace SelroBex
 
                 if (textscreensize.X > this.size.X)
                 {   // scale down to cover horizontal size
-                    textScaleX = this.size.X / textscreensize.X;
+                    textScaleX *= this.size.X / textscreensize.X;
                     textScaleY = textScaleX;
                 }
 

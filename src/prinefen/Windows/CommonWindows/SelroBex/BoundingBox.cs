@@ -161,7 +161,7 @@ namespace SelroBex
                                 || (w2+mapCalcSet.lineBBoxInt_bboxLineminv[iprev]>mapCalcSet.lineBBoxInt_maxv[iprev])
                             )){
 
-                                mapCalcSet.lineBBoxInt_destinationv[i] = mapCalcSet.lineBBoxInt_maxv[i] + mapCalcSet.lineBBoxInt_bboxLinemaxv[i];
+                                mapCalcSet.lineBBoxInt_destinationv[i] = mapCalcSet.lineBBoxInt_maxv[i] - mapCalcSet.lineBBoxInt_bboxLineminv[i];
                                 if (mapCalcSet.lineBBoxInt_destinationv[i] > mapCalcSet.lineBBoxInt_originv[i]) mapCalcSet.lineBBoxInt_destinationv[i] = mapCalcSet.lineBBoxInt_originv[i];
                                 mapCalcSet.lineBBoxInt_destinationv[inext] = w1;
                                 mapCalcSet.lineBBoxInt_destinationv[iprev] = w2;
@@ -191,7 +191,7 @@ namespace SelroBex
                                 || (w2+mapCalcSet.lineBBoxInt_bboxLinemaxv[iprev]<mapCalcSet.lineBBoxInt_minv[iprev])
                                 || (w2+mapCalcSet.lineBBoxInt_bboxLineminv[iprev]>mapCalcSet.lineBBoxInt_maxv[iprev])
                             )){
-                                mapCalcSet.lineBBoxInt_destinationv[i] = mapCalcSet.lineBBoxInt_minv[i] + mapCalcSet.lineBBoxInt_bboxLineminv[i];
+                                mapCalcSet.lineBBoxInt_destinationv[i] = mapCalcSet.lineBBoxInt_minv[i] - mapCalcSet.lineBBoxInt_bboxLinemaxv[i];
                                 if (mapCalcSet.lineBBoxInt_destinationv[i] < mapCalcSet.lineBBoxInt_originv[i]) mapCalcSet.lineBBoxInt_destinationv[i] = mapCalcSet.lineBBoxInt_originv[i];
                                 mapCalcSet.lineBBoxInt_destinationv[inext] = w1;
                                 mapCalcSet.lineBBoxInt_destinationv[iprev] = w2;
