@@ -116,88 +116,88 @@ namespace SelroBex
                 wantedDeltaAngle.X *= 2f;
                 wantedDeltaAngle.Y *= 2f;
             }
-            int num1 = controlledPlayer.clCurrentWeaponFlag.ValueThreshhold50();
-            int num2 = controlledPlayer.clCurrentWeaponFlag.NextWantedValue();
+            int currentWeapon = controlledPlayer.clCurrentWeaponFlag.ValueThreshhold50();
+            int wantedWeapon = controlledPlayer.clCurrentWeaponFlag.NextWantedValue();
             int availableWeapons = controlledPlayer.clCurrentSvAvailableWeaponsFlag;
             if (controlledPlayer.clCurrentSvAvailableWeaponsFlag > controlledPlayer.clPreviousSvAvailableWeaponsFlag && TConfiguration.allowNoAmmoAutoWeaponSwitch)
             {
-                if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 64) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 64) != 0 && num1 < 64 && controlledPlayer.ammo_rod > 0)
-                    num2 = 64;
-                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 32) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 32) != 0 && num1 < 32 && controlledPlayer.ammo_rockets > 0)
-                    num2 = 32;
-                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 8) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 8) != 0 && num1 < 8 && controlledPlayer.ammo_bullets > 0)
-                    num2 = 8;
+                if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 64) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 64) != 0 && currentWeapon < 64 && controlledPlayer.ammo_rod > 0)
+                    wantedWeapon = 64;
+                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 32) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 32) != 0 && currentWeapon < 32 && controlledPlayer.ammo_rockets > 0)
+                    wantedWeapon = 32;
+                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 8) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 8) != 0 && currentWeapon < 8 && controlledPlayer.ammo_bullets > 0)
+                    wantedWeapon = 8;
             }
             controlledPlayer.clPreviousSvAvailableWeaponsFlag = controlledPlayer.clCurrentSvAvailableWeaponsFlag;
             if (gamePadState.Buttons.RightShoulder == ButtonState.Released)
             {
                 if (gamePadState.Buttons.Y == ButtonState.Pressed || gamePadState.DPad.Up == ButtonState.Pressed)
                 {
-                    if (num1 != 2)
-                        num2 = 2;
+                    if (currentWeapon != 2)
+                        wantedWeapon = 2;
                     else
-                        num2 = 1;
+                        wantedWeapon = 1;
                 }
                 if (gamePadState.Buttons.B == ButtonState.Pressed || gamePadState.DPad.Right == ButtonState.Pressed)
                 {
-                    if (num1 == 4)
-                        num2 = 8;
-                    else if (num1 == 8)
-                        num2 = 16;
+                    if (currentWeapon == 4)
+                        wantedWeapon = 8;
+                    else if (currentWeapon == 8)
+                        wantedWeapon = 16;
                     else
-                        num2 = 4;
+                        wantedWeapon = 4;
                 }
                 if (gamePadState.Buttons.X == ButtonState.Pressed || gamePadState.DPad.Left == ButtonState.Pressed)
-                    num2 = 32;
+                    wantedWeapon = 32;
                 if (gamePadState.Buttons.A == ButtonState.Pressed || gamePadState.DPad.Down == ButtonState.Pressed)
                 {
-                    if (num1 != 64)
-                        num2 = 64;
+                    if (currentWeapon != 64)
+                        wantedWeapon = 64;
                     else
-                        num2 = 128;
+                        wantedWeapon = 128;
                 }
             }
             else
             {
                 if (gamePadState.Buttons.Y == ButtonState.Pressed || gamePadState.DPad.Up == ButtonState.Pressed)
                 {
-                    if (num1 != 1)
-                        num2 = 1;
+                    if (currentWeapon != 1)
+                        wantedWeapon = 1;
                     else
-                        num2 = 2;
+                        wantedWeapon = 2;
                 }
                 if (gamePadState.Buttons.B == ButtonState.Pressed || gamePadState.DPad.Right == ButtonState.Pressed)
                 {
-                    if (num1 == 8)
-                        num2 = 4;
-                    else if (num1 == 4)
-                        num2 = 16;
+                    if (currentWeapon == 8)
+                        wantedWeapon = 4;
+                    else if (currentWeapon == 4)
+                        wantedWeapon = 16;
                     else
-                        num2 = 8;
+                        wantedWeapon = 8;
                 }
                 if (gamePadState.Buttons.X == ButtonState.Pressed || gamePadState.DPad.Left == ButtonState.Pressed)
-                    num2 = 16;
+                    wantedWeapon = 16;
                 if (gamePadState.Buttons.A == ButtonState.Pressed || gamePadState.DPad.Down == ButtonState.Pressed)
                 {
-                    if (num1 != 64)
-                        num2 = 64;
+                    if (currentWeapon != 64)
+                        wantedWeapon = 64;
                     else
-                        num2 = 128;
+                        wantedWeapon = 128;
                 }
             }
-            if ((num2 & availableWeapons) == 0)
-                num2 = controlledPlayer.clCurrentWeaponFlag.NextWantedValue();
+            if ((wantedWeapon & availableWeapons) == 0)
+                wantedWeapon = controlledPlayer.clCurrentWeaponFlag.NextWantedValue();
     if (!TConfiguration.swapControls && gamePadState.Triggers.Right > 0.1f || TConfiguration.swapControls && gamePadState.Triggers.Left > 0.1f)
             {
-                if (TConfiguration.allowNoAmmoAutoWeaponSwitch && (num1 == 2 && controlledPlayer.ammo_bullets == 0 || num1 == 4 && controlledPlayer.ammo_shells == 0 || (num1 == 8 && controlledPlayer.ammo_bullets == 0 || num1 == 16 && controlledPlayer.ammo_rockets == 0) || (num1 == 32 && controlledPlayer.ammo_rockets == 0 || num1 == 64 && controlledPlayer.ammo_rod == 0 || num1 == 128 && controlledPlayer.ammo_rod == 0)))
+                if (TConfiguration.allowNoAmmoAutoWeaponSwitch && (currentWeapon == 2 && controlledPlayer.ammo_bullets == 0 || currentWeapon == 4 && controlledPlayer.ammo_shells == 0 || (currentWeapon == 8 && controlledPlayer.ammo_bullets == 0 || currentWeapon == 16 && controlledPlayer.ammo_rockets == 0) || (currentWeapon == 32 && controlledPlayer.ammo_rockets == 0 || currentWeapon == 64 && controlledPlayer.ammo_rod == 0 || currentWeapon == 128 && controlledPlayer.ammo_rod == 0)))
                 {
-                    num2 = getBestWeaponWithAmmoForPlayer(controlledPlayer);
+                    wantedWeapon = getBestWeaponWithAmmoForPlayer(controlledPlayer);
                 }
         controlledPlayer.clAttackButtonPressed = true;
             }
             else
             controlledPlayer.clAttackButtonPressed = false;
-            controlledPlayer.clCurrentWeaponFlag.tick(num2, ms);
+            controlledPlayer.clCurrentWeaponFlag.tick(wantedWeapon, ms);
             controlledPlayer.clWantedDeltaAngle = wantedDeltaAngle;
         }
 
