@@ -15,49 +15,49 @@ namespace SelroBex
         {
             int currentWeapon = player.clCurrentWeaponFlag.ValueThreshhold50();
             int availableWeapons = player.clCurrentSvAvailableWeaponsFlag;
-            if ((availableWeapons & 64) != 0 && player.ammo_rod != 0)
-                return 64;
-            if (currentWeapon == 2 || currentWeapon == 8)
+            if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE) != 0 && player.ammo_rod != 0)
+                return (byte)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE;
+            if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.PISTOL || currentWeapon == (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN)
             {
-                if ((availableWeapons & 4) != 0 && player.ammo_shells != 0)
-                    return 4;
-                if ((availableWeapons & 32) != 0 && player.ammo_rockets != 0)
-                    return 32;
-                if ((availableWeapons & 16) != 0 && player.ammo_rockets != 0)
-                    return 16;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.SHOTGUN) != 0 && player.ammo_shells != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.SHOTGUN;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER) != 0 && player.ammo_rockets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER) != 0 && player.ammo_rockets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER;
             }
-            if (currentWeapon == 4)
+            if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.SHOTGUN)
             {
-                if ((availableWeapons & 8) != 0 && player.ammo_bullets != 0)
-                    return 8;
-                if ((availableWeapons & 32) != 0 && player.ammo_rockets != 0)
-                    return 32;
-                if ((availableWeapons & 16) != 0 && player.ammo_rockets != 0)
-                    return 16;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN) != 0 && player.ammo_bullets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.MACHINE_GUN;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER) != 0 && player.ammo_rockets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER) != 0 && player.ammo_rockets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER;
             }
-            if (currentWeapon == 16 || currentWeapon == 32)
+            if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER || currentWeapon == (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER)
             {
-                if ((availableWeapons & 4) != 0 && player.ammo_shells != 0)
-                    return 4;
-                if ((availableWeapons & 8) != 0 && player.ammo_bullets != 0)
-                    return 8;
-                if ((availableWeapons & 2) != 0 && player.ammo_bullets != 0)
-                    return 2;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.SHOTGUN) != 0 && player.ammo_shells != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.SHOTGUN;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN) != 0 && player.ammo_bullets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.MACHINE_GUN;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.PISTOL) != 0 && player.ammo_bullets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.PISTOL;
             }
-            if (currentWeapon == 64 || currentWeapon == 128)
+            if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE || currentWeapon == (int)EntityPlayer.PlayerAttackFlags.RAY_OF_DEATH)
             {
-                if ((availableWeapons & 8) != 0 && player.ammo_bullets != 0)
-                    return 8;
-                if ((availableWeapons & 4) != 0 && player.ammo_shells != 0)
-                    return 4;
-                if ((availableWeapons & 2) != 0 && player.ammo_bullets != 0)
-                    return 2;
-                if ((availableWeapons & 32) != 0 && player.ammo_rockets != 0)
-                    return 32;
-                if ((availableWeapons & 16) != 0 && player.ammo_rockets != 0)
-                    return 16;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN) != 0 && player.ammo_bullets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.MACHINE_GUN;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.SHOTGUN) != 0 && player.ammo_shells != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.SHOTGUN;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.PISTOL) != 0 && player.ammo_bullets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.PISTOL;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER) != 0 && player.ammo_rockets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER;
+                if ((availableWeapons & (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER) != 0 && player.ammo_rockets != 0)
+                    return (byte)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER;
             }
-            return 1;
+            return (byte)EntityPlayer.PlayerAttackFlags.KNIFE;
         }
 
         public static void setInput(GamePadState gamePadState, EntityPlayer controlledPlayer, int ms)
@@ -121,75 +121,75 @@ namespace SelroBex
             int availableWeapons = controlledPlayer.clCurrentSvAvailableWeaponsFlag;
             if (controlledPlayer.clCurrentSvAvailableWeaponsFlag > controlledPlayer.clPreviousSvAvailableWeaponsFlag && TConfiguration.allowNoAmmoAutoWeaponSwitch)
             {
-                if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 64) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 64) != 0 && currentWeapon < 64 && controlledPlayer.ammo_rod > 0)
-                    wantedWeapon = 64;
-                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 32) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 32) != 0 && currentWeapon < 32 && controlledPlayer.ammo_rockets > 0)
-                    wantedWeapon = 32;
-                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & 8) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & 8) != 0 && currentWeapon < 8 && controlledPlayer.ammo_bullets > 0)
-                    wantedWeapon = 8;
+                if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE) != 0 && currentWeapon < (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE && controlledPlayer.ammo_rod > 0)
+                    wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE;
+                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER) != 0 && currentWeapon < (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER && controlledPlayer.ammo_rockets > 0)
+                    wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER;
+                else if ((controlledPlayer.clPreviousSvAvailableWeaponsFlag & (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN) == 0 && (controlledPlayer.clCurrentSvAvailableWeaponsFlag & (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN) != 0 && currentWeapon < (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN && controlledPlayer.ammo_bullets > 0)
+                    wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN;
             }
             controlledPlayer.clPreviousSvAvailableWeaponsFlag = controlledPlayer.clCurrentSvAvailableWeaponsFlag;
             if (gamePadState.Buttons.RightShoulder == ButtonState.Released)
             {
                 if (gamePadState.Buttons.Y == ButtonState.Pressed || gamePadState.DPad.Up == ButtonState.Pressed)
                 {
-                    if (currentWeapon != 2)
-                        wantedWeapon = 2;
+                    if (currentWeapon != (int)EntityPlayer.PlayerAttackFlags.PISTOL)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.PISTOL;
                     else
-                        wantedWeapon = 1;
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.KNIFE;
                 }
                 if (gamePadState.Buttons.B == ButtonState.Pressed || gamePadState.DPad.Right == ButtonState.Pressed)
                 {
-                    if (currentWeapon == 4)
-                        wantedWeapon = 8;
-                    else if (currentWeapon == 8)
-                        wantedWeapon = 16;
+                    if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.SHOTGUN)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN;
+                    else if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER;
                     else
-                        wantedWeapon = 4;
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.SHOTGUN;
                 }
                 if (gamePadState.Buttons.X == ButtonState.Pressed || gamePadState.DPad.Left == ButtonState.Pressed)
-                    wantedWeapon = 32;
+                    wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER;
                 if (gamePadState.Buttons.A == ButtonState.Pressed || gamePadState.DPad.Down == ButtonState.Pressed)
                 {
-                    if (currentWeapon != 64)
-                        wantedWeapon = 64;
+                    if (currentWeapon != (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE;
                     else
-                        wantedWeapon = 128;
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.RAY_OF_DEATH;
                 }
             }
             else
             {
                 if (gamePadState.Buttons.Y == ButtonState.Pressed || gamePadState.DPad.Up == ButtonState.Pressed)
                 {
-                    if (currentWeapon != 1)
-                        wantedWeapon = 1;
+                    if (currentWeapon != (int)EntityPlayer.PlayerAttackFlags.KNIFE)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.KNIFE;
                     else
-                        wantedWeapon = 2;
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.PISTOL;
                 }
                 if (gamePadState.Buttons.B == ButtonState.Pressed || gamePadState.DPad.Right == ButtonState.Pressed)
                 {
-                    if (currentWeapon == 8)
-                        wantedWeapon = 4;
-                    else if (currentWeapon == 4)
-                        wantedWeapon = 16;
+                    if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.SHOTGUN;
+                    else if (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.SHOTGUN)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER;
                     else
-                        wantedWeapon = 8;
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN;
                 }
                 if (gamePadState.Buttons.X == ButtonState.Pressed || gamePadState.DPad.Left == ButtonState.Pressed)
-                    wantedWeapon = 16;
+                    wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER;
                 if (gamePadState.Buttons.A == ButtonState.Pressed || gamePadState.DPad.Down == ButtonState.Pressed)
                 {
-                    if (currentWeapon != 64)
-                        wantedWeapon = 64;
+                    if (currentWeapon != (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE)
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE;
                     else
-                        wantedWeapon = 128;
+                        wantedWeapon = (int)EntityPlayer.PlayerAttackFlags.RAY_OF_DEATH;
                 }
             }
             if ((wantedWeapon & availableWeapons) == 0)
                 wantedWeapon = controlledPlayer.clCurrentWeaponFlag.NextWantedValue();
     if (!TConfiguration.swapControls && gamePadState.Triggers.Right > 0.1f || TConfiguration.swapControls && gamePadState.Triggers.Left > 0.1f)
             {
-                if (TConfiguration.allowNoAmmoAutoWeaponSwitch && (currentWeapon == 2 && controlledPlayer.ammo_bullets == 0 || currentWeapon == 4 && controlledPlayer.ammo_shells == 0 || (currentWeapon == 8 && controlledPlayer.ammo_bullets == 0 || currentWeapon == 16 && controlledPlayer.ammo_rockets == 0) || (currentWeapon == 32 && controlledPlayer.ammo_rockets == 0 || currentWeapon == 64 && controlledPlayer.ammo_rod == 0 || currentWeapon == 128 && controlledPlayer.ammo_rod == 0)))
+                if (TConfiguration.allowNoAmmoAutoWeaponSwitch && (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.PISTOL && controlledPlayer.ammo_bullets == 0 || currentWeapon == (int)EntityPlayer.PlayerAttackFlags.SHOTGUN && controlledPlayer.ammo_shells == 0 || (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.MACHINE_GUN && controlledPlayer.ammo_bullets == 0 || currentWeapon == (int)EntityPlayer.PlayerAttackFlags.GRENADE_LAUNCHER && controlledPlayer.ammo_rockets == 0) || (currentWeapon == (int)EntityPlayer.PlayerAttackFlags.ROCKET_LAUNCHER && controlledPlayer.ammo_rockets == 0 || currentWeapon == (int)EntityPlayer.PlayerAttackFlags.PULSE_RIFLE && controlledPlayer.ammo_rod == 0 || currentWeapon == (int)EntityPlayer.PlayerAttackFlags.RAY_OF_DEATH && controlledPlayer.ammo_rod == 0)))
                 {
                     wantedWeapon = getBestWeaponWithAmmoForPlayer(controlledPlayer);
                 }
