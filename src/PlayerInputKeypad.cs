@@ -67,21 +67,21 @@ namespace SelroBex
             if (!TConfiguration.swapControls)
             {
                 if (Math.Abs(gamePadState.ThumbSticks.Left.X) > 0.1)
-                    wantedRelativeSpeed.X = gamePadState.ThumbSticks.Left.X * 110f;
+                    wantedRelativeSpeed.X = gamePadState.ThumbSticks.Left.X * EntityPlayer.MAX_SPEED;
                 if (Math.Abs(gamePadState.ThumbSticks.Left.Y) > 0.1f)
-                    wantedRelativeSpeed.Z = -gamePadState.ThumbSticks.Left.Y * 110f;
+                    wantedRelativeSpeed.Z = -gamePadState.ThumbSticks.Left.Y * EntityPlayer.MAX_SPEED;
             }
             else
             {
                 if (Math.Abs(gamePadState.ThumbSticks.Right.X) > 0.1)
-                    wantedRelativeSpeed.X = gamePadState.ThumbSticks.Right.X * 110f;
+                    wantedRelativeSpeed.X = gamePadState.ThumbSticks.Right.X * EntityPlayer.MAX_SPEED;
                 if (Math.Abs(gamePadState.ThumbSticks.Right.Y) > 0.1f)
-                    wantedRelativeSpeed.Z = -gamePadState.ThumbSticks.Right.Y * 110f;
+                    wantedRelativeSpeed.Z = -gamePadState.ThumbSticks.Right.Y * EntityPlayer.MAX_SPEED;
             }
             if (!TConfiguration.swapControls && gamePadState.Triggers.Left > 0.1f || TConfiguration.swapControls && gamePadState.Triggers.Right > 0.1f)
             {
                 if (!didJump)
-                    wantedRelativeSpeed.Y = 110f;
+                    wantedRelativeSpeed.Y = EntityPlayer.JUMP_SPEED;
                 didJump = true;
             }
             else
