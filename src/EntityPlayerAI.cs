@@ -94,9 +94,9 @@ namespace SelroBex
         {
             requiredItemFlags = 0;
 
-            if (controlledPlayer.health < ((200 * conservative) / 100))
+            if (controlledPlayer.health < ((EntityPlayer.MAX_HEALTH * conservative) / 100))
                 requiredItemFlags = Define.ENTITY_FLAG_ITEM_HEALTH;
-            if (controlledPlayer.armor < ((200 * conservative) / 100))
+            if (controlledPlayer.armor < ((EntityPlayer.MAX_ARMOR * conservative) / 100))
                 requiredItemFlags |= Define.ENTITY_FLAG_ITEM_ARMOR;
 
             if (((controlledPlayer.svAvailableWeaponsFlag & Define.PLAYER_WEAPON_FLAG_GAUSS) == 0) &&
@@ -104,7 +104,7 @@ namespace SelroBex
                 ((controlledPlayer.svAvailableWeaponsFlag & Define.PLAYER_WEAPON_FLAG_PLASMA) == 0))
                     requiredItemFlags |= Define.ENTITY_FLAG_ITEM_WEAPON;
 
-            if ((controlledPlayer.ammo_bullets < ((100 * conservative) / 100)) && (controlledPlayer.ammo_shells < ((25 * conservative) / 100)) && (controlledPlayer.ammo_rockets < ((20 * conservative) / 100))  && (controlledPlayer.ammo_rod < ((15 * conservative) / 100)))
+            if ((controlledPlayer.ammo_bullets < ((EntityPlayer.MAX_AMMO_BULLETS * conservative) / 100)) && (controlledPlayer.ammo_shells < ((EntityPlayer.MAX_AMMO_SHELLS * conservative) / 100)) && (controlledPlayer.ammo_rockets < ((EntityPlayer.MAX_AMMO_ROCKETS * conservative) / 100))  && (controlledPlayer.ammo_rod < ((EntityPlayer.MAX_AMMO_ENERGY * conservative) / 100)))
                 requiredItemFlags |= 144;
 
             if (requiredItemFlags == 0)
@@ -306,7 +306,7 @@ namespace SelroBex
                     if (direction.Length() >= 0.0001f)
                     {
                         direction.Normalize();
-                        direction = direction * 110;
+                        direction = direction * EntityPlayer.MAX_SPEED;
                         controlledPlayer.clWantedSpeed = direction;
                     }
                     else
