@@ -580,13 +580,13 @@ namespace SelroBex
                 controlledPlayer.clAttackFlags = (byte)switchToWeapon;
         }
 
-        public Entity findEntityMoveTarget(Predicate<Entity> ee)
+        public Entity findEntityMoveTarget(Predicate<Entity> filter)
         {
             int nrFound;
 			if ((controlledPlayer.flags & Define.ENTITY_FLAG_POTENTIALLY_BLOCKING) == 0)
 				return null; //can't naviagate
 
-			controlledPlayer.location.getEntities(out nrFound, ref EntityAI_entitiesInMap, ee);
+			controlledPlayer.location.getEntities(out nrFound, ref EntityAI_entitiesInMap, filter);
 
             findEntityMoveTarget_moveTargetList.Clear();
 
