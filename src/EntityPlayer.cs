@@ -692,9 +692,9 @@ namespace SelroBex
             flags &= ~((int)FLAGS.RESET);
 
             // Handle respawn
-            if ((flags & (int)FLAGS.PLAYER_NO_RESPAWN) != 0 && svDoRespawnNoRespawnIndicator == 255)
+            if ((flags & (int)FLAGS.PLAYER_NO_RESPAWN) != 0 && svDoRespawnNoRespawnIndicator == (byte)PlayerAttackFlags.DORESPAWN)
                 flags &= ~(int)FLAGS.PLAYER_NO_RESPAWN;
-            if ((flags & (int)FLAGS.PLAYER_NO_RESPAWN) == 0 && svDoRespawnNoRespawnIndicator == 127)
+            if ((flags & (int)FLAGS.PLAYER_NO_RESPAWN) == 0 && svDoRespawnNoRespawnIndicator == (byte)PlayerAttackFlags.NORESPAWN)
                 flags |= (int)FLAGS.PLAYER_NO_RESPAWN;
             if ((flags & (int)FLAGS.PLAYER_NO_RESPAWN) != 0)
             {
@@ -1811,7 +1811,7 @@ namespace SelroBex
             }
 
             // Respawn
-            if (clAttackFlags == 255 || clAttackFlags == 127)
+            if (clAttackFlags == (byte)PlayerAttackFlags.DORESPAWN || clAttackFlags == (byte)PlayerAttackFlags.NORESPAWN)
                 svDoRespawnNoRespawnIndicator = clAttackFlags;
             else
                 svDoRespawnNoRespawnIndicator = 0;
