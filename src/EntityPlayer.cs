@@ -1275,9 +1275,9 @@ namespace SelroBex
 
         public override int writeNetFrameInit(Writer writer)
         {
-            writer.writeBitUnsignedValue(4, 4); // Entity init message
+            writer.writeBitUnsignedValue((uint)networkframe.entityInit, numNetworkFrameBits); // Entity init message
             writer.writeBitUnsignedValue((ushort)getEntityId(), Entity.numEntityIdBits);
-            writer.writeBitUnsignedValue(17, 5); // Entity type
+            writer.writeBitUnsignedValue(17, numEntityClassBits); // Entity type
             writer.writeVectAsInt(location.getPosition());
             writer.writeCompactVectBits(angle);
             writer.writeBitValue(flags, 32);
@@ -1349,7 +1349,7 @@ namespace SelroBex
 
         public void writeEntityDeltaPredictionUpdate(Writer writer)
         {
-            writer.writeBitUnsignedValue(11, 4); // Player prediction update message
+            writer.writeBitUnsignedValue(11, numNetworkFrameBits); // Player prediction update message
             writer.writeBitUnsignedValue((ushort)getEntityId(), Entity.numEntityIdBits);
             deltaUpdateWriter.reset();
             deltaUpdateWriter.beginWriteBits();
@@ -1401,7 +1401,7 @@ namespace SelroBex
 
         private int writeNetFrameDelta(Writer writer)
         {
-            writer.writeBitUnsignedValue(5, 4); // Frame delta message
+            writer.writeBitUnsignedValue((uint)networkframe.entityDelta, numNetworkFrameBits); // Frame delta message
             writer.writeBitUnsignedValue((ushort)getEntityId(), Entity.numEntityIdBits);
 
             deltaUpdateWriter.reset();
@@ -1702,7 +1702,7 @@ namespace SelroBex
                 if(fieldUpdated)
                 {
                     // Message envelope
-                    writer.writeBitUnsignedValue(9, 4); // Reliable fields message
+                    writer.writeBitUnsignedValue(9, numNetworkFrameBits); // Reliable fields message
                     writer.writeBitUnsignedValue((ushort)getEntityId(), Entity.numEntityIdBits);
                     deltaUpdateWriter.WriteBitsToWriter(writer);
                 }
@@ -1748,7 +1748,7 @@ namespace SelroBex
         {
             for (int i = 0; i < this.svNumKilledPlayers; i++)
             {
-                writer.writeBitUnsignedValue(12, 4); // Killed player message
+                writer.writeBitUnsignedValue(12, numNetworkFrameBits); // Killed player message
                 writer.writeBitUnsignedValue((ushort)svKilledPlayerEntityId[i], Entity.numEntityIdBits);
                 writer.writeBitUnsignedValue((ushort)getEntityId(), Entity.numEntityIdBits);
             }
