@@ -347,8 +347,7 @@ namespace SelroBex
             newDirection *= 2048;
             p2 = traceVector + newDirection;
 
-            int collisionMask = 0x00030002;
-            traceLocation.castLine(ref p2, collisionMask, 1, ref dropPosition, out traceEntity, this);
+            traceLocation.castLine(ref p2, EntityDefines.ENTITY_CATEGORY_MASK_ALL, 1, ref dropPosition, out traceEntity, this);
 
             // Calculate angle
             XnaVector3 realDirection = p2 - p1;
@@ -1127,7 +1126,7 @@ namespace SelroBex
 
         public override void init()
         {
-            collisionFlags = 0x00030002;
+            collisionFlags = EntityDefines.ENTITY_CATEGORY_MASK_ALL;
             itemFlags = 0;
 
             bobAngleBase = new XnaVector3(0.075f, 0.025f, 0f);
@@ -1175,7 +1174,7 @@ namespace SelroBex
                 else
                     cameraLocation.copyLocationDataFrom(location);
                 cameraLocation.setPolyhedronNum(2, location.getPolyhedronNum(2));
-                cameraLocation.castLine(ref wantedPosition, 0x00020000, 2, ref tracePosition, out traceEntity, this);
+                cameraLocation.castLine(ref wantedPosition, Flag.CONTENTS_SOLID, 2, ref tracePosition, out traceEntity, this);
                 cameraLocation.setPosition(wantedPosition);
                 cameraPosition = cameraLocation.getPosition();
                 return;
@@ -1197,7 +1196,7 @@ namespace SelroBex
             else
                 cameraLocation.copyLocationDataFrom(location);
             cameraLocation.setPolyhedronNum(2, -1);
-            cameraLocation.castLine(ref viewPosition, 0x00020000, 1, ref tracePosition, out traceEntity, this);
+            cameraLocation.castLine(ref viewPosition, Flag.CONTENTS_SOLID, 1, ref tracePosition, out traceEntity, this);
             cameraLocation.setPosition(viewPosition);
             cameraPosition = cameraLocation.getPosition();
         }
