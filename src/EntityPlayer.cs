@@ -743,16 +743,16 @@ namespace SelroBex
                 // AI movement, split long frames into steps of at most 50 ms
                 if (isAIControlled)
                 {
-                    int ms2 = ms;
-                    int scl = 1;
-                    while (ms2 > 50)
+                    int stepMs = ms;
+                    int numSteps = 1;
+                    while (stepMs > 50)
                     {
-                        ms2 >>= 1;
-                        scl <<= 1;
+                        stepMs >>= 1;
+                        numSteps <<= 1;
                     }
-                    for (int i = 0; i < scl; i++)
+                    for (int i = 0; i < numSteps; i++)
                     {
-                        int step = (i == scl - 1) ? ms - ms2 * (scl - 1) : ms2;
+                        int step = (i == numSteps - 1) ? ms - stepMs * (numSteps - 1) : stepMs;
                         ai.calcFrame(step);
                         doMovePlayer(step, clWantedSpeed);
                         svAttackWeaponPosition = location.getPosition();
