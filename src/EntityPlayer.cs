@@ -802,7 +802,7 @@ namespace SelroBex
             int modelId = 26; // Player model
             bool animationNewModel;
             XnaVector3 tempPos;
-            float xanim;
+            float aYaw;
 
             System.Threading.Monitor.Enter(this);
 
@@ -906,19 +906,19 @@ namespace SelroBex
                 angle += tempAngle * (ms / (Common.serverFrameMs * 1.5f));
                 if (Math.Abs(clCurrentSvSpeed.X) > 16.0f || Math.Abs(clCurrentSvSpeed.Z) > 16.0f)
                 {
-                    xanim = (float)Math.Atan2(clCurrentSvSpeed.X, clCurrentSvSpeed.Z) + (float)Math.PI - angle.Y;
-                    while (xanim > Math.PI)
-                        xanim -= REFERENCE_ROTATION_SPEED;
-                    while (xanim < -Math.PI)
-                        xanim += REFERENCE_ROTATION_SPEED;
+                    aYaw = (float)Math.Atan2(clCurrentSvSpeed.X, clCurrentSvSpeed.Z) + (float)Math.PI - angle.Y;
+                    while (aYaw > Math.PI)
+                        aYaw -= REFERENCE_ROTATION_SPEED;
+                    while (aYaw < -Math.PI)
+                        aYaw += REFERENCE_ROTATION_SPEED;
                     // Right
-                    if (xanim < -Math.PI / 4.0f && xanim > -Math.PI * (3.0f / 4.0f))
+                    if (aYaw < -Math.PI / 4.0f && aYaw > -Math.PI * (3.0f / 4.0f))
                         returnAnimation = strafeRightAnimation;
                     // Left
-                    else if (xanim > Math.PI / 4.0f && xanim < Math.PI * (3.0f / 4.0f))
+                    else if (aYaw > Math.PI / 4.0f && aYaw < Math.PI * (3.0f / 4.0f))
                         returnAnimation = strafeLeftAnimation;
                     // Backwards
-                    else if (Math.Abs(xanim) >= Math.PI * (3.0f / 4.0f))
+                    else if (Math.Abs(aYaw) >= Math.PI * (3.0f / 4.0f))
                         returnAnimation = backwardAnimation;
                     // Forwards
                     else
