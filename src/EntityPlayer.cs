@@ -1406,31 +1406,31 @@ namespace SelroBex
             deltaUpdateWriter.reset();
             deltaUpdateWriter.beginWriteBits();
                 // Update
-                byte b = 0;
+                byte netFlags = 0;
                 if ((flags & (int)FLAGS.HURT) != 0)
-                    b |= (byte)PlayerNetFlags.SV_FLAG_HURT;
+                    netFlags |= (byte)PlayerNetFlags.SV_FLAG_HURT;
                 if ((flags & (int)FLAGS.RESET) != 0)
-                    b |= (byte)PlayerNetFlags.SV_FLAG_RESET;
+                    netFlags |= (byte)PlayerNetFlags.SV_FLAG_RESET;
                 if ((flags & (int)FLAGS.INACTIVE) != 0)
-                    b |= (byte)PlayerNetFlags.SV_FLAG_INACTIVE;
+                    netFlags |= (byte)PlayerNetFlags.SV_FLAG_INACTIVE;
                 if ((flags & (int)FLAGS.PLAYER_NO_RESPAWN) != 0)
-                    b |= (byte)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN;
+                    netFlags |= (byte)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN;
                 if ((flags & (int)FLAGS.GROUNDED) != 0)
-                    b |= (byte)PlayerNetFlags.SV_FLAG_GROUNDED;
+                    netFlags |= (byte)PlayerNetFlags.SV_FLAG_GROUNDED;
                 if ((flags & (int)FLAGS.NONSOLID) != 0)
-                    b |= (byte)PlayerNetFlags.SV_FLAG_NONSOLID;
+                    netFlags |= (byte)PlayerNetFlags.SV_FLAG_NONSOLID;
                 if ((flags & (int)FLAGS.INVISIBLE) != 0)
-                    b |= (byte)PlayerNetFlags.SV_FLAG_INVISIBLE;
+                    netFlags |= (byte)PlayerNetFlags.SV_FLAG_INVISIBLE;
                 if (svAttackHistory != 0)
-                    b |= (byte)PlayerNetFlags.UPDATE_HAS_ATTACKFLAGS;
-                deltaUpdateWriter.writeBitUnsignedValue(b, 8);
+                    netFlags |= (byte)PlayerNetFlags.UPDATE_HAS_ATTACKFLAGS;
+                deltaUpdateWriter.writeBitUnsignedValue(netFlags, 8);
                 // Skip position and angle update for inactive players that wait for their client to respawn
-                if ((b & (int)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN) == 0 || (b & (int)PlayerNetFlags.SV_FLAG_INACTIVE) == 0)
+                if ((netFlags & (int)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN) == 0 || (netFlags & (int)PlayerNetFlags.SV_FLAG_INACTIVE) == 0)
                 {
                     deltaUpdateWriter.writeCompactPositionVarBitsLowAccuracy(location.getPosition());
                     deltaUpdateWriter.writeLowAccuracyTiltYawAngleBits(angle);
                     // Attack update counter
-                    if ((b & (int)PlayerNetFlags.UPDATE_HAS_ATTACKFLAGS) != 0)
+                    if ((netFlags & (int)PlayerNetFlags.UPDATE_HAS_ATTACKFLAGS) != 0)
                     {
                         byte atk = (byte)((svAttackUpdateCounter << 5) | (svAttackHistory & 31));
                         deltaUpdateWriter.writeBitUnsignedValue(atk, 8);
@@ -1453,24 +1453,24 @@ namespace SelroBex
 
             // Update
             int diff;
-            byte b = (byte)reader.readBitUnsignedValue(8);
+            byte netFlags = (byte)reader.readBitUnsignedValue(8);
             clCurrentSvFlags = 0;
-            if ((b & (int)PlayerNetFlags.SV_FLAG_HURT) != 0)
+            if ((netFlags & (int)PlayerNetFlags.SV_FLAG_HURT) != 0)
                 clCurrentSvFlags |= (int)FLAGS.HURT;
-            if ((b & (int)PlayerNetFlags.SV_FLAG_INACTIVE) != 0)
+            if ((netFlags & (int)PlayerNetFlags.SV_FLAG_INACTIVE) != 0)
                 clCurrentSvFlags |= (int)FLAGS.INACTIVE;
-            if ((b & (int)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN) != 0)
+            if ((netFlags & (int)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN) != 0)
                 clCurrentSvFlags |= (int)FLAGS.PLAYER_NO_RESPAWN;
-            if ((b & (int)PlayerNetFlags.SV_FLAG_RESET) != 0)
+            if ((netFlags & (int)PlayerNetFlags.SV_FLAG_RESET) != 0)
                 clCurrentSvFlags |= (int)FLAGS.RESET;
-            if ((b & (int)PlayerNetFlags.SV_FLAG_GROUNDED) != 0)
+            if ((netFlags & (int)PlayerNetFlags.SV_FLAG_GROUNDED) != 0)
                 clCurrentSvFlags |= (int)FLAGS.GROUNDED;
-            if ((b & (int)PlayerNetFlags.SV_FLAG_NONSOLID) != 0)
+            if ((netFlags & (int)PlayerNetFlags.SV_FLAG_NONSOLID) != 0)
                 clCurrentSvFlags |= (int)FLAGS.NONSOLID;
-            if ((b & (int)PlayerNetFlags.SV_FLAG_INVISIBLE) != 0)
+            if ((netFlags & (int)PlayerNetFlags.SV_FLAG_INVISIBLE) != 0)
                 clCurrentSvFlags |= (int)FLAGS.INVISIBLE;
             clPreviousSvPosition = clCurrentSvPosition;
-            if((b & (int)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN) == 0 || (b & (int)PlayerNetFlags.SV_FLAG_INACTIVE) == 0)
+            if((netFlags & (int)PlayerNetFlags.SV_FLAG_PLAYER_NO_RESPAWN) == 0 || (netFlags & (int)PlayerNetFlags.SV_FLAG_INACTIVE) == 0)
             {
                 clCurrentSvPosition = reader.readCompactPositionVarBitsLowAccuracy();
                 if(clMsSinceLastSvUpdate > Common.serverFrameMs * 3 / 2)
@@ -1482,19 +1482,19 @@ namespace SelroBex
 
                 // Counter
                 clCurrentSvAttackHistory = 0;
-                if ((b & (int)PlayerNetFlags.UPDATE_HAS_ATTACKFLAGS) != 0)
+                if ((netFlags & (int)PlayerNetFlags.UPDATE_HAS_ATTACKFLAGS) != 0)
                 {
-                    byte a2 = (byte)reader.readBitUnsignedValue(8);
-                    int local = clCurrentSvUpdateAttackCounter;
-                    clCurrentSvUpdateAttackCounter = (byte)((a2 >> 5) & 7);
-                    if (local < clCurrentSvUpdateAttackCounter) {
-                        diff = (clCurrentSvUpdateAttackCounter - local);
+                    byte atk = (byte)reader.readBitUnsignedValue(8);
+                    int previousAttackCounter = clCurrentSvUpdateAttackCounter;
+                    clCurrentSvUpdateAttackCounter = (byte)((atk >> 5) & 7);
+                    if (previousAttackCounter < clCurrentSvUpdateAttackCounter) {
+                        diff = (clCurrentSvUpdateAttackCounter - previousAttackCounter);
                     }else{
-                        diff = 8 - local + clCurrentSvUpdateAttackCounter;
+                        diff = 8 - previousAttackCounter + clCurrentSvUpdateAttackCounter;
                     }
                     if (diff > 5)
                         diff = 5; // Cut off old values when they belonged to another server update
-                    byte tempCounter = (byte)(a2 & 31);
+                    byte tempCounter = (byte)(atk & 31);
 
                     byte atkMask = (byte)((1 << diff) - 1);
                     tempCounter &= atkMask;
@@ -1520,9 +1520,9 @@ namespace SelroBex
             if (!isLocalPlayer)
             {
                 location.setPosition(clPreviousSvPosition);
-                int f1 = (int)FLAGS.PLAYER_NO_RESPAWN | (int)FLAGS.INVISIBLE | (int)FLAGS.INACTIVE | (int)FLAGS.NONSOLID | (int)FLAGS.HURT | (int)FLAGS.RESET | (int)FLAGS.GROUNDED;
-                flags &= ~f1;
-                flags |= (clCurrentSvFlags & f1);
+                int serverFlagsMask = (int)FLAGS.PLAYER_NO_RESPAWN | (int)FLAGS.INVISIBLE | (int)FLAGS.INACTIVE | (int)FLAGS.NONSOLID | (int)FLAGS.HURT | (int)FLAGS.RESET | (int)FLAGS.GROUNDED;
+                flags &= ~serverFlagsMask;
+                flags |= (clCurrentSvFlags & serverFlagsMask);
             }
             
             return 1;
