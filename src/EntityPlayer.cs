@@ -1756,7 +1756,7 @@ namespace SelroBex
 
         public bool readUpdateFromClient(Reader reader, Writer writer, Writer reliableWriter)
         {
-            int testms;
+            int updateMs;
 
             // Check for the correct client id to prevent player input spoofing
             byte controllingGamerId = (byte)reader.readBitUnsignedValue(8);
@@ -1775,12 +1775,12 @@ namespace SelroBex
             if ((svAttackWeaponPosition - location.getPosition()).Length() > 64)
                 svAttackWeaponPosition = location.getPosition(); // Do not allow attacks from too far outside the player location
 
-            XnaVector3 testnewpos;
+            XnaVector3 wantedSpeed;
             int i, j;
             for (i = 0; i < 6; i++)
             {
-                testms = readUpdateFromClient_clMs[i];
-                testnewpos = readUpdateFromClient_clSpeed[i];
+                updateMs = readUpdateFromClient_clMs[i];
+                wantedSpeed = readUpdateFromClient_clSpeed[i];
                 j = (clientUpdateCounter + 251 + i) & 255;
                 int diff = 0;
                 if (j < this.svLastClientUpdateCounter)
@@ -1793,19 +1793,19 @@ namespace SelroBex
                 }
                 byte shootFlag = (byte)reader.readBitUnsignedValue(1);
                 // Only apply updates that have not been applied yet
-                if (diff > 0 && diff <= 240 && testms != 0 && (flags & (int)FLAGS.INACTIVE) == 0)
+                if (diff > 0 && diff <= 240 && updateMs != 0 && (flags & (int)FLAGS.INACTIVE) == 0)
                 {
                     XnaVector3 previousSpeed = this.speed;
                     int previousFlags = this.flags;
-                    doMovePlayer(testms, testnewpos);
+                    doMovePlayer(updateMs, wantedSpeed);
                     // Falling damage
                     if ((previousFlags & (int)FLAGS.GROUNDED) == 0 && (this.flags & (int)FLAGS.GROUNDED) != 0 && previousSpeed.Y < -PUSH_DISTANCE * 24)
                         svFallingDamage += (int)(FALLING_DAMAGE_PER_GRAVITY * (previousSpeed.Y / GRAVITY));
                     // Shoot if attacking
                     if (shootFlag != 0)
-                        doPlayerAttack(clAttackFlags, testms, writer, reliableWriter);
+                        doPlayerAttack(clAttackFlags, updateMs, writer, reliableWriter);
                     else
-                        doPlayerAttack(0, testms, writer, reliableWriter);
+                        doPlayerAttack(0, updateMs, writer, reliableWriter);
                 }
             }
 
