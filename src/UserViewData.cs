@@ -232,8 +232,8 @@ namespace SelroBex
                     textScaleY = textScaleX;
                 }
 
-                textscreensize.X = (float)scorestrsize.X * textScaleX;
-                textscreensize.Y = (float)scorestrsize.Y * textScaleY;
+                textscreensize.X = scorestrsize.X * textScaleX;
+                textscreensize.Y = scorestrsize.Y * textScaleY;
 
                 Vector2 scorepos = new Vector2();
                 if (!drawToLeft)
