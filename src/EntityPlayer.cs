@@ -1954,14 +1954,14 @@ namespace SelroBex
             if (model != null && model.modelStruct.avatarBoneMapping == null)
             {
                 // Draw player model
-                XnaVector3 tempPos = new XnaVector3();
-                XnaVector2 tempAA = new XnaVector2();
-                int polyNum = 0;
-                bool visible = map.iMapFloorplanLight.getFloorplanPolygonForPosition(ref pos, ref tempPos, ref tempAA, ref polyNum);
-                if (visible)
+                XnaVector3 lightmapReferencePosition = new XnaVector3();
+                XnaVector2 lightmapTexCoord = new XnaVector2();
+                int shadowmapIndex = 0;
+                bool foundInPlan = map.iMapFloorplanLight.getFloorplanPolygonForPosition(ref pos, ref lightmapReferencePosition, ref lightmapTexCoord, ref shadowmapIndex);
+                if (foundInPlan)
                 {
                     // Animated mesh model
-                    model.draw(modelAnimationState, ref currentModelTransformation, ref tempPos, ref tempAA, polyNum, map, XnaVector3.Zero, shaderUsesTextures);
+                    model.draw(modelAnimationState, ref currentModelTransformation, ref lightmapReferencePosition, ref lightmapTexCoord, shadowmapIndex, map, XnaVector3.Zero, shaderUsesTextures);
                 }
                 else
                 {
@@ -1971,10 +1971,10 @@ namespace SelroBex
                 // Draw weapon model
                 if (cameraIsThirdPerson)
                 {
-                    visible = map.iMapFloorplanLight.getFloorplanPolygonForPosition(ref clStaticWeaponModelPosition, ref tempPos, ref tempAA, ref polyNum);
-                    if (visible)
+                    foundInPlan = map.iMapFloorplanLight.getFloorplanPolygonForPosition(ref clStaticWeaponModelPosition, ref lightmapReferencePosition, ref lightmapTexCoord, ref shadowmapIndex);
+                    if (foundInPlan)
                     {
-                        ModelRes.iModelRes.getModel(clStaticWeaponModelId).draw(null, ref clStaticWeaponModelTransformation, ref tempPos, ref tempAA, polyNum, map, XnaVector3.Zero, shaderUsesTextures);
+                        ModelRes.iModelRes.getModel(clStaticWeaponModelId).draw(null, ref clStaticWeaponModelTransformation, ref lightmapReferencePosition, ref lightmapTexCoord, shadowmapIndex, map, XnaVector3.Zero, shaderUsesTextures);
                     }
                     else
                     {
