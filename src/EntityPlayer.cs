@@ -1918,7 +1918,7 @@ namespace SelroBex
 
                 currentModelTransformation *= XnaMatrix.CreateRotationY(angle.Y); // rotate model turn left-right
                 currentModelTransformation *= XnaMatrix.CreateFromAxisAngle(v, angle.X); // rotate model look up-down
-                currentModelTransformation *= XnaMatrix.CreateTranslation(location.getPosition() + new XnaVector3(0, 16, 0)); // Camera up a bit
+                currentModelTransformation *= XnaMatrix.CreateTranslation(location.getPosition() + new XnaVector3(0, CAMERA_HEIGHT, 0)); // Camera up a bit
             }
             else
             {
