@@ -45,7 +45,7 @@ namespace SelroBex
 
             for (int a = 0; a < entitiesCount; a++)
             {
-                if (entitiesArr[a] != entityToIgnore && (entitiesArr[a].flags & (int)Entity.Flag.IGNORE_PROJECTILE) == 0)
+                if (entitiesArr[a] != entityToIgnore && (entitiesArr[a].flags & Entity.Flag.IGNORE_PROJECTILE) == 0)
                     if (entitiesArr[a] is EntityPlayer)
                     {
                         EntityPlayer player = (EntityPlayer)entitiesArr[a];
@@ -102,7 +102,7 @@ namespace SelroBex
 
             if (receiverPlayer != null)
             {
-                if ((receiverPlayer.flags & (uint)Entity.Flag.REST_MODE) != 0)
+                if ((receiverPlayer.flags & Entity.Flag.REST_MODE) != 0)
                     return;
 
                 EntityBlood2.writeNetInit(damagePosition, direction, receiverPlayer.getEntityId(), updateWriter);
@@ -165,8 +165,8 @@ namespace SelroBex
             for (int i = 0; i < numBlips; ++i)
             {
                 // Get a little skewed for the shot pattern
-                float randomOffset1 = (float)svRandom.randF(max_angle_offset) - (max_angle_offset * 0.5f);
-                float randomOffset2 = (float)svRandom.randF(max_angle_offset) - (max_angle_offset * 0.5f);
+                float randomOffset1 = svRandom.randF(max_angle_offset) - (max_angle_offset * 0.5f);
+                float randomOffset2 = svRandom.randF(max_angle_offset) - (max_angle_offset * 0.5f);
 
                 tempRotation = shootingPlayer.angle;
                 tempRotation.X += randomOffset1;
