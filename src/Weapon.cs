@@ -222,7 +222,7 @@ namespace SelroBex
             localClientStreamSemaphore = new SelroBex.MyMutex();
             SelroBex.GameApp.iGameClient = new SelroBex.GameClient(localClientUpdateReader, localClientStreamSemaphore);
             int packetTickCurrent = System.Environment.TickCount;
-            int packetTickNext = packetTickCurrent;
+            int packetTickPrevious = packetTickCurrent;
             int frameBegin = -1;
             int frameEnd = -1;
 
@@ -267,19 +267,19 @@ namespace SelroBex
 
                                     if (frameBegin != -1)
                                     {
-                                        int diff = frameEnd - frameBegin;
-                                        if (diff < 0) diff = 0;
-                                        if (diff > 1000) diff = 1000;
-                                        packetTickNext = packetTickCurrent;
+                                        int recordedFrameMs = frameEnd - frameBegin;
+                                        if (recordedFrameMs < 0) recordedFrameMs = 0;
+                                        if (recordedFrameMs > 1000) recordedFrameMs = 1000;
+                                        packetTickPrevious = packetTickCurrent;
                                         packetTickCurrent = System.Environment.TickCount;
-                                        int diff2 = packetTickCurrent - packetTickNext;
-                                        if (diff2 < diff)
+                                        int elapsedMs = packetTickCurrent - packetTickPrevious;
+                                        if (elapsedMs < recordedFrameMs)
                                         {
                                             localClientStreamSemaphore.Unlock();
-                                            while (diff2 < diff)
+                                            while (elapsedMs < recordedFrameMs)
                                             {
                                                 packetTickCurrent = System.Environment.TickCount;
-                                                diff2 = packetTickCurrent - packetTickNext;
+                                                elapsedMs = packetTickCurrent - packetTickPrevious;
                                             }
                                             localClientStreamSemaphore.Lock();
                                         }
