@@ -69,8 +69,8 @@ namespace SelroBex
         public GameServer()
         {
             maxPlayers = TConfiguration.numPlayers;
-            isSinglePlayer = (TConfiguration.gameType == 0);
-            TConfiguration.unlockBandwidth = (TConfiguration.gameType == 1);
+            isSinglePlayer = (TConfiguration.gameType == TConfiguration.GAME_TYPE_SINGLEPLAYER);
+            TConfiguration.unlockBandwidth = (TConfiguration.gameType == TConfiguration.GAME_TYPE_MULTIPLAYER_SYSTEM_LINK);
 
             playerEntity = new EntityPlayer[maxPlayers];
             gamerInGame = new GamerIngameDescription[maxPlayers];
@@ -814,9 +814,9 @@ namespace SelroBex
             iNetworkSessionProperties = new NetworkSessionProperties();
             iNetworkSessionProperties[0] = TConfiguration.mapToPlay;
             iNetworkSessionProperties[1] = TConfiguration.gameType;
-            if (TConfiguration.multiplayerFilterRegion != 0)
+            if (TConfiguration.multiplayerFilterRegion != TConfiguration.MULTIPLAYER_FILTER_REGION_ANY)
             {
-                iNetworkSessionProperties[2] = TConfiguration.multiplayerFilterRegion;
+                iNetworkSessionProperties[TConfiguration.PROPERTY_INDEX_FOR_REGION_FILTER] = TConfiguration.multiplayerFilterRegion;
             }
 
             List<SignedInGamer> gamersInSession = new List<SignedInGamer>();
@@ -834,28 +834,28 @@ namespace SelroBex
             {
                 switch (TConfiguration.gameType)
                 {
-                    case 0:
+                    case TConfiguration.GAME_TYPE_SINGLEPLAYER:
                         iNetworkSession = NetworkSession.Create(
                             NetworkSessionType.Local,
                             gamersInSession,
                             1, 0,
                             iNetworkSessionProperties);
                         break;
-                    case 1:
+                    case TConfiguration.GAME_TYPE_MULTIPLAYER_SYSTEM_LINK:
                         iNetworkSession = NetworkSession.Create(
                             NetworkSessionType.SystemLink,
                             gamersInSession,
                             TConfiguration.numPlayers, 0,
                             iNetworkSessionProperties);
                         break;
-                    case 2:
+                    case TConfiguration.GAME_TYPE_MULTIPLAYER_PRIVATE:
                         iNetworkSession = NetworkSession.Create(
                             NetworkSessionType.PlayerMatch,
                             gamersInSession,
                             TConfiguration.numPlayers, TConfiguration.numPlayers - 1,
                             iNetworkSessionProperties);
                         break;
-                    case 3:
+                    case TConfiguration.GAME_TYPE_MULTIPLAYER_PUBLIC:
                         iNetworkSession = NetworkSession.Create(
                             NetworkSessionType.PlayerMatch,
                             gamersInSession,
