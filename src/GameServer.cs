@@ -224,7 +224,7 @@ namespace SelroBex
                         updateWriterPlayer.finishWriteBits();
                     }
 
-                    if (TConfiguration.doRecordNetdata && GameClient.recorderWriter.getPosition() < 16000000)
+                    if (TConfiguration.doRecordNetdata && GameClient.recorderWriter.getPosition() < Common.MAX_RECORDER_SIZE)
                     {
                         if (updateWriterReliable.getPosition() != 0)
                         {
@@ -364,7 +364,7 @@ namespace SelroBex
                 localClientUpdateReader.AppendWriter(updateWriterHeader);
                 localClientUpdateReader.AppendWriter(updateWriterPlayer);
 
-                if (TConfiguration.doRecordNetdata && GameClient.recorderWriter.getPosition() < 16000000)
+                if (TConfiguration.doRecordNetdata && GameClient.recorderWriter.getPosition() < Common.MAX_RECORDER_SIZE)
                 {
                     GameClient.recorderWriter.writeInt(updateWriterPlayer.getPosition());
                     updateWriterPlayer.AppendToWriter(GameClient.recorderWriter);
@@ -639,7 +639,7 @@ namespace SelroBex
                 }
                 if (numPlayersInGame >= 2 && (!TConfiguration.unlockBandwidth))
                 {
-                    int maxBytesPerSecondPerClient = 8192 / (numPlayersInGame - 1);
+                    int maxBytesPerSecondPerClient = Common.MAX_BANDWIDTH_USAGE / (numPlayersInGame - 1);
                     Common.clientUpdateRate = 3300 / maxBytesPerSecondPerClient + 1;
                     if (Common.clientUpdateRate > 4)
                     {
@@ -649,10 +649,10 @@ namespace SelroBex
                     {
                         Common.clientUpdateRate = 1;
                     }
-                    int serverFrameMsRequestedByClients = 1000 * Common.clientUpdateRate / 30;
+                    int serverFrameMsRequestedByClients = 1000 * Common.clientUpdateRate / Common.CLIENT_FRAMES_PER_SECOND;
 
-                    int maxBytesPerSecondOutputRequired = (numPlayersInGame - 1) * 250;
-                    Common.serverFrameMs = 1000 * maxBytesPerSecondOutputRequired / 8192;
+                    int maxBytesPerSecondOutputRequired = (numPlayersInGame - 1) * Common.ESTIMATED_SERVER_PACKET_SIZE;
+                    Common.serverFrameMs = 1000 * maxBytesPerSecondOutputRequired / Common.MAX_BANDWIDTH_USAGE;
                     if (Common.serverFrameMs < 100)
                     {
                         Common.serverFrameMs = 100;
@@ -803,7 +803,7 @@ namespace SelroBex
             int totalFrameMs;
             int curTickCount;
 
-            Thread.CurrentThread.SetProcessorAffinity(new int[] { 4 });
+            Thread.CurrentThread.SetProcessorAffinity(new int[] { Common.PROCESSOR_SERVER_THREAD });
 
             Common.serverFrameMs = 100;
             Common.clientUpdateRate = 1;
