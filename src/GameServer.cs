@@ -651,8 +651,8 @@ namespace SelroBex
                     }
                     int serverFrameMsRequestedByClients = 1000 * Common.clientUpdateRate / Common.CLIENT_FRAMES_PER_SECOND;
 
-                    int maxBytesPerSecondOutputRequired = (numPlayersInGame - 1) * Common.ESTIMATED_SERVER_PACKET_SIZE;
-                    Common.serverFrameMs = 1000 * maxBytesPerSecondOutputRequired / Common.MAX_BANDWIDTH_USAGE;
+                    int maxBytesPerFrameOutputRequired = (numPlayersInGame - 1) * Common.ESTIMATED_SERVER_PACKET_SIZE;
+                    Common.serverFrameMs = 1000 * maxBytesPerFrameOutputRequired / Common.MAX_BANDWIDTH_USAGE;
                     if (Common.serverFrameMs < 100)
                     {
                         Common.serverFrameMs = 100;
