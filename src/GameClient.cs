@@ -10,10 +10,9 @@ namespace SelroBex
     public class GameClient
     {
         private const int SVFLAG_OBSERVER = 0x1000000;
-        private const int RECORDER_CAPACITY = 16000000;
 
         public static string last_host_name = null;
-        public static Writer recorderWriter = new Writer(RECORDER_CAPACITY);
+        public static Writer recorderWriter = new Writer(Common.MAX_RECORDER_SIZE);
 
         private bool doExit;
         private bool isLocalSession;
@@ -756,7 +755,7 @@ namespace SelroBex
                 if (sender.IsHost)
                 {
                     updateReader.setBinaryReader(packetReader);
-                    if (TConfiguration.doRecordNetdata && recorderWriter.getPosition() < RECORDER_CAPACITY)
+                    if (TConfiguration.doRecordNetdata && recorderWriter.getPosition() < Common.MAX_RECORDER_SIZE)
                     {
                         recorderWriter.writeInt(updateReader.getLength());
                         updateReader.AppendToWriter(recorderWriter);
