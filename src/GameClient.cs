@@ -217,7 +217,7 @@ namespace SelroBex
                 return false;
             }
 
-            entityType = (int)reader.readBitUnsignedValue(5);
+            entityType = (int)reader.readBitUnsignedValue(Entity.numEntityClassBits);
             switch (entityType)
             {
                 case 2:
@@ -238,13 +238,13 @@ namespace SelroBex
                 case 17:
                     entity = EntityPlayer.readNetFrameInit(iGame, reader, entityId);
                     break;
-                case 1:
+                case Entity.XC_ENTITY_TYPE_PLAYER_SPAWN:
                     entity = EntityPlayerSpawn.readNetFrameInit(iGame, reader, entityId);
                     break;
                 case 15:
                     entity = EntityJumpPad.readNetFrameInit(iGame, reader, entityId);
                     break;
-                case 14:
+                case Entity.XC_ENTITY_TYPE_TELEPORTER:
                     entity = EntityTeleporter.readNetFrameInit(iGame, reader, entityId);
                     break;
                 case 18:
@@ -339,22 +339,22 @@ namespace SelroBex
 
         private bool ProcessPacket_EntityTmp(Reader reader)
         {
-            int entityType = (short)reader.readBitUnsignedValue(5);
+            int entityType = (short)reader.readBitUnsignedValue(Entity.numEntityClassBits);
             switch (entityType)
             {
                 case 23:
                     EntityRayOfDeathHit.fromNetInit(iGame, reader);
                     break;
-                case 22:
+                case Entity.XC_PARTICLE_TYPE_BLUE_SPARK:
                     EntityBlueSpark.fromNetInit(iGame, reader);
                     break;
-                case 24:
+                case EntityNetDefines.GUNHIT_ENTITY:
                     EntityGunhit.fromNetInit(iGame, reader);
                     break;
-                case 29:
+                case Entity.XC_PARTICLE_TYPE_BLOOD_2:
                     EntityBlood2.fromNetInit(iGame, reader);
                     break;
-                case 26:
+                case EntityNetDefines.TELEPORTPOP_ENTITY:
                     EntityTeleportPop.fromNetInit(iGame, reader);
                     break;
                 case 28:
@@ -366,7 +366,7 @@ namespace SelroBex
                 case 31:
                     EntityEnergyBlip.fromNetInit(iGame, reader);
                     break;
-                case 30:
+                case Entity.XC_PARTICLE_TYPE_EXPLOSION_CENTER:
                     EntityExplosionCenter.fromNetInit(iGame, reader);
                     break;
                 default:
@@ -456,7 +456,7 @@ namespace SelroBex
             {
                 while (!updateReader.isEOF())
                 {
-                    packetType = (byte)updateReader.readBitUnsignedValue(4);
+                    packetType = (byte)updateReader.readBitUnsignedValue(Entity.numNetworkFrameBits);
                     ok = false;
                     switch (packetType)
                     {
@@ -472,10 +472,10 @@ namespace SelroBex
                         case 3:
                             ok = ProcessPacket_Disconnect(updateReader);
                             break;
-                        case 4:
+                        case (byte)networkframe.entityInit:
                             ok = ProcessPacket_EntityInit(updateReader);
                             break;
-                        case 5:
+                        case (byte)networkframe.entityDelta:
                             ok = ProcessPacket_EntityDelta(updateReader);
                             break;
                         case 9:
@@ -484,7 +484,7 @@ namespace SelroBex
                         case 6:
                             ok = ProcessPacket_EntityRemove(updateReader);
                             break;
-                        case 7:
+                        case (byte)networkframe.entityEffectInit:
                             ok = ProcessPacket_EntityTmp(updateReader);
                             break;
                         case 8:

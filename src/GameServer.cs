@@ -111,7 +111,7 @@ namespace SelroBex
 
         public static void svTextMessage(string msg, Writer writer)
         {
-            writer.writeBitUnsignedValue(10, 4);
+            writer.writeBitUnsignedValue(10, Entity.numNetworkFrameBits);
             writer.writeBitString(msg);
         }
 
@@ -402,7 +402,7 @@ namespace SelroBex
 
             updateWriterPlayer.reset();
             updateWriterPlayer.beginWriteBits();
-            updateWriterPlayer.writeBitUnsignedValue(2, 4);
+            updateWriterPlayer.writeBitUnsignedValue(2, Entity.numNetworkFrameBits);
             updateWriterPlayer.writeBitUnsignedValue((uint)TConfiguration.version_number, 32);
             updateWriterPlayer.writeBitUnsignedValue((byte)TConfiguration.mapToPlay, 8);
             updateWriterPlayer.writeBitUnsignedValue((ushort)Common.serverFrameMs, 16);
@@ -457,7 +457,7 @@ namespace SelroBex
 
             updateWriterPlayer.reset();
             updateWriterPlayer.beginWriteBits();
-            updateWriterPlayer.writeBitUnsignedValue(3, 4);
+            updateWriterPlayer.writeBitUnsignedValue(3, Entity.numNetworkFrameBits);
             updateWriterPlayer.writeBitString(reason);
             updateWriterPlayer.finishWriteBits();
 
@@ -961,7 +961,7 @@ namespace SelroBex
                     updateGamersInGame();
                     updateNetPlayerData();
 
-                    updateWriter.writeBitUnsignedValue(8, 4);
+                    updateWriter.writeBitUnsignedValue(8, Entity.numNetworkFrameBits);
                     updateWriter.writeBitUnsignedValue((uint)curTickCount, 32);
                     updateWriter.writeBitUnsignedValue((ushort)Common.serverFrameMs, 10);
                     updateWriter.writeBitUnsignedValue((ushort)Common.clientUpdateRate, 3);
@@ -972,11 +972,11 @@ namespace SelroBex
 
                     if (updateWriter.getPosition() != 0 || updateWriter.writeBitsBitOffset != 0)
                     {
-                        updateWriter.writeBitUnsignedValue(13, 4);
+                        updateWriter.writeBitUnsignedValue(13, Entity.numNetworkFrameBits);
                     }
                     if (updateWriterReliable.getPosition() != 0 || updateWriterReliable.writeBitsBitOffset != 0)
                     {
-                        updateWriterReliable.writeBitUnsignedValue(13, 4);
+                        updateWriterReliable.writeBitUnsignedValue(13, Entity.numNetworkFrameBits);
                     }
 
                     updateWriter.finishWriteBits();

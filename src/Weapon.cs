@@ -258,7 +258,7 @@ namespace SelroBex
 
                                 // Mimic getting the message with the timestamps
                                 replayReader.beginReadBits();
-                                byte messageType = (byte)replayReader.readBitUnsignedValue(4);
+                                byte messageType = (byte)replayReader.readBitUnsignedValue(Entity.numNetworkFrameBits);
 
                                 if (messageType == 8)
                                 {
