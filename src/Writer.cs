@@ -240,7 +240,7 @@ namespace SelroBex
             int sy = (int)(v.Y * 255);
             int sz = (int)(v.Z * 255);
 
-            int largest = (int)Math.Max (Math.Max (Math.Abs(sx), Math.Abs(sy)), Math.Abs(sz));
+            int largest = Math.Max (Math.Max (Math.Abs(sx), Math.Abs(sy)), Math.Abs(sz));
 
             int numBits = numBitsForSignedValue(largest);
 
@@ -265,7 +265,7 @@ namespace SelroBex
             byte syl = (byte)((int)((v.Y - sy) * 255) & 0xff);
             short sz = (short)v.Z;
             if (v.Z < 0) sz -= 1;
-            byte szl = (byte)((int)((((float)v.Z - sz) * 255.0f)) & 0xff);
+            byte szl = (byte)((int)((v.Z - sz) * 255.0f) & 0xff);
 
 
             if (sx >= Common.minOffsetForCompactVectX && sx < Common.minOffsetForCompactVectX+(1<<Common.numBitsForCompactVectX)
