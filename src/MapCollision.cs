@@ -10,18 +10,18 @@ namespace SelroBex
 
         public static MapCollision load(ref Reader loader)
         {
-            MapCollision polyhedron = new MapCollision();
-            polyhedron.CopyFrom(Polyhedra.load(ref loader));
+            MapCollision collisionMap = new MapCollision();
+            collisionMap.CopyFrom(Polyhedra.load(ref loader));
 
-            polyhedron.numPolyhedronEntities = new int[polyhedron.polyhedron.Length];
-            polyhedron.polyhedronEntities = new Entity[polyhedron.polyhedron.Length][];
-            polyhedron.catchedPolyhedra = new int[polyhedron.polyhedron.Length];
-            polyhedron.catchPolyhedronWasTouched = new int[polyhedron.polyhedron.Length];
-            for (int index = 0; index < polyhedron.polyhedronEntities.Length; index++)
+            collisionMap.numPolyhedronEntities = new int[collisionMap.polyhedron.Length];
+            collisionMap.polyhedronEntities = new Entity[collisionMap.polyhedron.Length][];
+            collisionMap.catchedPolyhedra = new int[collisionMap.polyhedron.Length];
+            collisionMap.catchPolyhedronWasTouched = new int[collisionMap.polyhedron.Length];
+            for (int index = 0; index < collisionMap.polyhedronEntities.Length; index++)
             {
-                polyhedron.polyhedronEntities[index] = new Entity[1];
+                collisionMap.polyhedronEntities[index] = new Entity[1];
             }
-            return polyhedron;
+            return collisionMap;
         }
 
         public void CopyFrom(MapCollision cm)
@@ -71,16 +71,16 @@ namespace SelroBex
             int entityCollisionFlag,
             Entity ownEntity)
         {
-            int index1;
-            int index2;
+            int i;
+            int j;
 
             BoundingBox boundingBox = new BoundingBox();
-            int num1;
+            int ret;
             cEntity = null;
 
             if (entityCollisionFlag == 0)
             {
-                num1 = -1;
+                ret = -1;
             }
             else
             {
@@ -118,14 +118,14 @@ namespace SelroBex
                 boundingBox.max += lineBBox.max;
                 int numCatchedPolyhedra;
                 this.catchPolyhedra(ref boundingBox, originPolyhedronNum, out numCatchedPolyhedra, out this.catchedPolyhedra);
-                num1 = -1;
+                ret = -1;
                 cEntity = null;
-                for (index1 = 0; index1 < numCatchedPolyhedra; index1++)
+                for (i = 0; i < numCatchedPolyhedra; i++)
                 {
-                    for (index2 = 0; index2 < this.numPolyhedronEntities[this.catchedPolyhedra[index1]]; index2++)
+                    for (j = 0; j < this.numPolyhedronEntities[this.catchedPolyhedra[i]]; j++)
                     {
-                        Entity entity = this.polyhedronEntities[this.catchedPolyhedra[index1]][index2];
-                        if ((entity.flags & entityCollisionFlag) != 0 && (entity.flags & 1024 /* 10 */) == 0)
+                        Entity entity = this.polyhedronEntities[this.catchedPolyhedra[i]][j];
+                        if ((entity.flags & entityCollisionFlag) != 0 && (entity.flags & EntityDefines.ENTITY_FLAGS_DONT_COLLIDE_WITH_IT) == 0)
                         {
                             if (ownEntity == null || !((ownEntity == entity || ownEntity.owner == entity) || entity.owner == ownEntity))
                             {
@@ -136,7 +136,7 @@ namespace SelroBex
                                         ref normal, ref lineBBox, this.iMapCalcSet) != 0)
                                     {
                                         cEntity = entity;
-                                        num1 = 1;
+                                        ret = 1;
                                         collisionNormal = normal;
                                     }
                                 }
@@ -146,7 +146,7 @@ namespace SelroBex
                 }
             }
 
-            return num1;
+            return ret;
         }
 
         public int lineCollisionMapInt(
@@ -155,40 +155,40 @@ namespace SelroBex
             int originPolyhedronNum,
             ref Vector3 collisionNormal)
         {
-            int index1;
+            int i;
             Vector3 intersectionPoint = new Vector3();
-            int num4;
-            Polyhedron polyhedron1 = null;
-            polyhedron1 = this.polyhedron[originPolyhedronNum];
-            if (polyhedron1.pointInside(mdestination))
+            int ret;
+            Polyhedron currentPolyhedron = null;
+            currentPolyhedron = this.polyhedron[originPolyhedronNum];
+            if (currentPolyhedron.pointInside(mdestination))
             {
-                if (polyhedron1.unstick(ref mdestination) == false)
+                if (currentPolyhedron.unstick(ref mdestination) == false)
                 {
                     mdestination = morigin;
                 }
                 return -1;
             }
-            int index3 = originPolyhedronNum;
+            int nextPolyhedronNum = originPolyhedronNum;
             while (true)
             {
-                int num1 = 0;
-                int num2 = 0;
-                while (num2 < 2)
+                int enteredNeighbor = 0;
+                int pass = 0;
+                while (pass < 2)
                 {
-                    for (index1 = 0; index1 < polyhedron1.polygon.Length; index1++)
+                    for (i = 0; i < currentPolyhedron.polygon.Length; i++)
                     {
-                        if (num2 != 0 || polyhedron1.polygon[index1].neighbor.Length != 0)
+                        if (pass != 0 || currentPolyhedron.polygon[i].neighbor.Length != 0)
                         {
-                            if (num2 != 1 || polyhedron1.polygon[index1].neighbor.Length == 0)
+                            if (pass != 1 || currentPolyhedron.polygon[i].neighbor.Length == 0)
                             {
-                                if (polyhedron1.polygon[index1].lineIntersect(ref morigin, ref mdestination,
+                                if (currentPolyhedron.polygon[i].lineIntersect(ref morigin, ref mdestination,
                                     ref intersectionPoint, 1) != 0)
                                 {
-                                    if (polyhedron1.polygon[index1].neighbor.Length == 0)
+                                    if (currentPolyhedron.polygon[i].neighbor.Length == 0)
                                     {
                                         mdestination = intersectionPoint;
-                                        collisionNormal = polyhedron1.polygon[index1].n;
-                                        if (polyhedron1.unstick(ref mdestination) == false)
+                                        collisionNormal = currentPolyhedron.polygon[i].n;
+                                        if (currentPolyhedron.unstick(ref mdestination) == false)
                                         {
                                             mdestination = morigin;
                                         }
@@ -196,40 +196,40 @@ namespace SelroBex
                                     }
                                     else
                                     {
-                                        index3 = polyhedron1.polygon[index1].neighbor[0].polyhedronNum;
-                                        num1 = 1;
+                                        nextPolyhedronNum = currentPolyhedron.polygon[i].neighbor[0].polyhedronNum;
+                                        enteredNeighbor = 1;
                                         break;
                                     }
                                 }
                             }
                         }
                     }
-                    if (num1 != 0)
+                    if (enteredNeighbor != 0)
                     {
                         break;
                     }
-                    num2++;
+                    pass++;
                 }
-                if (num2 == 2)
+                if (pass == 2)
                 {
-                    num4 = 0;
+                    ret = 0;
                 }
                 else
                 {
-                    polyhedron1 = this.polyhedron[index3];
-                    if (!polyhedron1.pointInside(mdestination))
+                    currentPolyhedron = this.polyhedron[nextPolyhedronNum];
+                    if (!currentPolyhedron.pointInside(mdestination))
                     {
                         continue;
                     }
-                    if (polyhedron1.unstick(ref mdestination) == false)
+                    if (currentPolyhedron.unstick(ref mdestination) == false)
                     {
                         mdestination = morigin;
                     }
-                    num4 = -1;
+                    ret = -1;
                 }
                 break;
             }
-            return num4;
+            return ret;
         }
 
         public void getPolyhedronEntities(int polyhedronNum, out int numEntities, out Entity[] entities)
@@ -241,25 +241,25 @@ namespace SelroBex
         public void catchPolyhedra(ref BoundingBox volume, int startPolyhedronIndex,
             out int numCatchedPolyhedra, out int[] catchedPolyhedraList)
         {
-            int index1;
-            int index2;
+            int i;
+            int neighborPolyhedronNum;
             Polyhedron polyhedron = null;
             numCatchedPolyhedra = 0;
-            for (int index3 = 0; index3 < this.catchPolyhedronWasTouched.Length; index3++)
+            for (int polyhedronNum = 0; polyhedronNum < this.catchPolyhedronWasTouched.Length; polyhedronNum++)
             {
-                this.catchPolyhedronWasTouched[index3] = 0;
+                this.catchPolyhedronWasTouched[polyhedronNum] = 0;
             }
             polyhedron = this.polyhedron[startPolyhedronIndex];
             this.catchPolyhedronWasTouched[startPolyhedronIndex] = 1;
             this.catchedPolyhedra[numCatchedPolyhedra++] = startPolyhedronIndex;
-            for (index1 = 0; index1 < polyhedron.polygon.Length; index1++)
+            for (i = 0; i < polyhedron.polygon.Length; i++)
             {
-                if (polyhedron.polygon[index1].neighbor.Length != 0)
+                if (polyhedron.polygon[i].neighbor.Length != 0)
                 {
-                    index2 = polyhedron.polygon[index1].neighbor[0].polyhedronNum;
-                    if (this.catchPolyhedronWasTouched[index2] == 0)
+                    neighborPolyhedronNum = polyhedron.polygon[i].neighbor[0].polyhedronNum;
+                    if (this.catchPolyhedronWasTouched[neighborPolyhedronNum] == 0)
                     {
-                        this.recurseCatchPolyhedra(ref volume, index2, ref numCatchedPolyhedra);
+                        this.recurseCatchPolyhedra(ref volume, neighborPolyhedronNum, ref numCatchedPolyhedra);
                     }
                 }
             }
@@ -269,8 +269,8 @@ namespace SelroBex
         private void recurseCatchPolyhedra(ref BoundingBox volume, int currentPolyhedronIndex,
             ref int numCatchedPolyhedra)
         {
-            int num1;
-            int num2;
+            int i;
+            int neighborPolyhedronNum;
             Polyhedron polyhedron = null;
             polyhedron = this.polyhedron[currentPolyhedronIndex];
             this.catchPolyhedronWasTouched[currentPolyhedronIndex] = 1;
@@ -279,14 +279,14 @@ namespace SelroBex
                 return;
             }
             this.catchedPolyhedra[numCatchedPolyhedra++] = currentPolyhedronIndex;
-            for (num1 = 0; num1 < polyhedron.polygon.Length; num1++)
+            for (i = 0; i < polyhedron.polygon.Length; i++)
             {
-                if (polyhedron.polygon[num1].neighbor.Length != 0)
+                if (polyhedron.polygon[i].neighbor.Length != 0)
                 {
-                    num2 = polyhedron.polygon[num1].neighbor[0].polyhedronNum;
-                    if (this.catchPolyhedronWasTouched[num2] == 0)
+                    neighborPolyhedronNum = polyhedron.polygon[i].neighbor[0].polyhedronNum;
+                    if (this.catchPolyhedronWasTouched[neighborPolyhedronNum] == 0)
                     {
-                        this.recurseCatchPolyhedra(ref volume, num2, ref numCatchedPolyhedra);
+                        this.recurseCatchPolyhedra(ref volume, neighborPolyhedronNum, ref numCatchedPolyhedra);
                     }
                 }
             }
@@ -299,13 +299,13 @@ namespace SelroBex
             this.catchPolyhedronWasTouched = new int[cm.catchedPolyhedra.Length];
             this.numPolyhedronEntities = new int[cm.polyhedron.Length];
             this.polyhedronEntities = new Entity[cm.polyhedron.Length][];
-            for (int index1 = 0; index1 < cm.polyhedronEntities.Length; index1++)
+            for (int i = 0; i < cm.polyhedronEntities.Length; i++)
             {
-                this.numPolyhedronEntities[index1] = cm.numPolyhedronEntities[index1];
-                this.polyhedronEntities[index1] = new Entity[cm.polyhedronEntities[index1].Length];
-                for (int index2 = 0; index2 < cm.polyhedronEntities[index1].Length; index2++)
+                this.numPolyhedronEntities[i] = cm.numPolyhedronEntities[i];
+                this.polyhedronEntities[i] = new Entity[cm.polyhedronEntities[i].Length];
+                for (int j = 0; j < cm.polyhedronEntities[i].Length; j++)
                 {
-                    this.polyhedronEntities[index1][index2] = cm.polyhedronEntities[index1][index2];
+                    this.polyhedronEntities[i][j] = cm.polyhedronEntities[i][j];
                 }
             }
         }
