@@ -12,7 +12,7 @@ public class MapVisibility
 	{
 		int i;
 
-		int numPolyhedra = 0;
+		int numEntities = 0;
 		Entity[] entities = null;
 
 		Entity entity;
@@ -21,14 +21,14 @@ public class MapVisibility
 		PolyhedronPVS polyhedronPVS = null;
 		try
 		{
-			mapCollision = referenceLocation.getMap().getClientCollisionMap(0);
+			mapCollision = referenceLocation.getMap().getClientCollisionMap(Common.VIS_COLLISION_MAP);
 
-			polyhedronPVS = referenceLocation.getMap().getPVS(referenceLocation.getPolyhedronNum(0));
+			polyhedronPVS = referenceLocation.getMap().getPVS(referenceLocation.getPolyhedronNum(Common.VIS_COLLISION_MAP));
 		}
 		catch
 		{
  		}
-		originPolyhedronNum = referenceLocation.getPolyhedronNum(0);
+		originPolyhedronNum = referenceLocation.getPolyhedronNum(Common.VIS_COLLISION_MAP);
 		if (polyhedronVisible == null || polyhedronVisible.Length != mapCollision.polyhedron.Length)
 		{
 			this.polyhedronVisible = new int[mapCollision.polyhedron.Length];
@@ -43,7 +43,7 @@ public class MapVisibility
 		numVisiblePolyhedra = 0;
         numVisibleEntities = 0;
 		numPossibleVisibleEntities = 0;
-        for (i = 0; i < 1024; i++)
+        for (i = 0; i < MAX_VISIBLE_ENTITIES; i++)
         {
             visibleEntity[i] = null;
             possibleVisibleEntity[i] = null;
@@ -53,7 +53,7 @@ public class MapVisibility
 		{
 			polyhedronVisible[polyhedronPVS.visiblePolyhedron[i]] = 1;
 		}
-		recourseScenePolyhedraVisibility(referenceLocation.getPolyhedronNum(0), ref intersectionData, mapCollision);
+		recourseScenePolyhedraVisibility(referenceLocation.getPolyhedronNum(Common.VIS_COLLISION_MAP), ref intersectionData, mapCollision);
 
 		for (i=0; i<polyhedronPVS.possibleVisiblePolyhedron.Length; i++)
 		{
@@ -63,13 +63,13 @@ public class MapVisibility
 				polyhedronVisible[p] = 1;
 			}
 
-			mapCollision.getPolyhedronEntities(p, out numPolyhedra, out entities);
+			mapCollision.getPolyhedronEntities(p, out numEntities, out entities);
 
-			for (int j=0; j<numPolyhedra; j++)
+			for (int j=0; j<numEntities; j++)
 			{
 				entity = entities[j];
 				
-                if (numPossibleVisibleEntities < 1024)
+                if (numPossibleVisibleEntities < MAX_VISIBLE_ENTITIES)
                 {
                     possibleVisibleEntity[numPossibleVisibleEntities++] = entity;
                 }                
@@ -78,7 +78,7 @@ public class MapVisibility
 				{				
 					if (isEntityBBoxVisible(entity, polyhedronVisible))
 			        {
-		                if (numVisibleEntities < 1024)
+		                if (numVisibleEntities < MAX_VISIBLE_ENTITIES)
 		                {
 		                    visibleEntity[numVisibleEntities++] = entity;
 		                }
@@ -93,7 +93,7 @@ public class MapVisibility
 		int numPolyhedra;
 		int[] polyhedra;
 		
-		currentEntity.location.catchPolyhedra(0, ref currentEntity.visibilityBBox, currentEntity.location.getPolyhedronNum(0), out numPolyhedra, out polyhedra);
+		currentEntity.location.catchPolyhedra(Common.VIS_COLLISION_MAP, ref currentEntity.visibilityBBox, currentEntity.location.getPolyhedronNum(Common.VIS_COLLISION_MAP), out numPolyhedra, out polyhedra);
 		for (int j=0; j<numPolyhedra; j++)
 		{
 			if (polyhedronVisible[polyhedra[j]] == 2)
@@ -110,10 +110,10 @@ public class MapVisibility
 	public int[] visiblePolyhedron;
     private int[] polyhedronVisitedByRecoursion;
 	
-	public Entity[] visibleEntity = new Entity[1024];
+	public Entity[] visibleEntity = new Entity[MAX_VISIBLE_ENTITIES];
     public int numVisibleEntities;
 	
-	public Entity[] possibleVisibleEntity = new Entity[1024];
+	public Entity[] possibleVisibleEntity = new Entity[MAX_VISIBLE_ENTITIES];
 	public int numPossibleVisibleEntities;
 
     private const int MAX_RECOURSION_DEPTH = 64;
