@@ -122,7 +122,7 @@ namespace SelroBex
         public bool removeEntity(int entityId)
         {
             int index;
-            bool flag = false;
+            bool removed = false;
 
             for (index = 0; index < this.numEntities; index++)
             {
@@ -132,7 +132,7 @@ namespace SelroBex
                     {
                         this.entity[index].Dispose();
                         this.entity[index] = null;
-                        flag = true;
+                        removed = true;
                     }
                 }
             }
@@ -144,11 +144,11 @@ namespace SelroBex
                     {
                         this.newEntity[index].Dispose();
                         this.newEntity[index] = null;
-                        flag = true;
+                        removed = true;
                     }
                 }
             }
-            return flag;
+            return removed;
         }
 
         public EntityPlayer findPlayerEntityForGamer(int gamerId)
@@ -195,7 +195,7 @@ namespace SelroBex
         public int getNextSpawningPlayerEntity(int gamerId)
         {
             int index;
-            int received = 0;
+            int startIndex = 0;
             int numAvailablePlayers = 0;
             EntityPlayer entityPlayer = null;
 
@@ -211,11 +211,11 @@ namespace SelroBex
                 entityPlayer = this.getNextPlayerEntity_playerList[index] as EntityPlayer;
                 if (entityPlayer != null)
                 {
-                    if ((entityPlayer.clCurrentSvFlags & 16777216 /* 24 */) == 0)
+                    if ((entityPlayer.clCurrentSvFlags & (int)FLAGS.PLAYER_NO_RESPAWN) == 0)
                     {
                         if (entityPlayer.controllingGamerId == gamerId)
                         {
-                            received = index + 1;
+                            startIndex = index + 1;
                             break;
                         }
                     }
@@ -224,10 +224,10 @@ namespace SelroBex
 
             for (index = 0; index < numAvailablePlayers; index++)
             {
-                entityPlayer = this.getNextPlayerEntity_playerList[(received + index) % numAvailablePlayers] as EntityPlayer;
+                entityPlayer = this.getNextPlayerEntity_playerList[(startIndex + index) % numAvailablePlayers] as EntityPlayer;
                 if (entityPlayer != null)
                 {
-                    if ((entityPlayer.clCurrentSvFlags & 16777216 /* 24 */) == 0)
+                    if ((entityPlayer.clCurrentSvFlags & (int)FLAGS.PLAYER_NO_RESPAWN) == 0)
                     {
                         break;
                     }
