@@ -26,7 +26,7 @@ namespace SelroBex
                     default:
                         break;
 
-                    case 1:
+                    case Entity.XC_ENTITY_TYPE_PLAYER_SPAWN:
                         entity = EntityPlayerSpawn.load(map, ref loader);
                         break;
 
@@ -45,7 +45,7 @@ namespace SelroBex
                         entity = EntityItem.load(entityType, map, ref loader);
                         break;
 
-                    case 14:
+                    case Entity.XC_ENTITY_TYPE_TELEPORTER:
                         entity = EntityTeleporter.load(map, ref loader);
                         break;
 
@@ -100,7 +100,7 @@ namespace SelroBex
                 {
                     if ((this.entity[index].flags & 134217728 /* 27 */) == 0)
                     {
-                        updateDataReliable.writeBitUnsignedValue(6, 4);
+                        updateDataReliable.writeBitUnsignedValue(6, Entity.numNetworkFrameBits);
                         updateDataReliable.writeBitUnsignedValue((ushort)this.entity[index].getEntityId(),
                             Entity.numEntityIdBits);
                     }
@@ -117,7 +117,7 @@ namespace SelroBex
                 {
                     if ((this.entity[index].flags & 134217728 /* 27 */) == 0)
                     {
-                        updateDataReliable.writeBitUnsignedValue(6, 4);
+                        updateDataReliable.writeBitUnsignedValue(6, Entity.numNetworkFrameBits);
                         updateDataReliable.writeBitUnsignedValue((ushort)this.entity[index].getEntityId(),
                             Entity.numEntityIdBits);
                     }
