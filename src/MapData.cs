@@ -37,7 +37,7 @@ namespace SelroBex
             intersectBBox_vv = new float[3];
             intersectBBox_bboxminv = new float[3];
             intersectBBox_bboxmaxv = new float[3];
-            location_setPosition_tmpPolyhedronNum = new int[3];
+            location_setPosition_tmpPolyhedronNum = new int[Common.NUM_COLLISION_MAPS];
         }
 
     }

@@ -51,7 +51,7 @@ namespace SelroBex {
 			}
 			
 			result.location = MapLocation.create( location, null);
-			for( int i = 0; i < 3; ++i ) {
+			for( int i = 0; i < Common.NUM_COLLISION_MAPS; ++i ) {
 				if( i == 0 || i == 1 ) {
 					continue;
 				}

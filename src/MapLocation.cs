@@ -17,7 +17,7 @@ namespace SelroBex
         Vector3 position = new Vector3();
         //the polyhedron that the entity 
         //is currently positioned is, -1 is not inside any polyhedron
-        int[] collisionMapPolyhedronNum = new int[3];
+        int[] collisionMapPolyhedronNum = new int[Common.NUM_COLLISION_MAPS];
         bool attached;              
         // true if this is a location of an entity or monk, so that we know that
         // 'removeEntityBeforeMove' and 'addEntityAfterMove' should be called
@@ -28,7 +28,7 @@ namespace SelroBex
 
         private MapLocation()
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Common.NUM_COLLISION_MAPS; i++)
             {
                 collisionMapPolyhedronNum[i] = -1;
             }
@@ -213,7 +213,7 @@ namespace SelroBex
         public void copyLocationDataFrom(MapLocation mapLocation)
         {
             position = mapLocation.position;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Common.NUM_COLLISION_MAPS; i++)
             {
                 if (collisionMapPolyhedronNum[i] != -1)
                 {
@@ -231,7 +231,7 @@ namespace SelroBex
             Console.Write(position.Y);
             Console.Write(" ");
             Console.Write(position.Z);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Common.NUM_COLLISION_MAPS; i++)
             {
                 Console.Write(" polyhedron ");
                 Console.Write(collisionMapPolyhedronNum[i]);
@@ -245,7 +245,7 @@ namespace SelroBex
 
             attached = true;
 
-            for (i = 0; i < 3; i++)
+            for (i = 0; i < Common.NUM_COLLISION_MAPS; i++)
             {
                 // Only move if position is known, which it isnt if -1
                 if (collisionMapPolyhedronNum[i] != -1)
@@ -265,7 +265,7 @@ namespace SelroBex
 
             attached = false;
 
-            for (i = 0; i < 3; i++)
+            for (i = 0; i < Common.NUM_COLLISION_MAPS; i++)
             {
                 // Only remove if we had a position to begin with, which we hadnt if -1
                 if (collisionMapPolyhedronNum[i] != -1)
@@ -484,7 +484,7 @@ namespace SelroBex
             MapCollision[] collisionMaps = map.getCollisionMaps(clientLocation);
             MapCalcSet cs = (collisionMaps[(int)Entity.size_type.NORMAL]).iMapCalcSet;
 
-            for (i = 0; i < 3; i++)
+            for (i = 0; i < Common.NUM_COLLISION_MAPS; i++)
             {
                 if (collisionMapPolyhedronNum[i] == -1)
                 {
@@ -501,7 +501,7 @@ namespace SelroBex
             }
 
             position = newPosition;
-            for (i = 0; i < 3; i++)
+            for (i = 0; i < Common.NUM_COLLISION_MAPS; i++)
             {
                 collisionMapPolyhedronNum[i] = cs.location_setPosition_tmpPolyhedronNum[i];
             }

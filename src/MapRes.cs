@@ -64,25 +64,25 @@ public class MapRes
 		map.iMapFloorplan = null;
 
 		TConfiguration.loadPercentage = 10;
-		map.collisionMap = new MapCollision[3];
-		for (int i = 0; i < 3; i++)
+		map.collisionMap = new MapCollision[Common.NUM_COLLISION_MAPS];
+		for (int i = 0; i < Common.NUM_COLLISION_MAPS; i++)
 		{
 			map.collisionMap[i] = MapCollision.load(ref loader);
-			TConfiguration.loadPercentage = 10 + (i + 1) * (30 / 3);
+			TConfiguration.loadPercentage = 10 + (i + 1) * (30 / Common.NUM_COLLISION_MAPS);
 		}
 
-        map.clientCollisionMap = new MapCollision[3];
-        for (int i = 0; i < 3; i++)
+        map.clientCollisionMap = new MapCollision[Common.NUM_COLLISION_MAPS];
+        for (int i = 0; i < Common.NUM_COLLISION_MAPS; i++)
         {
             map.clientCollisionMap[i] = new MapCollision(map.collisionMap[i]);
         }
 
 		BoundingBox bboxForPolyhedra = new BoundingBox();
 
-		for (int i=0; i<map.collisionMap[0].polyhedron.Length; i++)
+		for (int i=0; i<map.collisionMap[Common.VIS_COLLISION_MAP].polyhedron.Length; i++)
 		{
-			bboxForPolyhedra.min = Vector3.Min(bboxForPolyhedra.min, map.collisionMap[0].polyhedron[i].bbox.min);
-			bboxForPolyhedra.max = Vector3.Max(bboxForPolyhedra.max, map.collisionMap[0].polyhedron[i].bbox.max);
+			bboxForPolyhedra.min = Vector3.Min(bboxForPolyhedra.min, map.collisionMap[Common.VIS_COLLISION_MAP].polyhedron[i].bbox.min);
+			bboxForPolyhedra.max = Vector3.Max(bboxForPolyhedra.max, map.collisionMap[Common.VIS_COLLISION_MAP].polyhedron[i].bbox.max);
 		}
 		Common.minOffsetForCompactVectX = (short)(bboxForPolyhedra.min.X-1);
 		Common.minOffsetForCompactVectY = (short)(bboxForPolyhedra.min.Y-1);
@@ -91,8 +91,8 @@ public class MapRes
 		Common.numBitsForCompactVectY = (byte)Writer.numBitsForUnsignedValue((uint)(bboxForPolyhedra.max.Y-bboxForPolyhedra.min.Y+1));
 		Common.numBitsForCompactVectZ = (byte)Writer.numBitsForUnsignedValue((uint)(bboxForPolyhedra.max.Z-bboxForPolyhedra.min.Z+1));
 
-		map.pvs = new PolyhedronPVS[map.collisionMap[0].polyhedron.Length];
-		for (int i=0; i<map.collisionMap[0].polyhedron.Length; i++)
+		map.pvs = new PolyhedronPVS[map.collisionMap[Common.VIS_COLLISION_MAP].polyhedron.Length];
+		for (int i=0; i<map.collisionMap[Common.VIS_COLLISION_MAP].polyhedron.Length; i++)
 		{
 			map.pvs[i] = PolyhedronPVS.load(ref loader);
 		}
@@ -293,7 +293,7 @@ public class MapRes
 				iMapVisibility.visibleEntity,
                 iMapVisibility.numPossibleVisibleEntities,
                 iMapVisibility.possibleVisibleEntity,
-				clientCollisionMap[0].iMapCalcSet);
+				clientCollisionMap[Common.VIS_COLLISION_MAP].iMapCalcSet);
 		}
 
 		// render avatar first person view
