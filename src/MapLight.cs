@@ -59,7 +59,7 @@ namespace SelroBex {
 			}
 			result.range = lightRange;
 			result.color = lightColor;
-			if(shadowmapIndex == -1) {
+			if(shadowmapIndex == ALWAYS_PRESENT_MAP_LIGHT_GROUP) {
 				result.color *= 2.0f;
 			}
 			result.flags = lightFlags;
@@ -103,10 +103,10 @@ namespace SelroBex {
 			location.setPosition( position );
 			bbox.min = location.getPosition() - new Vector3( range, range, range );
 			bbox.max = location.getPosition() + new Vector3( range, range, range );
-			numTouchedPolyhedra = 0;	int[] temp;
-			location.catchPolyhedra( 0, ref bbox, location.getPolyhedronNum(0), out numTouchedPolyhedra, out temp );
+			numTouchedPolyhedra = 0;	int[] catchedPolyhedraList;
+			location.catchPolyhedra( Common.VIS_COLLISION_MAP, ref bbox, location.getPolyhedronNum(Common.VIS_COLLISION_MAP), out numTouchedPolyhedra, out catchedPolyhedraList );
 			for (int i = 0; i < numTouchedPolyhedra && i < MAX_TOUCHED_POLYHEDRA; ++i) {
-				touchedPolyhedron[i] = temp[i];
+				touchedPolyhedron[i] = catchedPolyhedraList[i];
 			}
 			if( numTouchedPolyhedra > MAX_TOUCHED_POLYHEDRA ) {
 				numTouchedPolyhedra = MAX_TOUCHED_POLYHEDRA;
@@ -138,7 +138,7 @@ namespace SelroBex {
 			}
 			isVisible = true;
 
-			if( polyhedronVisibilityFromUser[location.getPolyhedronNum(0)] == 0 ) {
+			if( polyhedronVisibilityFromUser[location.getPolyhedronNum(Common.VIS_COLLISION_MAP)] == 0 ) {
 				isVisible = false;
 				return;
 			}
