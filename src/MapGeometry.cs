@@ -40,9 +40,9 @@ namespace SelroBex {
 			}
 			
 			//load shadowmaps
-			int num = loader.readInt();
-			result.shadowmap = new Texture[num][];
-			for( i = 0; i < num; ++i ) {
+			int numShadowmapGroups = loader.readInt();
+			result.shadowmap = new Texture[numShadowmapGroups][];
+			for( i = 0; i < numShadowmapGroups; ++i ) {
 				result.numShadowmaps = loader.readInt();
 				result.shadowmap[i] = new Texture[result.numShadowmaps];
 				for( j = 0; j < result.numShadowmaps; ++j ) {
