@@ -245,28 +245,28 @@ namespace SelroBex {
 
 			// Try 'directly ' above the position.
 			Vector3 position2 = position;
-			position2.Y+=16.0001f;
+			position2.Y+=Common.STAIR_STEP_SIZE;
 			currentPolygon = getFloorplanPolygonForPosition( ref position2 );
 			if( currentPolygon != -1 && pointOnFloorplanPolygon( ref position2, currentPolygon ) == true ) {
 				return currentPolygon;
 			}
 
-			position2 = position + new Vector3( FLOORPLAN_POINT_GRIDSIZE, 16.0001f, 0 );
+			position2 = position + new Vector3( FLOORPLAN_POINT_GRIDSIZE, Common.STAIR_STEP_SIZE, 0 );
 			currentPolygon = getFloorplanPolygonForPosition( ref position2 );
 			if( currentPolygon != -1 && pointOnFloorplanPolygon( ref position2, currentPolygon ) == true ) {
 				return currentPolygon;
 			}
-			position2 = position + new Vector3( -FLOORPLAN_POINT_GRIDSIZE, 16.0001f, 0 );
+			position2 = position + new Vector3( -FLOORPLAN_POINT_GRIDSIZE, Common.STAIR_STEP_SIZE, 0 );
 			currentPolygon = getFloorplanPolygonForPosition( ref position2 );
 			if( currentPolygon != -1 && pointOnFloorplanPolygon( ref position2, currentPolygon ) == true ) {
 				return currentPolygon;
 			}
-			position2 = position + new Vector3( 0, 16.0001f, FLOORPLAN_POINT_GRIDSIZE );
+			position2 = position + new Vector3( 0, Common.STAIR_STEP_SIZE, FLOORPLAN_POINT_GRIDSIZE );
 			currentPolygon = getFloorplanPolygonForPosition( ref position2 );
 			if( currentPolygon != -1 && pointOnFloorplanPolygon( ref position2, currentPolygon ) == true ) {
 				return currentPolygon;
 			}
-			position2 = position + new Vector3( 0, 16.0001f, -FLOORPLAN_POINT_GRIDSIZE );
+			position2 = position + new Vector3( 0, Common.STAIR_STEP_SIZE, -FLOORPLAN_POINT_GRIDSIZE );
 			currentPolygon = getFloorplanPolygonForPosition( ref position2 );
 			if( currentPolygon != -1 && pointOnFloorplanPolygon( ref position2, currentPolygon ) == true ) {
 				return currentPolygon;
