@@ -100,21 +100,21 @@ namespace SelroBex
                 switch (axis) {
                 case 0:
                     if (center.X < origin.X)
-                        normal = new Vector3(0, 0, 0) + new Vector3(1, 0, 0);
+                        normal = new Vector3(1, 0, 0);
                     else
-                        normal = new Vector3(0, 0, 0) + new Vector3(-1, 0, 0);
+                        normal = new Vector3(-1, 0, 0);
                     break;
                 case 1:
                     if (center.Y < origin.Y)
-                        normal = new Vector3(0, 0, 0) + new Vector3(0, 1, 0);
+                        normal = new Vector3(0, 1, 0);
                     else
-                        normal = new Vector3(0, 0, 0) + new Vector3(0, -1, 0);
+                        normal = new Vector3(0, -1, 0);
                     break;
                 case 2:
                     if (center.Z < origin.Z)
-                        normal = new Vector3(0, 0, 0) + new Vector3(0, 0, 1);
+                        normal = new Vector3(0, 0, 1);
                     else
-                        normal = new Vector3(0, 0, 0) + new Vector3(0, 0, -1);
+                        normal = new Vector3(0, 0, -1);
                     break;
                 }
 
