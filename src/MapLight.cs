@@ -151,7 +151,7 @@ namespace SelroBex {
 						Entity entity = visibleEntitiesFromUser[ i ];
 						if( ( entity.model != null || ( entity.flags & ( 1 << 22 ) ) != 0 ) ) {
 							
-							if( ( entity.flags & ( 1 << 2 ) ) == 0 &&
+							if( ( entity.flags & Entity.Flag.EF_NO_CLIENT_DRAW ) == 0 &&
 							   bbox.intersect( ref entity.visibilityBBox ) ) {	// if it's within the lights bounding box
 								
 								if( numLightedEntities < MAX_LIGHTED_ENTTIIES ) {
