@@ -36,7 +36,7 @@ namespace SelroBex
             addMenuEntry(new MenuEntryGameReplay(0.2f, 0.35f, 0.6f, 0.1f, 0, this, menu));
             addMenuEntry(new MenuEntryGameReplay(0.2f, 0.45f, 0.6f, 0.1f, 1, this, menu));
             addMenuEntry(new MenuEntryGameReplay(0.2f, 0.55f, 0.6f, 0.1f, 2, this, menu));
-            addMenuEntry(new MenuEntryChangeMenu(0.2f, 0.65f, 0.6f, 0.1f, "Back", 11, menu));
+            addMenuEntry(new MenuEntryChangeMenu(0.2f, 0.65f, 0.6f, 0.1f, "Back", TConfiguration.MENUID_REPLAYS, menu));
             addMenuEntry(new MenuEntryNonselectable(0.2f, 0.75f, 0.6f, 0.1f, menu));
             addMenuEntry(new MenuEntryNonselectable(0.2f, 0.85f, 0.6f, 0.1f, menu));
             addMenuEntry(new MenuEntryStaticLabel(0.225f, 0.775f, 0.2f, 0.05f, 17,
@@ -72,7 +72,7 @@ namespace SelroBex
         {
             if (menuButtons.backPressed)
             {
-                iMenu.changeMenu(11);
+                iMenu.changeMenu(TConfiguration.MENUID_REPLAYS);
             }
 
             if (wantedReplayInfoList != null)

@@ -19,7 +19,7 @@ namespace SelroBex
             addMenuEntry(new MenuEntryStaticImage(0.21875f, 0.35f, 0.5625f, 0.5f, 25, ResInterfaceTexture.controlsImageBackgroundRectangle, false, false, menu));
             addMenuEntry(new MenuEntryStaticImage(0.21875f, 0.35f, 0.5625f, 0.5f, 26, ResInterfaceTexture.controlsImageForegroundRectangle, false, true, menu));
 
-            addMenuEntry(new MenuEntryChangeMenu(0.2f,  0.85f, 0.6f,  0.1f, "Back", 18, menu));
+            addMenuEntry(new MenuEntryChangeMenu(0.2f,  0.85f, 0.6f,  0.1f, "Back", TConfiguration.MENUID_HELP, menu));
 
 
 
@@ -60,7 +60,7 @@ namespace SelroBex
         {
             if (menuButtons.backPressed)
             {
-                iMenu.changeMenu(18);
+                iMenu.changeMenu(TConfiguration.MENUID_HELP);
             }
             base.update(ms, menuButtons);
         }
