@@ -116,8 +116,8 @@ namespace SelroBex
                 int w, h;
                 w = r.Right - r.Left;
                 h = r.Bottom - r.Top;
-                r.X -= (int)((float)(w * destinationRectangleScale - w) * 0.5f);
-                r.Y -= (int)((float)(h * destinationRectangleScale - h) * 0.5f);
+                r.X -= (int)((w * destinationRectangleScale - w) * 0.5f);
+                r.Y -= (int)((h * destinationRectangleScale - h) * 0.5f);
                 r.Width = (int)((float)w * destinationRectangleScale);
                 r.Height = (int)((float)h * destinationRectangleScale);
             }
@@ -153,7 +153,7 @@ namespace SelroBex
             {
                 r.X -= r.Width;
             }
-            r.Width = (int) (r.Width / numDigits);
+            r.Width = r.Width / numDigits;
             drawNumber_stringBuilder.Remove(0, drawNumber_stringBuilder.Length);
             drawNumber_stringBuilder.Append(number);
             while (drawNumber_stringBuilder.Length < numDigits)
@@ -174,25 +174,25 @@ namespace SelroBex
 
         protected void drawNumberString(int number, bool drawToLeft, SpriteBatch spriteBatch)
         {
-            float scale = 1.0f;
-            float scaleX = 1.0f;            
+            float scaleX = 1.0f;
+            float scaleY = 1.0f;            
             drawNumber_stringBuilder.Remove(0, drawNumber_stringBuilder.Length);
             drawNumber_stringBuilder.Append(number);
             Vector2 fontSize = GameApp.hudFont.MeasureString(drawNumber_stringBuilder);
             Vector2 fs = fontSize;
             fs.X = fs.X / Camera.iCamera.viewportWidth;
             fs.Y = fs.Y / Camera.iCamera.viewportHeight;
-            scaleX = size.Y / fs.Y;
-            scale = scaleX;
-            fs.X = fs.X * scale;
-            fs.Y = fs.Y * scaleX;
+            scaleY = size.Y / fs.Y;
+            scaleX = scaleY;
+            fs.X = fs.X * scaleX;
+            fs.Y = fs.Y * scaleY;
             if (fs.X > size.X)
             {                
-                scale = size.X / fs.X;
-                scaleX = scale;
+                scaleX = size.X / fs.X;
+                scaleY = scaleX;
             }
-            fs.X = fontSize.X * scale;
-            fs.Y = fontSize.Y * scaleX;
+            fs.X = fontSize.X * scaleX;
+            fs.Y = fontSize.Y * scaleY;
             Vector2 pos = new Vector2();
             if (drawToLeft == false)
             {
@@ -205,8 +205,7 @@ namespace SelroBex
                 pos.Y = (int)(position.Y * Camera.iCamera.viewportHeight);
                 pos.X -= fs.X;
             }
-            Vector2 scale2 = new Vector2(scale, scaleX);
-            spriteBatch.DrawString(GameApp.hudFont, drawNumber_stringBuilder, pos, MENU_ENTRY_TEXT_COLOR, 0.0f, new Vector2(0.0f, 0.0f), scale2, SpriteEffects.None, 0.0f);
+            spriteBatch.DrawString(GameApp.hudFont, drawNumber_stringBuilder, pos, MENU_ENTRY_TEXT_COLOR, 0.0f, new Vector2(0.0f, 0.0f), new Vector2(scaleX, scaleY), SpriteEffects.None, 0.0f);
         }
 
         protected void drawString(string str, SpriteBatch spriteBatch)
@@ -221,40 +220,39 @@ namespace SelroBex
 
         protected void drawString(string str, Color color, SpriteBatch spriteBatch, Vector2 position, Vector2 size)
         {
-            float scale = 1.0f;
             float scaleX = 1.0f;
+            float scaleY = 1.0f;
             // Compute postions
-            Vector2 position2;
-            Vector2 size2;
-            size2 = new Vector2(size.X * 0.9f, size.Y * 0.9f);
-            position2 = new Vector2(position.X + size.X * 0.05f, position.Y + size.Y * 0.05f);
+            Vector2 textPosition;
+            Vector2 textSize;
+            textSize = new Vector2(size.X * 0.9f, size.Y * 0.9f);
+            textPosition = new Vector2(position.X + size.X * 0.05f, position.Y + size.Y * 0.05f);
 
             Vector2 fontSize = GameApp.hudFont.MeasureString(str);
             Vector2 unscaledFontSize = fontSize;
-            Vector2 areaSize = new Vector2(size2.X * Camera.iCamera.viewportWidth, size2.Y * Camera.iCamera.viewportHeight);
+            Vector2 areaSize = new Vector2(textSize.X * Camera.iCamera.viewportWidth, textSize.Y * Camera.iCamera.viewportHeight);
             fontSize.X = fontSize.X / Camera.iCamera.viewportWidth;
             fontSize.Y = fontSize.Y / Camera.iCamera.viewportHeight;
-            scaleX = size2.Y / fontSize.Y;
-            scale = scaleX;
-            fontSize.X *= scale;
-            fontSize.Y *= scaleX;
-            if (fontSize.X > size2.X)
+            scaleY = textSize.Y / fontSize.Y;
+            scaleX = scaleY;
+            fontSize.X *= scaleX;
+            fontSize.Y *= scaleY;
+            if (fontSize.X > textSize.X)
             {
-                scale *= size2.X / fontSize.X;
-                scaleX *= size2.X / fontSize.X;
+                scaleX *= textSize.X / fontSize.X;
+                scaleY *= textSize.X / fontSize.X;
             }
 
             Vector2 pos = new Vector2();            
-            pos.X = (int)(position2.X * Camera.iCamera.viewportWidth);
-            pos.Y = (int)(position2.Y * Camera.iCamera.viewportHeight);
+            pos.X = (int)(textPosition.X * Camera.iCamera.viewportWidth);
+            pos.Y = (int)(textPosition.Y * Camera.iCamera.viewportHeight);
             if (drawCentered == true)
             {
-                pos.X += (areaSize.X - unscaledFontSize.X * scale) * 0.5f;
+                pos.X += (areaSize.X - unscaledFontSize.X * scaleX) * 0.5f;
             }
-            pos.Y += (areaSize.Y - unscaledFontSize.Y * scaleX) * 0.5f;
+            pos.Y += (areaSize.Y - unscaledFontSize.Y * scaleY) * 0.5f;
 
-            Vector2 scale2 = new Vector2(scale, scaleX);
-            spriteBatch.DrawString(GameApp.hudFont, str, pos, color, 0.0f, new Vector2(0.0f, 0.0f), scale2, SpriteEffects.None, 0.0f);             
+            spriteBatch.DrawString(GameApp.hudFont, str, pos, color, 0.0f, new Vector2(0.0f, 0.0f), new Vector2(scaleX, scaleY), SpriteEffects.None, 0.0f);             
         }
 
 
