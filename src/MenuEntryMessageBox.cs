@@ -72,8 +72,7 @@ public class MenuEntryMessageBox : MenuEntryBase
         overallTextHeight = 0f;
         messageStrings.Clear();
 
-        string tmpMessage = message;
-        string [] longStrings = tmpMessage.Split(new char[]{'\n'});
+        string [] longStrings = message.Split(new char[]{'\n'});
         foreach (string inLongString in longStrings)
         {
             string[] words = inLongString.Split(new char[]{' '});
@@ -90,12 +89,12 @@ public class MenuEntryMessageBox : MenuEntryBase
                         break;
                     restWords = testString;
                 }
-                Vector2 size2 = GameApp.hudFont.MeasureString(restWords);
-                size2 *= stringScale;
-                Vector2 strPos = new Vector2((float)textRectanglePosition.X/(float)Camera.iCamera.viewportWidth, (float)overallTextHeight / (float)Camera.iCamera.viewportHeight);
-                Vector2 strSize = new Vector2((float)size2.X/(float)Camera.iCamera.viewportWidth,
-                    size2.Y / (float)Camera.iCamera.viewportHeight);
-                overallTextHeight += size2.Y;
+                Vector2 lineSize = GameApp.hudFont.MeasureString(restWords);
+                lineSize *= stringScale;
+                Vector2 strPos = new Vector2(textRectanglePosition.X/(float)Camera.iCamera.viewportWidth, overallTextHeight / (float)Camera.iCamera.viewportHeight);
+                Vector2 strSize = new Vector2(lineSize.X/(float)Camera.iCamera.viewportWidth,
+                    lineSize.Y / (float)Camera.iCamera.viewportHeight);
+                overallTextHeight += lineSize.Y;
                 messageStrings.Add(new MessageBoxString(restWords, strPos, strSize));
             }
         }
