@@ -126,7 +126,7 @@ namespace SelroBex
 
         public override void selectPressed()
         {
-            MenuWaitForAsyncResult menu = (MenuWaitForAsyncResult)this.menu.getMenu(GameApp.MENU_ID_ASYNC_DIALOG);
+            MenuWaitForAsyncResult waitMenu = (MenuWaitForAsyncResult)this.menu.getMenu(GameApp.MENU_ID_ASYNC_DIALOG);
             if ((parentJoinListMenu.gameListOffset + gameOffset) < parentJoinListMenu.gameInfoList.Count)
             {
                 this.menu.changeMenu(GameApp.MENU_ID_ASYNC_DIALOG);
@@ -139,27 +139,25 @@ namespace SelroBex
                 catch (Exception e)
                 {
                     this.menu.showMessageBoxError("Unable to join game: " + e.Message);
-                    menu.targetMenuId = GameApp.MENU_ID_MAIN;
+                    waitMenu.targetMenuId = GameApp.MENU_ID_MAIN;
                 }
             }
         }
 
         public void joinGameResult(IAsyncResult result)
         {
-            MenuWaitForAsyncResult menu = (MenuWaitForAsyncResult)this.menu.getMenu(GameApp.MENU_ID_ASYNC_DIALOG);
-            NetworkSession networkSessionTmp = null;
+            MenuWaitForAsyncResult waitMenu = (MenuWaitForAsyncResult)this.menu.getMenu(GameApp.MENU_ID_ASYNC_DIALOG);
             try
             {
-                networkSessionTmp = NetworkSession.EndJoin(result);
-                GameApp.startGame(networkSessionTmp, null);
+                GameApp.startGame(NetworkSession.EndJoin(result), null);
             }
             catch (Exception e)
             {
                 this.menu.showMessageBoxError("Unable to join game: " + e.Message);
-                menu.targetMenuId = GameApp.MENU_ID_MAIN;
+                waitMenu.targetMenuId = GameApp.MENU_ID_MAIN;
                 return;
             }
-            menu.targetMenuId = 4;
+            waitMenu.targetMenuId = 4;
         }
 
         public override void drawText(float opacity, SpriteBatch spriteBatch)
@@ -169,25 +167,25 @@ namespace SelroBex
             float offU = size.Y * 0.25f / ratio;
             float offV = size.Y * 0.12f;
 
-            float imgPosX = position.X + offU;
-            float imgW = 0.1f;
-            float imgPosX2 = imgPosX + imgW + offU;
+            float numberPosX = position.X + offU;
+            float numberWidth = 0.1f;
+            float imgPosX = numberPosX + numberWidth + offU;
             float imgWidth = ((size.Y - 2.0f * offV) / ratio);
             float imgHeight = size.Y;
-            float textPosX = imgPosX2 + imgWidth + offU;
+            float textPosX = imgPosX + imgWidth + offU;
             float textWidth = size.X - 2.0f * offU;
             float textHeight = 0.5f * size.Y;
             float textPosY = position.Y + offV;
             float textPosY2 = position.Y + 0.5f * size.Y;
 
-            Vector2 textureCoordinates;
+            Vector2 drawPosition;
 
             textColor = getSelectSwitchColor(opacity);
 
             if (gameNumberString != null)
             {
-                textureCoordinates = new Vector2(imgPosX, textPosY);
-                this.drawString(gameNumberString, textColor, spriteBatch, textureCoordinates, new Vector2(imgW, size.Y - 2.0f * offV));
+                drawPosition = new Vector2(numberPosX, textPosY);
+                this.drawString(gameNumberString, textColor, spriteBatch, drawPosition, new Vector2(numberWidth, size.Y - 2.0f * offV));
             }
         }
 
@@ -199,48 +197,48 @@ namespace SelroBex
             float offU = size.Y * 0.25f / ratio;
             float offV = size.Y * 0.12f;
 
-            float imgPosX = position.X + offU;
-            float imgW = 0.1f;
-            float imgPosX2 = imgPosX + imgW + offU;
+            float numberPosX = position.X + offU;
+            float numberWidth = 0.1f;
+            float imgPosX = numberPosX + numberWidth + offU;
             float imgWidth = ((size.Y - 2.0f * offV) / ratio);
             float imgHeight = size.Y - 2.0f * offV;
-            float textPosX = imgPosX2 + imgWidth + offU;
+            float textPosX = imgPosX + imgWidth + offU;
             float textWidth = size.X - (textPosX - position.X) - offU;
             float textHeight = 0.5f * size.Y - offV;
             float textPosY = position.Y + offV;
             float textPosY2 = position.Y + 0.5f * size.Y;
 
-            Vector2 textureCoordinates;
-            Vector2 textureSize;
+            Vector2 drawPosition;
+            Vector2 drawSize;
 
-            Rectangle TextureRectangle = new Rectangle();
+            Rectangle mapRectangle = new Rectangle();
             Color textColor;
             textColor = new Color(Color.White.R, Color.White.G, Color.White.B, opacity);
 
 
             if (gameMapIndex != -1)
             {
-                textureCoordinates = new Vector2(imgPosX2, textPosY);
-                textureSize = new Vector2(imgWidth, imgHeight);
-                createRectangle(textureCoordinates, textureSize, false, ref TextureRectangle);
+                drawPosition = new Vector2(imgPosX, textPosY);
+                drawSize = new Vector2(imgWidth, imgHeight);
+                createRectangle(drawPosition, drawSize, false, ref mapRectangle);
 
-                Texture2D textureTmpTmp = ResInterfaceTexture.getTexture(8);
+                Texture2D mapTexture = ResInterfaceTexture.getTexture(8);
 
-                drawTex(textureTmpTmp, ResInterfaceTexture.mapIconRectangle[gameMapIndex], TextureRectangle, textColor, spriteBatch);
+                drawTex(mapTexture, ResInterfaceTexture.mapIconRectangle[gameMapIndex], mapRectangle, textColor, spriteBatch);
             }
 
             if (gameNameString != null)
             {
-                textureCoordinates = new Vector2(textPosX, textPosY);
-                textureSize = new Vector2(textWidth, textHeight);
-                this.drawString(gameNameString, textColor, spriteBatch, textureCoordinates, textureSize);
+                drawPosition = new Vector2(textPosX, textPosY);
+                drawSize = new Vector2(textWidth, textHeight);
+                this.drawString(gameNameString, textColor, spriteBatch, drawPosition, drawSize);
             }
 
             if (additionalInfoString != null)
             {
-                textureCoordinates = new Vector2(textPosX, textPosY2);
-                textureSize = new Vector2(textWidth, textHeight);
-                this.drawString(additionalInfoString, textColor, spriteBatch, textureCoordinates, textureSize);
+                drawPosition = new Vector2(textPosX, textPosY2);
+                drawSize = new Vector2(textWidth, textHeight);
+                this.drawString(additionalInfoString, textColor, spriteBatch, drawPosition, drawSize);
             }
         }
     }
