@@ -43,7 +43,7 @@ namespace SelroBex
 
         public override void draw(float opacity, SpriteBatch spriteBatch)
         {
-            Color bgCol;
+            Color mapColor;
 
             Microsoft.Xna.Framework.Graphics.Texture2D texture = null;
 
@@ -55,28 +55,28 @@ namespace SelroBex
             texture = ResInterfaceTexture.getTexture(8); //mini map
 
 
-            bgCol = new Color(Color.White.R, Color.White.G, Color.White.B, opacity);
-            drawTex(texture, ResInterfaceTexture.mapIconRectangle[TConfiguration.mapToPlay - 1], bgCol, spriteBatch, false, 0.8f);
+            mapColor = new Color(Color.White.R, Color.White.G, Color.White.B, opacity);
+            drawTex(texture, ResInterfaceTexture.mapIconRectangle[TConfiguration.mapToPlay - 1], mapColor, spriteBatch, false, 0.8f);
         }
         
         public override void drawText(float opacity, SpriteBatch spriteBatch)
         {
 
             
-            Color bgCol;
+            Color highlightColor;
 
             Microsoft.Xna.Framework.Graphics.Texture2D texture = null;
 
             getSelect();
 
-            bgCol = getSelectSwitchColor(opacity * 0.75f);
+            highlightColor = getSelectSwitchColor(opacity * 0.75f);
 
 
 
 
 
             texture = ResInterfaceTexture.getTexture(14); //the highlight around the currently selected map
-            drawTex(texture, ResInterfaceTexture.mapIconSelectRectangle, bgCol, spriteBatch, false, 1);
+            drawTex(texture, ResInterfaceTexture.mapIconSelectRectangle, highlightColor, spriteBatch, false, 1);
         }
 
     }

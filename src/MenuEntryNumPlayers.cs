@@ -45,17 +45,17 @@ namespace SelroBex
 
         public override void drawText(float opacity, Microsoft.Xna.Framework.Graphics.SpriteBatch spriteBatch)
         {
-            Color bgCol;
+            Color textColor;
             string str;
 
-            bgCol = getSelectSwitchColor(opacity);
+            textColor = getSelectSwitchColor(opacity);
 
 
 
 
             str = numPlayersString + TConfiguration.numPlayers.ToString();
 
-            drawString(str , bgCol, spriteBatch);
+            drawString(str , textColor, spriteBatch);
         }
     }
 }

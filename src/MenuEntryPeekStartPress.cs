@@ -150,7 +150,7 @@ namespace SelroBex
         public override void drawText(float opacity, Microsoft.Xna.Framework.Graphics.SpriteBatch spriteBatch)
         {
 
-            Color bgCol;
+            Color textColor;
             Vector4 unselectedColorVec;
             Vector4 selectedColorVec;
             Vector4 colVec;
@@ -161,7 +161,7 @@ namespace SelroBex
 
             colVec = unselectedColorVec * ((1000 - colorCounter) * 0.001f) + selectedColorVec * ((colorCounter) * 0.001f);
             colVec.W = opacity;
-            bgCol = new Color(colVec);
+            textColor = new Color(colVec);
             
             if (GameApp.initLoadCompleted == true)
             {
@@ -173,7 +173,7 @@ namespace SelroBex
             }
                         
 
-            drawString(str, bgCol, spriteBatch);
+            drawString(str, textColor, spriteBatch);
         }
 
     }

@@ -25,17 +25,17 @@ namespace SelroBex
         {
             if (drawAsText)
                 return;
-            drawProv(opacity, spriteBatch);
+            drawImage(opacity, spriteBatch);
         }
 
         public override void drawText(float opacity, SpriteBatch spriteBatch)
         {
             if (!drawAsText)
                 return;
-            drawProv(opacity, spriteBatch);
+            drawImage(opacity, spriteBatch);
         }
 
-        private void drawProv(float opacity, SpriteBatch spriteBatch)
+        private void drawImage(float opacity, SpriteBatch spriteBatch)
         {
             Vector4 white = Color.White.ToVector4();
             white.W = opacity;
