@@ -576,7 +576,7 @@ namespace SelroBex
                 renderer.LightDirection = Vector3.Down;
                 renderer.World = Matrix.CreateTranslation(0, -lookAtY, 2);
                 renderer.View = Matrix.CreateRotationY((float)Math.PI);
-                renderer.Projection = Matrix.CreateOrthographic((float)Math.Abs(orthoSize), (float)Math.Abs(orthoSize), .1f, 2f);
+                renderer.Projection = Matrix.CreateOrthographic(Math.Abs(orthoSize), Math.Abs(orthoSize), .1f, 2f);
                 renderer.Draw(identityTransformBones, defaultExpression);
             }
             catch
@@ -901,13 +901,13 @@ namespace SelroBex
             for (int i = 0; i < 71; i++)
                 avatarBonePosition[i] = Vector3.Zero;
 
-            Matrix matrix = Matrix.CreateTranslation(model.modelStruct.offset) * Matrix.CreateScale(model.modelStruct.scale);
+            Matrix modelStructTransform = Matrix.CreateTranslation(model.modelStruct.offset) * Matrix.CreateScale(model.modelStruct.scale);
 
             // Get animation bones in avatar space
             for (int i = 0; i < model.modelStruct.avatarBoneMapping.Length; i++)
             {
                 if (model.modelStruct.avatarBoneMapping[i] != -1)
-                    animBonePosition[model.modelStruct.avatarBoneMapping[i]] = Vector3.Transform(modelAnimationState.absoluteBoneTransform[i].Translation, matrix);
+                    animBonePosition[model.modelStruct.avatarBoneMapping[i]] = Vector3.Transform(modelAnimationState.absoluteBoneTransform[i].Translation, modelStructTransform);
             }
 
             // Copy animation bone position to avatar bone position
