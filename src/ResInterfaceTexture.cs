@@ -94,8 +94,8 @@ namespace SelroBex
             interfaceTexture[27] = content.Load<Texture2D>("interface/menu_items");
 
             //generate rectangles
-            statusHealthRectangle = new Rectangle(0, 0, interfaceTexture[2].Height, interfaceTexture[2].Height);
-            statusArmorRectangle = new Rectangle(interfaceTexture[2].Height, 0, interfaceTexture[2].Height, interfaceTexture[2].Height);
+            statusHealthRectangle = new Rectangle(0, 0, interfaceTexture[HUD_STATUS].Height, interfaceTexture[HUD_STATUS].Height);
+            statusArmorRectangle = new Rectangle(interfaceTexture[HUD_STATUS].Height, 0, interfaceTexture[HUD_STATUS].Height, interfaceTexture[HUD_STATUS].Height);
 
             ammoRectangle = new Rectangle[interfaceTexture[1].Width / interfaceTexture[1].Height];
 
@@ -104,25 +104,25 @@ namespace SelroBex
                 ammoRectangle[a] = new Rectangle(interfaceTexture[1].Height *a, 0, interfaceTexture[1].Height, interfaceTexture[1].Height);
             }
 
-            weaponRectangle = new Rectangle[interfaceTexture[0].Width / (interfaceTexture[0].Height * 2)];
+            weaponRectangle = new Rectangle[interfaceTexture[HUD_WAPON_LIST].Width / (interfaceTexture[HUD_WAPON_LIST].Height * 2)];
 
             for (int a = 0; a < 4; a++)
             {
                 //weapon tex = height*2
-                weaponRectangle[a] = new Rectangle(interfaceTexture[0].Height * 2 * a, 0, interfaceTexture[0].Height * 2, interfaceTexture[0].Height);
+                weaponRectangle[a] = new Rectangle(interfaceTexture[HUD_WAPON_LIST].Height * 2 * a, 0, interfaceTexture[HUD_WAPON_LIST].Height * 2, interfaceTexture[HUD_WAPON_LIST].Height);
             }
 
             numberRectangle = new Rectangle[10];
             for (int a = 0; a < 10; a++)
             {
-                numberRectangle[a] = new Rectangle(interfaceTexture[3].Width/10 * a, 0, interfaceTexture[3].Width/10, interfaceTexture[3].Height);
+                numberRectangle[a] = new Rectangle(interfaceTexture[numberString].Width/10 * a, 0, interfaceTexture[numberString].Width/10, interfaceTexture[numberString].Height);
             }
 
-            crosshairRectangle = new Rectangle[interfaceTexture[4].Width / interfaceTexture[4].Height];
+            crosshairRectangle = new Rectangle[interfaceTexture[HUD_CROSSHAIRS].Width / interfaceTexture[HUD_CROSSHAIRS].Height];
 
             for (int a = 0; a < crosshairRectangle.Length; a++)
             {
-                crosshairRectangle[a] = new Rectangle(interfaceTexture[4].Height * a, 0, interfaceTexture[4].Height, interfaceTexture[4].Height);
+                crosshairRectangle[a] = new Rectangle(interfaceTexture[HUD_CROSSHAIRS].Height * a, 0, interfaceTexture[HUD_CROSSHAIRS].Height, interfaceTexture[HUD_CROSSHAIRS].Height);
             }
 
             mapIconRectangle = new Rectangle[interfaceTexture[8].Width / interfaceTexture[8].Height];
@@ -132,19 +132,19 @@ namespace SelroBex
                 mapIconRectangle[a] = new Rectangle(interfaceTexture[8].Height * a, 0, interfaceTexture[8].Height, interfaceTexture[8].Height);
             }
 
-            scoreBackgroundRectangle = new Rectangle(0, 0, interfaceTexture[6].Width, interfaceTexture[6].Height);
+            scoreBackgroundRectangle = new Rectangle(0, 0, interfaceTexture[HUD_TAB].Width, interfaceTexture[HUD_TAB].Height);
             
             playerIconRectangle = new Rectangle(0, 0, GAMER_ICON_WIDTH, GAMER_ICON_HEIGHT);
 
-            unknownGamerRectangle = new Rectangle(0, 0, interfaceTexture[12].Width, interfaceTexture[12].Height);
+            unknownGamerRectangle = new Rectangle(0, 0, interfaceTexture[HUD_ICON_UNKNOWN_GAMER].Width, interfaceTexture[HUD_ICON_UNKNOWN_GAMER].Height);
             mapIconSelectRectangle = new Rectangle(0, 0, interfaceTexture[14].Width, interfaceTexture[14].Height);
 
             menuMessageBoxRectangle = new Rectangle(0, 0, interfaceTexture[15].Width, interfaceTexture[15].Height);
 
             menuControllerLeftstickRectangle = new Rectangle(0, 0, interfaceTexture[16].Width, interfaceTexture[16].Height);
-            menuControllerButtonARectangle = new Rectangle(0, 0, interfaceTexture[17].Width, interfaceTexture[17].Height);
+            menuControllerButtonARectangle = new Rectangle(0, 0, interfaceTexture[buttonATextureString].Width, interfaceTexture[buttonATextureString].Height);
             menuControllerButtonBRectangle = new Rectangle(0, 0, interfaceTexture[18].Width, interfaceTexture[18].Height);
-            menuControllerButtonXRectangle = new Rectangle(0, 0, interfaceTexture[19].Width, interfaceTexture[19].Height);
+            menuControllerButtonXRectangle = new Rectangle(0, 0, interfaceTexture[buttonXTextureString].Width, interfaceTexture[buttonXTextureString].Height);
             menuControllerButtonYRectangle = new Rectangle(0, 0, interfaceTexture[20].Width, interfaceTexture[20].Height);
 
             menuBackgroundRectangle = new Rectangle(0, 0, interfaceTexture[21].Width, interfaceTexture[21].Height);
