@@ -277,7 +277,7 @@ namespace SelroBex
 
             for (int i2 = 0; i2 < mapRes.iMapVisibility.numVisibleEntities; i2++)
             {
-                if ((mapRes.iMapVisibility.visibleEntity[i2].flags & 0x1000) != 0)
+                if ((mapRes.iMapVisibility.visibleEntity[i2].flags & Entity.XC_FLAG_NO_INTERACTION) != 0)
                 {
                     mapRes.iMapVisibility.visibleEntity[i2].draw(true);
                 }
@@ -304,7 +304,7 @@ namespace SelroBex
 
             for (int i = 0; i < mapRes.iMapVisibility.numVisibleEntities; i++)
             {
-                if ((mapRes.iMapVisibility.visibleEntity[i].flags & 0x1000) == 0)
+                if ((mapRes.iMapVisibility.visibleEntity[i].flags & Entity.XC_FLAG_NO_INTERACTION) == 0)
                 {
                     mapRes.iMapVisibility.visibleEntity[i].draw(true);
                 }
@@ -328,7 +328,7 @@ namespace SelroBex
 
             for (int i = 0; i < mapRes.iMapVisibility.numVisibleEntities; i++)
             {
-                if ((mapRes.iMapVisibility.visibleEntity[i].flags & 0x1000) == 0)
+                if ((mapRes.iMapVisibility.visibleEntity[i].flags & Entity.XC_FLAG_NO_INTERACTION) == 0)
                 {
                     mapRes.iMapVisibility.visibleEntity[i].draw(false);
                 }
@@ -365,7 +365,7 @@ namespace SelroBex
             //theend
             for (int i = 0; i < mapRes.iMapVisibility.numVisibleEntities; i++)
             {
-                if ((mapRes.iMapVisibility.visibleEntity[i].flags & 0x1000) == 0)
+                if ((mapRes.iMapVisibility.visibleEntity[i].flags & Entity.XC_FLAG_NO_INTERACTION) == 0)
                 {
                     mapRes.iMapVisibility.visibleEntity[i].drawFX();
                 }
