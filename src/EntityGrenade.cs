@@ -81,7 +81,7 @@ namespace SelroBex
             grenade.corpseParticles = EntityParticleGroupCollection.getInstance();
             if (grenade.corpseParticles != null)
             {
-                grenade.corpseParticles.set(NUM_PARTICLES, PARTICLE_SIZE, 2, 0);
+                grenade.corpseParticles.set(NUM_PARTICLES, PARTICLE_SIZE, EntityParticle.ParticleTextureImageDefines.DOT, EntityParticle.ShaderTechniques.PARTICLE_ALPHA_AMBIEN);
                 for (int i = 0; i < NUM_PARTICLES; i++)
                 {
                     grenade.corpseParticles.particleLifetime[i] = PARTICLE_LIFETIME + i * PARTICLE_LIFETIME / NUM_PARTICLES;
@@ -91,7 +91,7 @@ namespace SelroBex
 
             grenade.clRandom = new RandomHelper();
             grenade.updateCurrentTransformation();
-            grenade.flags = 1 << 25;
+            grenade.flags = Flag.NEED_CALC_ASYNC;
             return grenade;
         }
 
@@ -114,8 +114,8 @@ namespace SelroBex
         public static void create(EntityPlayer shootingPlayer, ref Vector3 weaponPosition, ref Vector3 angle, Writer updateWriter)
         {
             EntityGrenade grenade = new EntityGrenade();
-            grenade.flags = 1 << 18;
-            grenade.collisionFlags = 0x30002;
+            grenade.flags = Flag.EF_PROJECTILE;
+            grenade.collisionFlags = Flag.MASK_SHOT | Flag.CONTENTS_SOLID;
             grenade.owner = shootingPlayer;
             grenade.angle = shootingPlayer.angle;
             grenade.lifetime = LIFETIME;
@@ -325,13 +325,13 @@ namespace SelroBex
         {
             //first frame we fake particle calcFrame's so animation doesn't "start paused"
             System.Threading.Monitor.Enter(this);
-            if ((flags & (1 << 26)) == 0)
+            if ((flags & Flag.EF_SIMULATED) == 0)
             {
                 for (int i = 0; i <= PARTICLE_LIFETIME; i += 25)
                 {
                     calcParticleFrame(25);
                 }
-                flags |= (1 << 26);
+                flags |= Flag.EF_SIMULATED;
             }
 
             calcParticleFrame(ms);
@@ -344,7 +344,7 @@ namespace SelroBex
 
         public override void drawFX()
         {
-            if ((flags & (1 << 26)) == 0)
+            if ((flags & Flag.EF_SIMULATED) == 0)
             {
                 return;
             }

@@ -58,13 +58,13 @@ namespace SelroBex
             missile.corpseParticles = EntityParticleGroupCollection.getInstance();
             if (missile.corpseParticles != null)
             {
-                missile.corpseParticles.set(NUM_PARTICLES, PARTICLE_SIZE, 2, 0);
+                missile.corpseParticles.set(NUM_PARTICLES, PARTICLE_SIZE, EntityParticle.ParticleTextureImageDefines.DOT, EntityParticle.ShaderTechniques.PARTICLE_ALPHA_AMBIEN);
             }
 
             missile.lifetime = LIFETIME;
             missile.clRandom = new RandomHelper();
             missile.updateCurrentTransformation();
-            missile.flags = 1 << 25;
+            missile.flags = Flag.NEED_CALC_ASYNC;
             return missile;
         }
 
@@ -89,8 +89,8 @@ namespace SelroBex
         public static void create(EntityPlayer shootingPlayer, ref Vector3 weaponPosition, ref Vector3 angle, Writer updateWriter)
         {
             EntityMissile missile = new EntityMissile();
-            missile.flags = 1 << 18;
-            missile.collisionFlags = 0x30002;
+            missile.flags = Flag.EF_PROJECTILE;
+            missile.collisionFlags = Flag.MASK_SHOT | Flag.CONTENTS_SOLID;
             missile.owner = shootingPlayer;
             missile.angle = shootingPlayer.angle;
             missile.lifetime = LIFETIME;
@@ -172,7 +172,7 @@ namespace SelroBex
 
         public override void asyncCalculation(int ms)
         {
-            if ((flags & (1 << 26)) != 0)
+            if ((flags & Flag.EF_SIMULATED) != 0)
             {
                 return;
             }
@@ -198,7 +198,7 @@ namespace SelroBex
                     corpseParticles.particleColor[i] = 0x807fff | ((byte)(0xff * (NUM_PARTICLES - i) / NUM_PARTICLES) << 24);
                 }
             }
-            flags |= (1 << 26);
+            flags |= Flag.EF_SIMULATED;
             corpseParticles.setData();
             System.Threading.Monitor.Exit(this);
         }
@@ -209,7 +209,7 @@ namespace SelroBex
 
         public override void drawFX()
         {
-            if ((flags & (1 << 26)) == 0)
+            if ((flags & Flag.EF_SIMULATED) == 0)
             {
                 return;
             }
