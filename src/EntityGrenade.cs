@@ -49,8 +49,7 @@ namespace SelroBex
 
         public static EntityGrenade readNetFrameInit(Game game, Reader reader, short entityId)
         {
-            EntityGrenade grenade = null;
-            grenade = new EntityGrenade();
+            EntityGrenade grenade = new EntityGrenade();
             Vector3 position = reader.readVectAsInt();
             Vector3 angle = reader.readCompactVectBits();
             Vector3 speed = reader.readCompactVectBits();
@@ -222,7 +221,7 @@ namespace SelroBex
 
         public override int calcFrame(int ms, Writer writer, Writer reliableWriter)
         {
-            float deltaTimeInSeconds = ((float)ms) * 0.001f;
+            float deltaTimeInSeconds = ms * 0.001f;
             lifetime -= ms;
             svPreviousPosition = location.getPosition();
             moveGrenade(deltaTimeInSeconds);
@@ -290,7 +289,7 @@ namespace SelroBex
             const float TRAIL_SPREAD = TRAIL_SPREAD_VARIANCE / 2f;
 
             int i;
-            float deltaTimeInSeconds = ((float)ms) * 0.001f;
+            float deltaTimeInSeconds = ms * 0.001f;
             if (corpseParticles == null)
             {
                 return;

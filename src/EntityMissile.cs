@@ -35,8 +35,7 @@ namespace SelroBex
 
         public static EntityMissile readNetFrameInit(Game game, Reader reader, short entityId)
         {
-            EntityMissile missile = null;
-            missile = new EntityMissile();
+            EntityMissile missile = new EntityMissile();
             Vector3 position = reader.readVectAsInt();
             Vector3 angle = reader.readLowAccuracyTiltYawAngleBits();
             Vector3 speed = reader.readCompactVectBits();
@@ -108,7 +107,7 @@ namespace SelroBex
 
         public override int calcFrame(int ms, Writer writer, Writer reliableWriter)
         {
-            float deltaTimeInSeconds = ((float)ms) * 0.001f;
+            float deltaTimeInSeconds = ms * 0.001f;
             lifetime -= ms;
             EntityPlayer collidedPlayer = Weapon.getFirstIntersectingPlayerEntityForPosition(location, owner);
 
@@ -142,7 +141,7 @@ namespace SelroBex
             {
                 int msThisTick = ms < TICKINTERVAL ? ms : TICKINTERVAL;
                 ms -= msThisTick;
-                deltaTimeInSeconds = ((float)msThisTick) * 0.001f;
+                deltaTimeInSeconds = msThisTick * 0.001f;
                 lifetime -= msThisTick;
                 newPosition = location.getPosition() + speed * deltaTimeInSeconds;
                 if (location.moveEntity(ref newPosition) != 0 || lifetime < 0)
