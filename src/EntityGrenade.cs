@@ -135,7 +135,7 @@ namespace SelroBex
             Vector3 newPosition = new Vector3();
             Vector3 clipNormal = new Vector3();
             Entity hitEntity = null;
-            int flags;
+            int collisionStatus;
             if (!moving)
             {
                 return;
@@ -154,14 +154,14 @@ namespace SelroBex
                 step.Normalize();
                 step *= translationLeft;
                 newPosition = location.getPosition() + step;
-                Vector3 oldLocation = location.getPosition();
-                flags = location.moveEntity(ref newPosition);
-                translationLeft -= (oldLocation - location.getPosition()).Length() + 0.0001f;
+                Vector3 oldPosition = location.getPosition();
+                collisionStatus = location.moveEntity(ref newPosition);
+                translationLeft -= (oldPosition - location.getPosition()).Length() + 0.0001f;
                 if (collidedWithEntity != null)
                 {
                     return;
                 }
-                if (flags != 0)
+                if (collisionStatus != 0)
                 {
                     float dotProd = Vector3.Dot(speed, collisionNormal);
                     speed += collisionNormal * (1.5f * -dotProd);
