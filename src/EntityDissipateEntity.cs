@@ -129,7 +129,7 @@ namespace SelroBex
 
 
         private EntityDissipateEntity() :
-            base(NUM_PARTICLES, POINT_SIZE, PRIMITIVE_TYPE_POINT_LIST, 0)
+            base(NUM_PARTICLES, POINT_SIZE, EntityParticle.ParticleTextureImageDefines.DOT, EntityParticle.ShaderTechniques.PARTICLE_ALPHA_AMBIEN)
         {
         }
 

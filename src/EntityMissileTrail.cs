@@ -30,7 +30,7 @@ namespace SelroBex
         }
 
         private EntityMissileTrail()
-            : base(NUM_PARTICLES, POINT_SIZE, 2, 0)
+            : base(NUM_PARTICLES, POINT_SIZE, EntityParticle.ParticleTextureImageDefines.DOT, EntityParticle.ShaderTechniques.PARTICLE_ALPHA_AMBIEN)
         {
         }
 

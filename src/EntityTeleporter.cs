@@ -77,7 +77,7 @@ namespace SelroBex
             clEntity.setEntityId(entityId);
             clEntity.init();
             clEntity.particles = EntityParticleGroupCollection.getInstance();
-            clEntity.particles.set(NUM_PARTICLES, POINT_SIZE, PRIMITIVE_TYPE_POINT_LIST, 0);
+            clEntity.particles.set(NUM_PARTICLES, POINT_SIZE, EntityParticle.ParticleTextureImageDefines.DOT, EntityParticle.ShaderTechniques.PARTICLE_ALPHA_AMBIEN);
             for (int i = 0; i < NUM_PARTICLES; i++)
             {
                 clEntity.particles.particleLifetime[i] = PARTICLE_LIFETIME + (i * PARTICLE_LIFETIME) / NUM_PARTICLES;
