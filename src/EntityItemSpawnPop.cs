@@ -35,7 +35,7 @@ namespace SelroBex
             entity.location.attach();
             entity.lifetime = PARTICLE_LIFETIME;
             entity.updateCurrentTransformation();
-            entity.flags |= 1 << 25;
+            entity.flags |= Flag.NEED_CALC_ASYNC;
         }
 
         private EntityItemSpawnPop()

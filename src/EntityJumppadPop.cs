@@ -39,7 +39,7 @@ namespace SelroBex
             entity.lifetime = PARTICLE_LIFETIME;
             entity.direction = direction;
             entity.updateCurrentTransformation();
-            entity.flags |= 1 << 25;
+            entity.flags |= Flag.NEED_CALC_ASYNC;
             Sound.playSound(15, location.getPosition());
         }
 

@@ -26,7 +26,7 @@ namespace SelroBex
 
             entity.lifetime = PARTICLE_LIFETIME;
             entity.updateCurrentTransformation();
-            entity.flags |= 1 << 25;
+            entity.flags |= Flag.NEED_CALC_ASYNC;
         }
 
         private EntityMissileTrail()

@@ -39,7 +39,7 @@ namespace SelroBex
             entity.direction = direction;
             entity.lifetime = PARTICLE_LIFETIME;
             entity.updateCurrentTransformation();
-            entity.flags |= 1 << 25;
+            entity.flags |= Flag.NEED_CALC_ASYNC;
             SelroBex.EntityDecal.create(entity.location, 4, 15000, 8f);
         }
 
