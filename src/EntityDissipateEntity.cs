@@ -139,9 +139,9 @@ namespace SelroBex
             lifetime -= ms;
             if (lifetime < 0)
             {
-                return 0;
+                return EntityDefines.REMOVE_ENTITY;
             }
-            return 1;
+            return EntityDefines.STAY_ENTITY;
         }
 
 

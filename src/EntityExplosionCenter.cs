@@ -69,7 +69,7 @@ namespace SelroBex
         {
             if (!location.isAttached())
             {
-                return 0;
+                return EntityDefines.REMOVE_ENTITY;
             }
             lifetime -= ms;
             if (lifetime < 0)
@@ -80,11 +80,11 @@ namespace SelroBex
                     mapLight = null;
                 }
                 location.detach();
-                return 0;
+                return EntityDefines.REMOVE_ENTITY;
             }
             mapLight.setRange(lifetime / (float)PARTICLE_LIFETIME * (LIGHT_RADIUS / 2) + clRandom.randF(LIGHT_RADIUS / 8));
 
-            return 1;
+            return EntityDefines.STAY_ENTITY;
         }
 
 

@@ -229,11 +229,11 @@ namespace SelroBex
             {
                 SelroBex.EntityExplosionCenter.writeNetInit(location.getPosition(), writer);
                 WeaponExplosion.doDamage(location, owner, writer, reliableWriter);
-                return 0;
+                return EntityDefines.REMOVE_ENTITY;
             }
             updateCurrentTransformation();
             writeNetFrameDelta(writer);
-            return 1;
+            return EntityDefines.STAY_ENTITY;
         }
 
         public override int predictFrame(int ms)
@@ -245,7 +245,7 @@ namespace SelroBex
                     MapLight.RemoveSceneLight(mapLight);
                     mapLight = null;
                 }
-                return 1;
+                return EntityDefines.STAY_ENTITY;
             }
 
             lifetime -= ms;
@@ -257,7 +257,7 @@ namespace SelroBex
                     MapLight.RemoveSceneLight(mapLight);
                     mapLight = null;
                 }
-                return 1;
+                return EntityDefines.STAY_ENTITY;
             }
             timeSinceUpdate += ms;
             Vector3 prevPosition = location.getPosition();
@@ -280,7 +280,7 @@ namespace SelroBex
                 trail.addBlipStep(prevPosition, location.getPosition());
             }
             updateCurrentTransformation();
-            return 1;
+            return EntityDefines.STAY_ENTITY;
         }
 
         public void calcParticleFrame(int ms)

@@ -115,7 +115,7 @@ namespace SelroBex
             {
                 SelroBex.EntityExplosionCenter.writeNetInit(location.getPosition(), writer);
                 WeaponExplosion.doDamage(location, owner, writer, reliableWriter);
-                return 0;
+                return EntityDefines.REMOVE_ENTITY;
             }
 
             Vector3 newPosition = location.getPosition() + speed * deltaTimeInSeconds;
@@ -123,17 +123,17 @@ namespace SelroBex
             {
                 SelroBex.EntityExplosionCenter.writeNetInit(location.getPosition(), writer);
                 WeaponExplosion.doDamage(location, owner, writer, reliableWriter);
-                return 0;
+                return EntityDefines.REMOVE_ENTITY;
             }
             updateCurrentTransformation();
-            return 1;
+            return EntityDefines.STAY_ENTITY;
         }
 
         public override int predictFrame(int ms)
         {
             if (!location.isAttached())
             {
-                return 1;
+                return EntityDefines.STAY_ENTITY;
             }
             float deltaTimeInSeconds;
             Vector3 newPosition = new Vector3();
@@ -152,7 +152,7 @@ namespace SelroBex
                         MapLight.RemoveSceneLight(mapLight);
                         mapLight = null;
                     }
-                    return 1;
+                    return EntityDefines.STAY_ENTITY;
                 }
                 trailTimer += msThisTick;
                 if (trailTimer > TRAILINTERVAL)
@@ -166,7 +166,7 @@ namespace SelroBex
             mapLight.setPosition(location.getPosition());
             mapLight.setRange(128f + clRandom.randF(32f));
             updateCurrentTransformation();
-            return 1;
+            return EntityDefines.STAY_ENTITY;
         }
 
         public override void asyncCalculation(int ms)
