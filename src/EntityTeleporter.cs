@@ -121,7 +121,7 @@ namespace SelroBex
             {
                 EntityPlayer player;
                 player = entityInteractions[i] as EntityPlayer;
-                if (player != null && (player.flags & 8) != 0 &&
+                if (player != null && (player.flags & (int)FLAGS.GROUNDED) != 0 &&
                     (player.flags & XC_FLAG_PLAYER_IS_SPECTATING) == 0 &&
                     (player.flags & XC_FLAG_PLAYER_EXIT_WHEN_POSSIBLE) == 0)
                 {
@@ -130,7 +130,7 @@ namespace SelroBex
                     player.angle = teleportTargetAngles;
                     player.speed = teleportTargetEjectionSpeed;
                     player.location.attach();
-                    player.flags &= ~8;
+                    player.flags &= ~(int)FLAGS.GROUNDED;
                     player.flags |= XC_FLAG_PLAYER_NEEDS_COLLISION_CHECK;
                     player.updateBoundingBox();
                     EntityTeleportPop.writeNetInit(location.getPosition(), 0xffff00, false, writer);
