@@ -23,10 +23,10 @@ namespace SelroBex
         {
             Vector3 position = reader.readCompactPositionVarBitsLowAccuracy();
             Vector3 direction = reader.readCompactVectBits();
-            MapLocation itemSpawnPointLocation = MapLocation.createClient(ref position, game.GetMap(), null);
-            if (itemSpawnPointLocation != null)
+            MapLocation location = MapLocation.createClient(ref position, game.GetMap(), null);
+            if (location != null)
             {
-                create(itemSpawnPointLocation, direction);
+                create(location, direction);
             }
         }
 
@@ -63,11 +63,11 @@ namespace SelroBex
             for (int i = 0; i < NUM_PARTICLES; i++)
             {
                 float angle = clRandom.randF(2f) * (float)Math.PI;
-                float pos0 = clRandom.randF(16f);
-                particles.particlePosition[i].X = (float)Math.Sin(angle) * pos0;
+                float radius = clRandom.randF(16f);
+                particles.particlePosition[i].X = (float)Math.Sin(angle) * radius;
                 particles.particlePosition[i].Y = -32f;
-                particles.particlePosition[i].Z = (float)Math.Cos(angle) * pos0;
-                particles.particleSpeed[i] = direction * (16f - pos0);
+                particles.particlePosition[i].Z = (float)Math.Cos(angle) * radius;
+                particles.particleSpeed[i] = direction * (16f - radius);
             }
         }
 

@@ -23,10 +23,10 @@ namespace SelroBex
         {
             Vector3 position = reader.readCompactPositionVarBits();
             Vector3 direction = reader.readLowAccuracyNormalVectorBits();
-            MapLocation itemSpawnPointLocation = MapLocation.createClient(ref position, game.GetMap(), null);
-            if (itemSpawnPointLocation != null)
+            MapLocation location = MapLocation.createClient(ref position, game.GetMap(), null);
+            if (location != null)
             {
-                create(itemSpawnPointLocation, ref direction);
+                create(location, ref direction);
             }
         }
 
