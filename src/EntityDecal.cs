@@ -20,23 +20,23 @@ namespace SelroBex
         public static EntityDecal create(MapLocation location, int particleTextureIndex, int lifetime, float decalSize)
         {
 
-            EntityDecal particle = new EntityDecal();
-            particle.location = MapLocation.create(location, particle);
-            particle.volumeDimensions = new Vector3(decalSize, decalSize, decalSize);
-            particle.location.attach();
-            particle.updateCurrentTransformation();
-            particle.updateBoundingBox();
-            particle.visibilityBBox.min = particle.location.getPosition();
-            particle.visibilityBBox.max = particle.visibilityBBox.min;
-            particle.visibilityBBox.min -= new Vector3(decalSize, decalSize, decalSize);
-            particle.visibilityBBox.max += new Vector3(decalSize, decalSize, decalSize);
-            particle.maxLifetime = lifetime;
-            particle.lifetime = lifetime;
-            particle.decalSize = decalSize;
-            particle.textureIndex = particleTextureIndex;
-            particle.flags |= XC_FLAG_NO_INTERACTION;
-            particle.doDraw = true;
-            return particle;
+            EntityDecal decal = new EntityDecal();
+            decal.location = MapLocation.create(location, decal);
+            decal.volumeDimensions = new Vector3(decalSize, decalSize, decalSize);
+            decal.location.attach();
+            decal.updateCurrentTransformation();
+            decal.updateBoundingBox();
+            decal.visibilityBBox.min = decal.location.getPosition();
+            decal.visibilityBBox.max = decal.visibilityBBox.min;
+            decal.visibilityBBox.min -= new Vector3(decalSize, decalSize, decalSize);
+            decal.visibilityBBox.max += new Vector3(decalSize, decalSize, decalSize);
+            decal.maxLifetime = lifetime;
+            decal.lifetime = lifetime;
+            decal.decalSize = decalSize;
+            decal.textureIndex = particleTextureIndex;
+            decal.flags |= XC_FLAG_NO_INTERACTION;
+            decal.doDraw = true;
+            return decal;
         }
 
         public void kill() {
