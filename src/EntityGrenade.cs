@@ -181,7 +181,7 @@ namespace SelroBex
                 newPosition = location.getPosition();
                 newPosition.Y = newPosition.Y - 2f;
 
-                if (location.castLine(ref newPosition, 0, 1, ref clipNormal, out hitEntity, null) != 0)
+                if (location.castLine(ref newPosition, 0, 1, ref clipNormal, out hitEntity, null) != MapLocation.CASTLINE_RESULT_LINE_NOT_INTERSECTED)
                 {
                     Vector3 flatSpeed = speed;
                     flatSpeed.Y = 0f;
