@@ -28,7 +28,7 @@ namespace SelroBex
 
         private static void AsyncCalcThread()
         {
-            int[] procAffinity = new int[] { 4 };
+            int[] procAffinity = new int[] { Common.PROCESSOR_CLIENT_ASYNC_CALC_THREAD };
             System.Threading.Thread.CurrentThread.SetProcessorAffinity(procAffinity);
 
             while (!doExit)
@@ -39,7 +39,7 @@ namespace SelroBex
 
                 for (int entityNum = 0; entityNum < asyncCalcEntities.Count; ++entityNum)
                 {
-                    if ((asyncCalcEntities[entityNum].flags & (int)Entity.Flag.NEED_CALC_ASYNC) != 0)
+                    if ((asyncCalcEntities[entityNum].flags & Entity.Flag.NEED_CALC_ASYNC) != 0)
                     {
                         // Check to make sure time has passed since our last calculation
                         int deltaTicks = currentTick - asyncCalcEntities[entityNum].previousAsyncCalculationTicks;
@@ -48,7 +48,7 @@ namespace SelroBex
                         {
                             // If we need immediate update (NO_FILTER), OR
                             //    Our difference is greater than 10ms, which is orders of mag more accurate than a 16-30ms server tick +  network delay
-                            if ((deltaTicks > 10) || ((asyncCalcEntities[entityNum].flags & (int)Entity.Flag.requiresUpdateImmediatly) == 0))
+                            if ((deltaTicks > 10) || ((asyncCalcEntities[entityNum].flags & Entity.Flag.requiresUpdateImmediatly) == 0))
                             {
                                 // Be careful!!!
                                 Entity e = asyncCalcEntities[entityNum];
@@ -57,7 +57,7 @@ namespace SelroBex
                                 {
                                     e.asyncCalculation(deltaTicks);
                                     e.previousAsyncCalculationTicks = currentTick;
-                                    e.flags |= (int)Entity.Flag.requiresUpdateImmediatly;
+                                    e.flags |= Entity.Flag.requiresUpdateImmediatly;
                                 }
                                 catch (Exception)
                                 {
