@@ -48,7 +48,7 @@ namespace SelroBex
                         {
                             // If we need immediate update (NO_FILTER), OR
                             //    Our difference is greater than 10ms, which is orders of mag more accurate than a 16-30ms server tick +  network delay
-                            if ((deltaTicks > 10) || ((asyncCalcEntities[entityNum].flags & Entity.Flag.requiresUpdateImmediatly) == 0))
+                            if ((deltaTicks > 10) || ((asyncCalcEntities[entityNum].flags & Entity.Flag.EF_ASYNC_CALCULATED) == 0))
                             {
                                 // Be careful!!!
                                 Entity e = asyncCalcEntities[entityNum];
@@ -57,7 +57,7 @@ namespace SelroBex
                                 {
                                     e.asyncCalculation(deltaTicks);
                                     e.previousAsyncCalculationTicks = currentTick;
-                                    e.flags |= Entity.Flag.requiresUpdateImmediatly;
+                                    e.flags |= Entity.Flag.EF_ASYNC_CALCULATED;
                                 }
                                 catch (Exception)
                                 {
