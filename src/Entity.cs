@@ -302,16 +302,16 @@ namespace SelroBex
 
 		public void updateCurrentTransformation()
 		{
-			Vector3 angle2;
-			angle2.X = 1.0f;
-			angle2.Y = 0.0f;
-			angle2.Z = 0.0f;
-			Common.yawRotate(ref angle2, angle.Y);
+			Vector3 tiltAxis;
+			tiltAxis.X = 1.0f;
+			tiltAxis.Y = 0.0f;
+			tiltAxis.Z = 0.0f;
+			Common.yawRotate(ref tiltAxis, angle.Y);
 
 			currentTransformation = Matrix.Identity;
 			currentTransformation *= Matrix.CreateRotationZ(angle.Z);
 			currentTransformation *= Matrix.CreateRotationY(angle.Y);
-			currentTransformation *= Matrix.CreateFromAxisAngle(angle2, angle.X);
+			currentTransformation *= Matrix.CreateFromAxisAngle(tiltAxis, angle.X);
 			currentTransformation *= Matrix.CreateTranslation(location.getPosition());
 		}
 
