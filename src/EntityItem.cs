@@ -97,7 +97,7 @@ namespace SelroBex
 				case 6:
 					setModel(8);
 					candyColorEffect = new Vector3(1.0f, 0.0f, 0.0f);
-					flags |= 32;
+					flags |= Define.ENTITY_FLAG_ITEM_HEALTH;
 					health = 10;
 					respawn_time = 25 * 1000;
 					break;
@@ -105,7 +105,7 @@ namespace SelroBex
 				case 7:
 					setModel(9);
 					candyColorEffect = new Vector3(1.0f, 0.0f, 0.0f);
-					flags |= 32;
+					flags |= Define.ENTITY_FLAG_ITEM_HEALTH;
 					health = 25;
 					respawn_time = 25 * 1000;
 					break;
@@ -113,7 +113,7 @@ namespace SelroBex
 				case 8:
 					setModel(10);
 					candyColorEffect = new Vector3(1.0f, 0.0f, 0.0f);
-					flags |= 32;
+					flags |= Define.ENTITY_FLAG_ITEM_HEALTH;
 					health = 100;
 					respawn_time = 50 * 1000;
 					break;
@@ -121,7 +121,7 @@ namespace SelroBex
 				case 9:
 					setModel(6);
 					candyColorEffect = new Vector3(1.0f, 1.0f, 0.0f);
-					flags |= 64;
+					flags |= Define.ENTITY_FLAG_ITEM_ARMOR;
 					armor = 50;
 					respawn_time = 30 * 1000;
 					break;
@@ -129,7 +129,7 @@ namespace SelroBex
 				case 10:
 					setModel(7);
 					candyColorEffect = new Vector3(1.0f, 0.0f, 0.0f);
-					flags |= 64;
+					flags |= Define.ENTITY_FLAG_ITEM_ARMOR;
 					armor = 100;
 					respawn_time = 45 * 1000;
 					break;
@@ -169,7 +169,7 @@ namespace SelroBex
 				case 11:
 					setModel(13);
 					candyColorEffect = new Vector3(0.0f, 0.0f, 1.0f);
-					flags |= 16;
+					flags |= Define.ENTITY_FLAG_ITEM_WEAPON;
 					weapon_flag = 7 << 2;
 					ammo_bullets += 20;
 					ammo_shells += 5;
@@ -181,7 +181,7 @@ namespace SelroBex
 				case 12:
 					setModel(14);
 					candyColorEffect = new Vector3(0.0f, 0.0f, 1.0f);
-					flags |= 16;
+					flags |= Define.ENTITY_FLAG_ITEM_WEAPON;
 					weapon_flag = 1 << 5;
 					ammo_rockets += 5;
 					respawn_time = 10000;
@@ -191,7 +191,7 @@ namespace SelroBex
 				case 13:
 					setModel(15);
 					candyColorEffect = new Vector3(0.0f, 0.0f, 1.0f);
-					flags |= 16;
+					flags |= Define.ENTITY_FLAG_ITEM_WEAPON;
 					weapon_flag = 3 << 6;
 					ammo_rod += 5;
 					respawn_time = 10000;
@@ -260,7 +260,7 @@ namespace SelroBex
 					item.mapLight = MapLight.create(item.location, new Vector3(0.0f, 1.0f, 0.0f), 64.0f, 1, -1);
 				}
 
-				item.flags |= 33554432;
+				item.flags |= Flag.EF_DRAW_TRANSPARENT;
 			}
 
 			return (item);
@@ -297,13 +297,13 @@ namespace SelroBex
 					if ((flags & 128) != 0) {
 						Sound.playSound(8, location.getPosition());
 					}
-					else if ((flags & 32) != 0) {
+					else if ((flags & Define.ENTITY_FLAG_ITEM_HEALTH) != 0) {
 						Sound.playSound(10, location.getPosition());
 					}
-					else if ((flags & 64) != 0) {
+					else if ((flags & Define.ENTITY_FLAG_ITEM_ARMOR) != 0) {
 						Sound.playSound(9, location.getPosition());
 					}
-					else if ((flags & 16) != 0) {
+					else if ((flags & Define.ENTITY_FLAG_ITEM_WEAPON) != 0) {
 						Sound.playSound(11, location.getPosition());
 					}
 					else {
@@ -363,7 +363,7 @@ namespace SelroBex
 				if (timeToRespawn <= 0) {
 					location.attach();
 					flags |= 2048;
-					flags &= ~16384;
+					flags &= ~Define.ENTITY_FLAG_TOBEREMOVED;
 				}
 			}
 			else {
@@ -376,7 +376,7 @@ namespace SelroBex
 				for (i = 0; i < numEntities; i++) {
 					EntityPlayer player = locationEntities[i] as EntityPlayer;
 
-					if (player != null && (player.flags & 1024) == 0) {
+					if (player != null && (player.flags & (int)FLAGS.NONSOLID) == 0) {
 						// hit
 						player.ammo_bullets += ammo_bullets;
 						player.ammo_shells += ammo_shells;
@@ -414,7 +414,7 @@ namespace SelroBex
 						location.detach();
 
 						flags &= ~2048;
-						flags |= 16384;
+						flags |= Define.ENTITY_FLAG_TOBEREMOVED;
 						break;
 					}
 				}
@@ -456,13 +456,13 @@ namespace SelroBex
 			lock (this) {
 				if (particles != null) {
 
-					if ((flags & 67108864) == 0) {
+					if ((flags & Flag.EF_SIMULATED) == 0) {
 						// make first move
 						int passedTime;
 						for (passedTime = 0; passedTime <= PARTICLE_LIFETIME; passedTime += 25) {
 							calcParticleFrame(25);
 						}
-						flags |= 67108864;
+						flags |= Flag.EF_SIMULATED;
 					}
 
 					calcParticleFrame(ms);
@@ -472,7 +472,7 @@ namespace SelroBex
 
 		public override void drawFX()
 		{
-			if (itemType == 21 && (flags & 33554432) != 0) {
+			if (itemType == 21 && (flags & Flag.EF_DRAW_TRANSPARENT) != 0) {
 				lock (this) {
 					if (particles != null) {
 						this.particles.draw(ref this.currentTransformation);
@@ -584,7 +584,7 @@ namespace SelroBex
 			}
 			jumpPad.particlePosition = new Vector3[NUM_PARTICLES];
 			jumpPad.clRandom = new RandomHelper();
-			jumpPad.flags |= 33554432;
+			jumpPad.flags |= Flag.EF_DRAW_TRANSPARENT;
 
 			return (jumpPad);
 		}
@@ -649,9 +649,9 @@ namespace SelroBex
 			for (i = 0; i < numEntities; i++) {
 				EntityPlayer player = locationEntities[i] as EntityPlayer;
 
-				if (player != null && (player.flags & 8) != 0) {
+				if (player != null && (player.flags & (int)FLAGS.GROUNDED) != 0) {
 					// hit
-					player.flags &= ~8;
+					player.flags &= ~(int)FLAGS.GROUNDED;
 					player.speed = accelerationVector;
 
 					Vector3 accelerationNormal = accelerationVector;
@@ -727,13 +727,13 @@ namespace SelroBex
 		public override void asyncCalculation(int ms)
 		{
 			lock (this) {
-				if ((flags & 67108864) == 0) {
+				if ((flags & Flag.EF_SIMULATED) == 0) {
 					// make first move
 					int passedTime;
 					for (passedTime = 0; passedTime <= PARTICLE_LIFETIME; passedTime += 25) {
 						calcParticleFrame(25);
 					}
-					flags |= 67108864;
+					flags |= Flag.EF_SIMULATED;
 				}
 
 				calcParticleFrame(ms);
@@ -742,7 +742,7 @@ namespace SelroBex
 
 		public override void drawFX()
 		{
-			if ((flags & 33554432) != 0) {
+			if ((flags & Flag.EF_DRAW_TRANSPARENT) != 0) {
 				lock (this) {
 					particles.draw(ref this.currentTransformation);
 				}
