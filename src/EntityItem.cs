@@ -268,9 +268,9 @@ namespace SelroBex
 
 		public override int writeNetFrameInit(Writer writer)
 		{
-			writer.writeBitUnsignedValue(4, 4);
+			writer.writeBitUnsignedValue(XC_NET_FRAME_INIT_ENTITY, XC_NET_FRAME_OPCODE_NUM_BITS);
 			writer.writeBitUnsignedValue((ushort)getEntityId(), numEntityIdBits);
-			writer.writeBitUnsignedValue((byte)itemType, 5);
+			writer.writeBitUnsignedValue((byte)itemType, XC_ENTITY_TYPE_NUM_BITS);
 			writer.writeVectAsInt(location.getPosition());
 			writer.writeBitUnsignedValue((uint)((flags & 2048) != 0 ? 1 : 0), 1);
 			return (1);
@@ -327,7 +327,7 @@ namespace SelroBex
 			if ((isReliable && attached != svLastTransmittedStateReliable) ||
 				(!isReliable && attached != svLastTransmittedStateUnreliable))
 			{
-				writer.writeBitUnsignedValue(9, 4);
+				writer.writeBitUnsignedValue(9, XC_NET_FRAME_OPCODE_NUM_BITS);
 				writer.writeBitUnsignedValue((ushort)getEntityId(), numEntityIdBits);
 				writer.writeBitUnsignedValue(0, 8);
 				writer.writeBitUnsignedValue(1, 3); // one var follows
@@ -591,9 +591,9 @@ namespace SelroBex
 
 		public override int writeNetFrameInit(Writer writer)
 		{
-			writer.writeBitUnsignedValue(4, 4);
+			writer.writeBitUnsignedValue(XC_NET_FRAME_INIT_ENTITY, XC_NET_FRAME_OPCODE_NUM_BITS);
 			writer.writeBitUnsignedValue((ushort)getEntityId(), numEntityIdBits);
-			writer.writeBitUnsignedValue(15, 5);
+			writer.writeBitUnsignedValue(15, XC_ENTITY_TYPE_NUM_BITS);
 			writer.writeVectAsInt(location.getPosition());
 			writer.writeVectAsInt(jumpPadTarget);
 			return (1);
