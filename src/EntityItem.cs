@@ -393,23 +393,23 @@ namespace SelroBex
 							timeToRespawn += svRandom.randI(rand_respawn_time);
 						}
 
-						if (player.health > 200) {
-							player.health = 200;
+						if (player.health > EntityPlayer.MAX_HEALTH) {
+							player.health = EntityPlayer.MAX_HEALTH;
 						}
-						if (player.armor > 200) {
-							player.armor = 200;
+						if (player.armor > EntityPlayer.MAX_ARMOR) {
+							player.armor = EntityPlayer.MAX_ARMOR;
 						}
-						if (player.ammo_bullets > 100) {
-							player.ammo_bullets = 100;
+						if (player.ammo_bullets > EntityPlayer.MAX_AMMO_BULLETS) {
+							player.ammo_bullets = EntityPlayer.MAX_AMMO_BULLETS;
 						}
-						if (player.ammo_shells > 25) {
-							player.ammo_shells = 25;
+						if (player.ammo_shells > EntityPlayer.MAX_AMMO_SHELLS) {
+							player.ammo_shells = EntityPlayer.MAX_AMMO_SHELLS;
 						}
-						if (player.ammo_rockets > 20) {
-							player.ammo_rockets = 20;
+						if (player.ammo_rockets > EntityPlayer.MAX_AMMO_ROCKETS) {
+							player.ammo_rockets = EntityPlayer.MAX_AMMO_ROCKETS;
 						}
-						if (player.ammo_rod > 15) {
-							player.ammo_rod = 15;
+						if (player.ammo_rod > EntityPlayer.MAX_AMMO_ENERGY) {
+							player.ammo_rod = EntityPlayer.MAX_AMMO_ENERGY;
 						}
 						location.detach();
 
