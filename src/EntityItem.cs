@@ -249,7 +249,7 @@ namespace SelroBex
 
 			if (item.itemType == 21) {
 				item.particles = EntityParticleGroupCollection.getInstance();
-				item.particles.@set(NUM_PARTICLES, POINT_SIZE, 2, 0);
+				item.particles.set(NUM_PARTICLES, POINT_SIZE, EntityParticle.ParticleTextureImageDefines.DOT, EntityParticle.ShaderTechniques.PARTICLE_ALPHA_AMBIEN);
 
 				int i;
 				for (i = 0; i < NUM_PARTICLES; i++) {
@@ -257,7 +257,7 @@ namespace SelroBex
 				}
 
 				if (item.location.isAttached()) {
-					item.mapLight = MapLight.create(item.location, new Vector3(0.0f, 1.0f, 0.0f), 64.0f, 1, -1);
+					item.mapLight = MapLight.create(item.location, new Vector3(0.0f, 1.0f, 0.0f), 64.0f, 1, MapLight.ALWAYS_PRESENT_MAP_LIGHT_GROUP);
 				}
 
 				item.flags |= Flag.EF_DRAW_TRANSPARENT;
@@ -576,7 +576,7 @@ namespace SelroBex
 			jumpPad.init();
 
 			jumpPad.particles = EntityParticleGroupCollection.getInstance();
-			jumpPad.particles.@set(NUM_PARTICLES, POINT_SIZE, 2, 0);
+			jumpPad.particles.set(NUM_PARTICLES, POINT_SIZE, EntityParticle.ParticleTextureImageDefines.DOT, EntityParticle.ShaderTechniques.PARTICLE_ALPHA_AMBIEN);
 
 			int i;
 			for (i = 0; i < NUM_PARTICLES; i++) {

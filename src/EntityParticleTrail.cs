@@ -64,7 +64,7 @@ namespace SelroBex
 		}
 		
 		private EntityParticleTrail()
-			: base(NUM_BLIP_STEPS * 32, 2.0f, 2, 0)
+			: base(NUM_BLIP_STEPS * 32, 2.0f, ParticleTextureImageDefines.DOT, ShaderTechniques.PARTICLE_ALPHA_AMBIEN)
 		{}
 
 		public void addBlipStep(Vector3 startPosition, Vector3 endPosition)
@@ -175,7 +175,7 @@ namespace SelroBex
 					}
 				}
 			}
-			particles.set(nParticles, particleSize, 2, 0);
+			particles.set(nParticles, particleSize, ParticleTextureImageDefines.DOT, ShaderTechniques.PARTICLE_ALPHA_AMBIEN);
 			particles.setData();
 		}
 	}
