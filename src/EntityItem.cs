@@ -170,7 +170,7 @@ namespace SelroBex
 					setModel(13);
 					candyColorEffect = new Vector3(0.0f, 0.0f, 1.0f);
 					flags |= Define.ENTITY_FLAG_ITEM_WEAPON;
-					weapon_flag = 7 << 2;
+					weapon_flag = (int)WEAPON_TYPE.WEAPON_TYPE_2;
 					ammo_bullets += 20;
 					ammo_shells += 5;
 					ammo_rockets += 2;
@@ -182,7 +182,7 @@ namespace SelroBex
 					setModel(14);
 					candyColorEffect = new Vector3(0.0f, 0.0f, 1.0f);
 					flags |= Define.ENTITY_FLAG_ITEM_WEAPON;
-					weapon_flag = 1 << 5;
+					weapon_flag = (int)WEAPON_TYPE.WEAPON_TYPE_3;
 					ammo_rockets += 5;
 					respawn_time = 10000;
 					rand_respawn_time = 5000;
@@ -192,7 +192,7 @@ namespace SelroBex
 					setModel(15);
 					candyColorEffect = new Vector3(0.0f, 0.0f, 1.0f);
 					flags |= Define.ENTITY_FLAG_ITEM_WEAPON;
-					weapon_flag = 3 << 6;
+					weapon_flag = (int)WEAPON_TYPE.WEAPON_TYPE_4;
 					ammo_rod += 5;
 					respawn_time = 10000;
 					rand_respawn_time = 5000;
