@@ -606,26 +606,26 @@ namespace SelroBex
 			location.attach();
 			updateCurrentTransformation();
 
-			Vector3 speed = jumpPadTarget - location.getPosition();
+			Vector3 toTarget = jumpPadTarget - location.getPosition();
 
-			float Y = speed.Y;
+			float Y = toTarget.Y;
 			float Yacceleration = 10.0f;
 
 			float time = 0.0001f;
 			while (true) {
-				float acceleration;
-				float accelerationTime;
+				float height;
+				float speedY;
 
-				acceleration = -32.0f;
-				accelerationTime = Yacceleration;
+				height = -32.0f;
+				speedY = Yacceleration;
 				time = 0.0001f;
-				while (acceleration < Y && accelerationTime > 0) {
-					accelerationTime += 0.01f * GRAVITY;
-					acceleration += accelerationTime * 0.01f;
+				while (height < Y && speedY > 0) {
+					speedY += 0.01f * GRAVITY;
+					height += speedY * 0.01f;
 					time += 0.01f;
 				}
 
-				if (accelerationTime > 0) {
+				if (speedY > 0) {
 					break;
 				}
 				else {
@@ -633,7 +633,7 @@ namespace SelroBex
 				}
 			}
 
-			accelerationVector = new Vector3(speed.X / time, Yacceleration, speed.Z / time);
+			accelerationVector = new Vector3(toTarget.X / time, Yacceleration, toTarget.Z / time);
 			accelerationDirection = accelerationVector;
 			accelerationDirection.Normalize();
 		}
