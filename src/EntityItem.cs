@@ -756,7 +756,7 @@ namespace SelroBex
 	{
 		private float range;
 		private Vector3 color;
-		private int index;
+		private int shadowmapIndex;
 
 		private MapLight mapLight;
 
@@ -764,8 +764,8 @@ namespace SelroBex
 		{
 			EntityLight light = new EntityLight();
 			Entity.load(light, map, ref loader);
-			light.index = loader.readInt();
-			light.range = (float)loader.readFloat();
+			light.shadowmapIndex = loader.readInt();
+			light.range = loader.readFloat();
 			light.color = loader.readVect();
 			return (light);
 		}
@@ -776,7 +776,7 @@ namespace SelroBex
 			location.attach();
 			updateCurrentTransformation();
 
-			mapLight = MapLight.create(location, color, range, 3, index);
+			mapLight = MapLight.create(location, color, range, 3, shadowmapIndex);
 		}
 
 		public override void Dispose()
