@@ -58,7 +58,7 @@ namespace SelroBex
 			
 			particle.updateCurrentTransformation();
 			
-			particle.flags |= Flag.EF_CLIENT_COLLISION;
+			particle.flags |= Flag.EF_DRAW_TRANSPARENT;
 			
 			return particle;
 		}
