@@ -18,7 +18,7 @@ namespace SelroBex
         public static void doDamage(EntityPlayer shootingPlayer, ref Vector3 weaponPosition, ref Vector3 angle, int damageAmount, int randomDamageAmount, Writer updateWriter, Writer reliableUpdateWriter)
         {
             Vector3 collisionPos;
-            Vector3 collisionNormal;
+            Vector3 rayDirection;
             float angleXFault = 0;
             float angleYFault = 0;
             MapLocation nLocation = MapLocation.create(shootingPlayer.location, null);
@@ -33,14 +33,14 @@ namespace SelroBex
 
             destination += nLocation.getPosition();
 
-            collisionNormal = destination - nLocation.getPosition();
-            if (collisionNormal.Length() > 0.0001f)
+            rayDirection = destination - nLocation.getPosition();
+            if (rayDirection.Length() > 0.0001f)
             {
-                collisionNormal.Normalize();
+                rayDirection.Normalize();
             }
             else
             {
-                collisionNormal = Vector3.Up;
+                rayDirection = Vector3.Up;
             }
 
             // Check opponent players on the way first:
@@ -48,8 +48,8 @@ namespace SelroBex
             if (hitPlayer != null)
             {
                 int totalDamage = damageAmount + svRandom.randI(randomDamageAmount);
-                DoInflictDamage(hitPlayer, shootingPlayer, ref collisionNormal, totalDamage, destination, updateWriter, reliableUpdateWriter);
-                EntityRayOfDeathHit.writeNetInit(weaponPosition, collisionNormal, updateWriter);
+                DoInflictDamage(hitPlayer, shootingPlayer, ref rayDirection, totalDamage, destination, updateWriter, reliableUpdateWriter);
+                EntityRayOfDeathHit.writeNetInit(weaponPosition, rayDirection, updateWriter);
             }
             else
             {
@@ -58,11 +58,11 @@ namespace SelroBex
                 if (nLocation.castLine(ref destination, EntityDefines.ENTITY_CATEGORY_MASK_ALL, 1, ref collisionPos, out hitEntity, shootingPlayer) == MapLocation.CASTLINE_RESULT_LINE_INTERSECTED)
                 {
                     EntityBlueSpark.writeNetInit(nLocation.getPosition(), destination, updateWriter);
-                    EntityRayOfDeathHit.writeNetInit(destination, collisionNormal, updateWriter);
+                    EntityRayOfDeathHit.writeNetInit(destination, rayDirection, updateWriter);
                     if (hitEntity != null)
                     {
                         int totalDamage = damageAmount + svRandom.randI(randomDamageAmount);
-                        DoInflictDamage(hitEntity, shootingPlayer, ref collisionNormal, totalDamage, destination, updateWriter, reliableUpdateWriter);
+                        DoInflictDamage(hitEntity, shootingPlayer, ref rayDirection, totalDamage, destination, updateWriter, reliableUpdateWriter);
                     }
                 }
             }
