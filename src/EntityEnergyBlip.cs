@@ -103,15 +103,15 @@ namespace SelroBex
 			}
 			
 			// aim
-			Vector3 inverseSpeed = speed;
-			inverseSpeed.Normalize();
+			Vector3 direction = speed;
+			direction.Normalize();
 			
 			//CHECK FOR COLLISION WITH ANY ENTITIES, CHECK STATIC MAP COLLISION LATER!!!
 			EntityPlayer firstPlayerIntersected = Weapon.getFirstIntersectingPlayerEntityForPosition(location, owner);
 			if (firstPlayerIntersected != null)
 			{
 				int damage = damageAmount + svRandom.randI(randomDamageAmount);
-				Weapon.DoInflictDamage(firstPlayerIntersected, owner, ref inverseSpeed, damage, location.getPosition(), writer, reliableWriter);
+				Weapon.DoInflictDamage(firstPlayerIntersected, owner, ref direction, damage, location.getPosition(), writer, reliableWriter);
 				return 0;
 			}
 			
@@ -121,15 +121,15 @@ namespace SelroBex
 			
 			Entity hitEntity;
 			
-			Vector3 normalSphere;
-			normalSphere = Vector3.Zero;
+			Vector3 hitNormal;
+			hitNormal = Vector3.Zero;
 			
-			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref normalSphere, out hitEntity, owner) != 0)
+			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref hitNormal, out hitEntity, owner) != 0)
 			{	// hit either sky or world
 				if(hitEntity != null)
 				{
 					int damage = damageAmount + svRandom.randI(randomDamageAmount);
-					Weapon.DoInflictDamage(hitEntity, owner, ref inverseSpeed, damage, newPosition, writer, reliableWriter);
+					Weapon.DoInflictDamage(hitEntity, owner, ref direction, damage, newPosition, writer, reliableWriter);
 				}
 				
 				return 0;
@@ -172,9 +172,9 @@ namespace SelroBex
 			
 			Entity hitEntity = null;
 
-			Vector3 normalSphere;
-			normalSphere = Vector3.Zero;
-			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref normalSphere, out hitEntity, owner) != 0)
+			Vector3 hitNormal;
+			hitNormal = Vector3.Zero;
+			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref hitNormal, out hitEntity, owner) != 0)
 			{
 				if (trail != null)
 				{
@@ -184,7 +184,7 @@ namespace SelroBex
 				{//only if the gunhit was on a wall (or the sky), generate a 'gunhit'
 					speed.Normalize();
 					location.setPosition(newPosition);
-					EntityGunhit.create(location, ref speed, ref normalSphere);
+					EntityGunhit.create(location, ref speed, ref hitNormal);
 				}
 				
 				location.detach();
