@@ -124,7 +124,7 @@ namespace SelroBex
 			Vector3 hitNormal;
 			hitNormal = Vector3.Zero;
 			
-			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref hitNormal, out hitEntity, owner) != 0)
+			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref hitNormal, out hitEntity, owner) != MapLocation.CASTLINE_RESULT_LINE_NOT_INTERSECTED)
 			{	// hit either sky or world
 				if(hitEntity != null)
 				{
@@ -174,7 +174,7 @@ namespace SelroBex
 
 			Vector3 hitNormal;
 			hitNormal = Vector3.Zero;
-			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref hitNormal, out hitEntity, owner) != 0)
+			if (location.castLine(ref newPosition, Flag.MASK_SHOT | Flag.CONTENTS_SOLID, 1, ref hitNormal, out hitEntity, owner) != MapLocation.CASTLINE_RESULT_LINE_NOT_INTERSECTED)
 			{
 				if (trail != null)
 				{
