@@ -221,7 +221,7 @@ namespace SelroBex
 		{
 			EntityItem item = new EntityItem();
 			Vector3 position = reader.readVectAsInt();
-			item.size = 0;
+			item.size = XC_COL_NONE;
 
 			// Create location
 			item.location = MapLocation.createClient(ref position, game.GetMap(), item);
@@ -560,7 +560,7 @@ namespace SelroBex
 		public static EntityJumpPad readNetFrameInit(Game game, Reader reader, short entityId)
 		{
 			EntityJumpPad jumpPad = new EntityJumpPad();
-			jumpPad.size = 0;
+			jumpPad.size = XC_COL_NONE;
 
 			Vector3 position = reader.readVectAsInt();
 			jumpPad.jumpPadTarget = reader.readVectAsInt();
