@@ -165,7 +165,7 @@ namespace SelroBex
                 if ((drawNumber_stringBuilder[i] >= '0') && (drawNumber_stringBuilder[i] <= '9'))
                 {
                     Rectangle textureRectangle = ResInterfaceTexture.numberRectangle[drawNumber_stringBuilder[i] - '0'];
-                    spriteBatch.Draw(ResInterfaceTexture.getTexture(ResInterfaceTexture.numberString), r,
+                    spriteBatch.Draw(ResInterfaceTexture.getTexture(ResInterfaceTexture.numberTexture), r,
                         textureRectangle, color);
                 }
                 r.X += r.Width;                
@@ -324,11 +324,11 @@ namespace SelroBex
             Texture2D tex = null;
             if (selectable == true)
             {
-                tex = ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonSelectableTextureString);
+                tex = ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonSelectableTexture);
             }
             else
             {
-                tex = ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonNonSelectableTextureString);
+                tex = ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonNonSelectableTexture);
             }
             
             
@@ -345,10 +345,10 @@ namespace SelroBex
                 Rectangle buttonRectangle = new Rectangle(((r.Right - margin * 3)), r.Top + (margin >> 1), margin, margin);
 
                 if (selectable == true)
-                    drawTex(ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonATextureString), ResInterfaceTexture.menuControllerButtonARectangle, buttonARectangle, color, spriteBatch);
+                    drawTex(ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonATexture), ResInterfaceTexture.menuControllerButtonARectangle, buttonARectangle, color, spriteBatch);
 
                 if (helpString != null)
-                    drawTex(ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonXTextureString), ResInterfaceTexture.menuControllerButtonXRectangle, buttonRectangle, color, spriteBatch);
+                    drawTex(ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonXTexture), ResInterfaceTexture.menuControllerButtonXRectangle, buttonRectangle, color, spriteBatch);
             }
         }
 

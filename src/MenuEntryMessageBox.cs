@@ -116,7 +116,7 @@ public class MenuEntryMessageBox : MenuEntryBase
         Texture2D tempTex = ResInterfaceTexture.getTexture(15);
         drawTex(tempTex, ResInterfaceTexture.menuMessageBoxRectangle, fadeColor, spriteBatch);
 
-        tempTex = ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonATextureString);
+        tempTex = ResInterfaceTexture.getTexture(ResInterfaceTexture.buttonATexture);
         Rectangle tDestinationRect = new Rectangle((int)(textRectanglePosition.X * Camera.iCamera.viewportWidth),
                 (int)((textRectanglePosition.Y + textRectangleSize.Y) * Camera.iCamera.viewportHeight) - ResInterfaceTexture.menuControllerButtonARectangle.Height / 2,
                 ResInterfaceTexture.menuControllerButtonARectangle.Width/2,

@@ -39,11 +39,11 @@ namespace SelroBex
             addMenuEntry(new MenuEntryChangeMenu(0.2f, 0.65f, 0.6f, 0.1f, "Back", TConfiguration.MENUID_REPLAYS, menu));
             addMenuEntry(new MenuEntryNonselectable(0.2f, 0.75f, 0.6f, 0.1f, menu));
             addMenuEntry(new MenuEntryNonselectable(0.2f, 0.85f, 0.6f, 0.1f, menu));
-            addMenuEntry(new MenuEntryStaticLabel(0.225f, 0.775f, 0.2f, 0.05f, ResInterfaceTexture.buttonATextureString,
+            addMenuEntry(new MenuEntryStaticLabel(0.225f, 0.775f, 0.2f, 0.05f, ResInterfaceTexture.buttonATexture,
                 ResInterfaceTexture.menuControllerButtonARectangle, "View", menu));
             addMenuEntry(new MenuEntryStaticLabel(0.4f, 0.775f, 0.2f, 0.05f, 20,
                 ResInterfaceTexture.menuControllerButtonYRectangle, "Rename", menu));
-            addMenuEntry(new MenuEntryStaticLabel(0.6f, 0.775f, 0.2f, 0.05f, ResInterfaceTexture.buttonXTextureString,
+            addMenuEntry(new MenuEntryStaticLabel(0.6f, 0.775f, 0.2f, 0.05f, ResInterfaceTexture.buttonXTexture,
                 ResInterfaceTexture.menuControllerButtonXRectangle, "Delete", menu));
 
 

@@ -19,11 +19,11 @@ namespace SelroBex
         public const int HUD_CROSSHAIRS = 4;
         public const int HUD_TAB = 6;
         public const int HUD_ICON_UNKNOWN_GAMER = 12;
-        public const int numberString = 3;
-        public const int buttonSelectableTextureString = 9;
-        public const int buttonNonSelectableTextureString = 10;
-        public const int buttonATextureString = 17;
-        public const int buttonXTextureString = 19;
+        public const int numberTexture = 3;
+        public const int buttonSelectableTexture = 9;
+        public const int buttonNonSelectableTexture = 10;
+        public const int buttonATexture = 17;
+        public const int buttonXTexture = 19;
 
         public static int GAMER_ICON_WIDTH = 128;
         public static int GAMER_ICON_HEIGHT = 128;
@@ -115,7 +115,7 @@ namespace SelroBex
             numberRectangle = new Rectangle[10];
             for (int a = 0; a < 10; a++)
             {
-                numberRectangle[a] = new Rectangle(interfaceTexture[numberString].Width/10 * a, 0, interfaceTexture[numberString].Width/10, interfaceTexture[numberString].Height);
+                numberRectangle[a] = new Rectangle(interfaceTexture[numberTexture].Width/10 * a, 0, interfaceTexture[numberTexture].Width/10, interfaceTexture[numberTexture].Height);
             }
 
             crosshairRectangle = new Rectangle[interfaceTexture[HUD_CROSSHAIRS].Width / interfaceTexture[HUD_CROSSHAIRS].Height];
@@ -142,9 +142,9 @@ namespace SelroBex
             menuMessageBoxRectangle = new Rectangle(0, 0, interfaceTexture[15].Width, interfaceTexture[15].Height);
 
             menuControllerLeftstickRectangle = new Rectangle(0, 0, interfaceTexture[16].Width, interfaceTexture[16].Height);
-            menuControllerButtonARectangle = new Rectangle(0, 0, interfaceTexture[buttonATextureString].Width, interfaceTexture[buttonATextureString].Height);
+            menuControllerButtonARectangle = new Rectangle(0, 0, interfaceTexture[buttonATexture].Width, interfaceTexture[buttonATexture].Height);
             menuControllerButtonBRectangle = new Rectangle(0, 0, interfaceTexture[18].Width, interfaceTexture[18].Height);
-            menuControllerButtonXRectangle = new Rectangle(0, 0, interfaceTexture[buttonXTextureString].Width, interfaceTexture[buttonXTextureString].Height);
+            menuControllerButtonXRectangle = new Rectangle(0, 0, interfaceTexture[buttonXTexture].Width, interfaceTexture[buttonXTexture].Height);
             menuControllerButtonYRectangle = new Rectangle(0, 0, interfaceTexture[20].Width, interfaceTexture[20].Height);
 
             menuBackgroundRectangle = new Rectangle(0, 0, interfaceTexture[21].Width, interfaceTexture[21].Height);
