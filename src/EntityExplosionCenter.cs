@@ -42,7 +42,7 @@ namespace SelroBex
             }
             particle.lifetime = PARTICLE_LIFETIME;
             particle.location.attach();
-            particle.mapLight = MapLight.create(particle.location, new Vector3(1, .5f, .5f), 128, XC_PROJ_FIXED_POINT, -1);
+            particle.mapLight = MapLight.create(particle.location, new Vector3(1, .5f, .5f), 128, XC_PROJ_FIXED_POINT, MapLight.ALWAYS_PRESENT_MAP_LIGHT_GROUP);
             particle.updateCurrentTransformation();
             particle.flags |= XC_FLAG_NO_NET_FRAMES;
             EntityExplosion.create(particle.location);

@@ -75,7 +75,7 @@ namespace SelroBex
             grenade.angleSpeed.Z = readNetFrameInit_random.randF((float)Math.PI) - (float)Math.PI / 2f;
             grenade.moving = true;
 
-            grenade.mapLight = MapLight.create(grenade.location, new Vector3(1f, 0.5f, 0.5f), 32f, 3, -1);
+            grenade.mapLight = MapLight.create(grenade.location, new Vector3(1f, 0.5f, 0.5f), 32f, 3, MapLight.ALWAYS_PRESENT_MAP_LIGHT_GROUP);
 
             grenade.corpseParticles = EntityParticleGroupCollection.getInstance();
             if (grenade.corpseParticles != null)

@@ -52,7 +52,7 @@ namespace SelroBex
 
             missile.setEntityId(entityId);
             missile.setModel(23);
-            missile.mapLight = MapLight.create(missile.location, new Vector3(1f, 0.5f, 0.5f), 128f, 3, -1);
+            missile.mapLight = MapLight.create(missile.location, new Vector3(1f, 0.5f, 0.5f), 128f, 3, MapLight.ALWAYS_PRESENT_MAP_LIGHT_GROUP);
 
             missile.corpseParticles = EntityParticleGroupCollection.getInstance();
             if (missile.corpseParticles != null)

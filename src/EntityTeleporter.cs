@@ -84,7 +84,7 @@ namespace SelroBex
             }
             clEntity.particlePosition = new Vector3[NUM_PARTICLES];
             clEntity.clRandom = new RandomHelper();
-            clEntity.mapLight = MapLight.create(clEntity.location, new Vector3(0, 1, 1), 128, XC_PROJ_FIXED_POINT, -1);
+            clEntity.mapLight = MapLight.create(clEntity.location, new Vector3(0, 1, 1), 128, XC_PROJ_FIXED_POINT, MapLight.ALWAYS_PRESENT_MAP_LIGHT_GROUP);
             clEntity.flags |= XC_FLAG_NO_NET_FRAMES;
             return clEntity;
 
