@@ -12,12 +12,12 @@ namespace SelroBex
 		{
 			public const int EF_STAIR_STEPPING = 0x2, EF_NO_CLIENT_DRAW = 0x4, IGNORE_PROJECTILE = 0x400, REST_MODE = 0x4000;
 			public const int MASK_SHOT = 0x10002, CONTENTS_SOLID = 0x20000, EF_PROJECTILE = 0x40000;
-			public const int NEED_CALC_ASYNC = 0x2000000, EF_CLIENT_COLLISION = 0x2000000, EF_DRAW_TRANSPARENT = 0x2000000;
+			public const int NEED_CALC_ASYNC = 0x2000000, EF_DRAW_TRANSPARENT = 0x2000000;
 			public const int EF_SIMULATED = 0x4000000, EF_FAST_CLIENT_DRAW = 0x8000000, EF_ASYNC_CALCULATED = 0x10000000;
 		}
 		public enum size_type { NORMAL = 0 }
 
-		public const int XC_OK = 1, XC_COL_NONE = 0, XC_COL_NORMAL = 2, XC_PROJ_FIXED_POINT = 3, PRIMITIVE_TYPE_POINT_LIST = 2;
+		public const int XC_OK = 1, XC_COL_NONE = 0, XC_COL_NORMAL = 2, XC_PROJ_FIXED_POINT = 3;
 		public const float XC_WORLD_DIMENSIONS = 2048;
 		public const int numNetworkFrameBits = 4, numEntityClassBits = 5;
 		public const int XC_NET_FRAME_OPCODE_NUM_BITS = 4, XC_NET_FRAME_INIT_ENTITY = 4, XC_NET_FRAME_INIT_PARTICLE = 7;
