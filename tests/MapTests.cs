@@ -51,7 +51,7 @@ namespace SelroBex.Tests
         public void PlayerSizedMovesStopAtTheWallsAndFloor()
         {
             MapRes map = Load(1);
-            MapCollision players = map.getCollisionMaps(false)[2];
+            MapCollision players = map.getCollisionMaps(false)[Common.WALK_COLLISION_MAP];
             Vector3 start = new Vector3(0, 100, 0);
             Vector3 normal = Vector3.Zero;
 
